@@ -3,9 +3,7 @@ using System.Linq;
 
 using Android.Graphics;
 
-using Circle = Norritec.Shared.Graphics.Circle;
 using Color = Android.Graphics.Color;
-using Icon = Norritec.Shared.Graphics.Icon;
 using Norritec.Shared.Pointer;
 
 namespace Norritec.Shared.Graphics.Tools
@@ -32,7 +30,7 @@ namespace Norritec.Shared.Graphics.Tools
         public override void DrawTool(object c, MBGraphics mbGraphics)
         {
             Canvas canvas = (Canvas)c;
-            Path path = new Path();
+            Android.Graphics.Path path = new Android.Graphics.Path();
 
             path.MoveTo(mbGraphics.ToCanvasX(this.x1), mbGraphics.ToCanvasY(this.y1));
             path.LineTo(mbGraphics.ToCanvasX(this.x2), mbGraphics.ToCanvasY(this.y2));

@@ -3,7 +3,7 @@ namespace Norritec.WhiteboardApp.Project
     using System;
     using System.Threading;
     using Norritec.Shared.Core;
-    using Norritec.Shared.Core.Properties;
+    using static Norritec.Shared.Core.Properties;
     using Norritec.Shared.Graphics;
     using Norritec.Shared.Graphics.Tools;
     using Norritec.Shared.Network;

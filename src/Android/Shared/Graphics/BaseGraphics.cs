@@ -4,9 +4,10 @@ using Android.Graphics;
 using Norritec.Shared.Graphics.Tools;
 using Norritec.Shared.Core;
 using Norritec.Shared.Utilities;
-using Norritec.Shared.Core.Properties;
+using static Norritec.Shared.Core.Properties;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
+using System.Linq;
 using Android.Hardware;
 using Norritec.Shared.Network;
 
@@ -18,9 +19,11 @@ namespace Norritec.Shared.Graphics
         public enum Capability { None = 0, CanEdit = 1, EditHandlesActive = 2, CornerHandlesActive = 4, EdgeHandlesActive = 8, RotateHandleActive = 16 }
 
         public abstract string ObjType { get; }
-        public enum DrawModes { FillOnly, StrokeOnly, FillAndStroke };
+        public enum DrawModes { Fill, StrokeOnly, FillAndStroke };
 
         public abstract void Draw(object context, MBGraphics mbGraphics);
+
+        public new List<BaseGraphics> Childrens { get { return base.Childrens.OfType<BaseGraphics>().ToList(); } }
 
         public void BaseDraw(object context, MBGraphics mbGraphics)
         {

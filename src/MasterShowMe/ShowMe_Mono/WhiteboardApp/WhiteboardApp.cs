@@ -13,6 +13,7 @@ using Norritec.Shared.Pointer;
 using Norritec.WhiteboardApp.Project;
 using Norritec.WhiteboardApp.ConnectionMgmt;
 using PDollarGestureRecognizer;
+using Point = PDollarGestureRecognizer.Point;
 
 using Plugin.InAppBilling;
 using System.Runtime.CompilerServices;

@@ -2,6 +2,8 @@ using System;
 
 namespace Norritec.Shared.Graphics
 {
+    public delegate void LayerOnDrawEvent(object sender, LayerOnDrawEventArg e);
+
     public class LayerOnDrawEventArg : EventArgs
     {
         // Add a Constructor to the Event Argument.

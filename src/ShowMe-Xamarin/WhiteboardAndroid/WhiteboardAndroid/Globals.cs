@@ -27,6 +27,10 @@ namespace Norritec.WhiteboardApp
         {
             TakePen = 0,
             ReleasePen = 1,
+            PenGranted = 2,
+            PenTimedOut = 3,
+            PenRequestReject = 4,
+            ControlRejected = 5,
             PenAvailable = 20,
             PenTakenBySomebody = 21
         }

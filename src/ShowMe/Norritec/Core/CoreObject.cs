@@ -13,6 +13,8 @@ namespace Norritec.Shared.Core
     {
         private Properties properties = new Properties();
 
+        protected readonly object PropertyValueLock = new object();
+
         public CoreObject()
         {
         }

@@ -5,6 +5,7 @@ using System.Threading;
 using Android.App;
 using Android.Views;
 using Android.Widget;
+using Activity = Android.App.Activity;
 
 namespace Norritec.Shared.Utilities
 {

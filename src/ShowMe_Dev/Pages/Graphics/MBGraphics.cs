@@ -23,8 +23,6 @@ namespace Norritec.Shared.Graphics
             }
         }
 
-        public DrawingMeasurement currentMeasurement;
-
         private void InitPlatfrom()
         {
             this.StrokeWidth = 2;
@@ -62,10 +60,10 @@ namespace Norritec.Shared.Graphics
             p.Color = new Android.Graphics.Color((int)StrokeColor);
             p.StrokeWidth = StrokeWidth;
         }
-        public void SetPaintAttributes(Android.Graphics.Paint p, int strokeColor, int strokeWidth)
+        public void SetPaintAttributes(Android.Graphics.Paint p, uint strokeColor, int strokeWidth)
         {
             p.SetStyle(Android.Graphics.Paint.Style.Stroke);
-            p.Color = new Android.Graphics.Color(strokeColor);
+            p.Color = new Android.Graphics.Color((int)strokeColor);
             p.StrokeWidth = strokeWidth;
         }
         public void SetPaintAttributes(Android.Graphics.Paint p, BaseGraphics g)

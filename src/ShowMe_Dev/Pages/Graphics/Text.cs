@@ -11,7 +11,7 @@ namespace Norritec.Shared.Graphics
         public override void Draw(object context, MBGraphics mbGraphics)
         {
             Canvas canvas = (Canvas)context;
-            Rect r = new Rect();
+            Android.Graphics.Rect r = new Android.Graphics.Rect();
             Paint p = mbGraphics.platfromGraphics.fgPaint;
             mbGraphics.SetPaintAttributes(p, this);
             if (requestedFontSize > 0)

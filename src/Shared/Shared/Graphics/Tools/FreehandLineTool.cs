@@ -13,9 +13,7 @@ using Android.Widget;
 
 using Android.Graphics;  // Added for the Paint class.
 
-using Norritec.WhiteboardApp.PresenterBase;
 using Norritec.WhiteboardApp.Project;
-using Norritec.Shared.Atext;
 using Norritec.Shared.Utilities;
 using Norritec.Shared.Network;
 using Norritec.Shared.Pointer;
@@ -176,14 +174,14 @@ namespace Norritec.Shared.Graphics.Tools
         {
             switch (ActiveHandle)
             {
-                case HandleType.HandleTL:
-                case HandleType.HandleTC:
-                case HandleType.HandleTR:
-                case HandleType.HandleML:
-                case HandleType.HandleMR:
-                case HandleType.HandleBL:
-                case HandleType.HandleBC:
-                case HandleType.HandleBR:
+                case HandleType.UpAndLeft:
+                case HandleType.UpAndMiddle:
+                case HandleType.UpAndRight:
+                case HandleType.LeftAndMiddle:
+                case HandleType.RightAndMiddle:
+                case HandleType.DownAndLeft:
+                case HandleType.DownAndMiddle:
+                case HandleType.DownAndRight:
                     {
                         // If FreehandLineTool were to support resizing, add here..
                         return true;

@@ -1,0 +1,7 @@
+namespace Norritec.Shared.Core.Enums
+{
+    public enum VisibilityType : sbyte
+    {
+        Visible = 0
+    }
+}

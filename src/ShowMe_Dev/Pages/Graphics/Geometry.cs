@@ -1,0 +1,27 @@
+using System;
+using System.Numerics;
+
+namespace Norritec.Shared.Graphics
+{
+    public static class Geometry
+    {
+        /// <summary>
+        /// Position of the point (x, y) after a rotation by angle degrees about (cx, cy).
+        /// </summary>
+        public static Vector2 GetPointAfterRotation(float x, float y, float angle, float cx, float cy)
+        {
+            double a = angle * Math.PI / 180.0;
+            float dx = x - cx;
+            float dy = y - cy;
+            return new Vector2((float)(cx + dx * Math.Cos(a) - dy * Math.Sin(a)), (float)(cy + dx * Math.Sin(a) + dy * Math.Cos(a)));
+        }
+
+        /// <summary>
+        /// Position of the point (x, y) after a rotation by angle degrees about the centre of the rectangle.
+        /// </summary>
+        public static Vector2 GetPointAfterRotation(float x, float y, float angle, float left, float top, float right, float bottom)
+        {
+            return GetPointAfterRotation(x, y, angle, (left + right) / 2, (top + bottom) / 2);
+        }
+    }
+}

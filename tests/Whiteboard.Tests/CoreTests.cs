@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using Newtonsoft.Json.Linq;
+using Norritec.Shared.Core;
+using Norritec.Shared.Core.Tree;
+using Norritec.Shared.Utilities;
+using Xunit;
+using static Norritec.Shared.Core.Properties;
+
+namespace Whiteboard.Tests
+{
+    public class CoreTests
+    {
+        [Fact]
+        public void PropertiesJsonRoundTripKeepsEachType()
+        {
+            Properties source = new Properties();
+            source.Add("B", true);
+            source.Add("I8", (sbyte)-5);
+            source.Add("U8", (byte)200);
+            source.Add("I32", -123456);
+            source.Add("U32", 4000000000u);
+            source.Add("Hex", 0xFF0000FFu);
+            source.Add("F", 12.5f);
+            source.Add("S", "hello world");
+            JObject node = new JObject();
+            Assert.True(source.ExportJson(node));
+
+            PropertyList list = new PropertyList
+            {
+                { "B", PropertyType.Bool }, { "I8", PropertyType.Int8 }, { "U8", PropertyType.UInt8 },
+                { "I32", PropertyType.Int32 }, { "U32", PropertyType.UInt32 }, { "Hex", PropertyType.UHex32 },
+                { "F", PropertyType.Float }, { "S", PropertyType.String }, { "Color", PropertyType.UHex32 },
+            };
+            node.Add("Color", "0x80FF00FF");
+            Properties loaded = new Properties();
+            Assert.True(loaded.ImportJson(JObject.Parse(node.ToString()), list));
+
+            Assert.True(loaded.PropGetAsBool("B"));
+            Assert.Equal((sbyte)-5, loaded.PropGetAsInt8("I8"));
+            Assert.Equal((byte)200, loaded.PropGetAsUInt8("U8"));
+            Assert.Equal(-123456, loaded.PropGetAsInt("I32"));
+            Assert.Equal(4000000000u, loaded.PropGetAsUInt("U32"));
+            Assert.Equal(0xFF0000FFu, loaded.PropGetAsUInt("Hex"));
+            Assert.Equal(0x80FF00FFu, loaded.PropGetAsUInt("Color"));
+            Assert.Equal(12.5f, loaded.PropGetAsFloat("F"));
+            Assert.Equal("hello world", loaded.PropGetAsString("S"));
+        }
+
+        [Fact]
+        public void PropertiesImportRefusesAnUnknownName()
+        {
+            PropertyList list = new PropertyList { { "X1", PropertyType.Float } };
+            JObject node = JObject.Parse("{\"X1\":\"1\",\"Bogus\":\"2\"}");
+            Assert.Throws<NotSupportedException>(() => new Properties().ImportJson(node, list));
+        }
+
+        [Fact]
+        public void TreeNodeAddsRemovesAndKeysChildren()
+        {
+            TreeNode<string> root = new TreeNode<string>("root");
+            TreeNode<string> a = new TreeNode<string>("a"), b = new TreeNode<string>("b"), c = new TreeNode<string>("c");
+            Assert.True(root.AddChild(a));
+            Assert.True(root.AddChild(b));
+            Assert.True(root.AddChildByKey(40, c));
+            Assert.False(root.AddChild(null));
+            Assert.Equal(new uint[] { 1, 2, 40 }, new[] { a.Key, b.Key, c.Key });
+            Assert.Same(c, root.GetLastChild());
+
+            Assert.True(root.RemoveChild(a));
+            Assert.False(root.RemoveChild(a));
+            Assert.True(root.RemoveLastChild());
+            Assert.Equal(1, root.Count());
+            Assert.Same(b, root.GetLastChild());
+            root.RemoveAllChildren();
+            Assert.False(root.HasChildren());
+            Assert.False(root.RemoveLastChild());
+        }
+
+        [Fact]
+        public void CompressStringRoundTrip()
+        {
+            string path = "L 1.5 2 3 4 2 L 3 4 5 6 2 ünïcode";
+            byte[] zipped = CompressString.Zip(path);
+            Assert.Equal(0x1F, zipped[0]);
+            Assert.Equal(path, CompressString.Unzip(zipped));
+        }
+
+        [Fact]
+        public void ZipArchiveUtilsSavesAndLoadsBinaryBlocks()
+        {
+            byte[] data = new byte[100000];
+            new Random(4).NextBytes(data);
+            MemoryStream stream = new MemoryStream();
+            using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
+            {
+                Assert.True(ZipArchiveUtils.SaveBinary(archive, "Page_1_BackgroundImage.png", data));
+            }
+            stream.Position = 0;
+            using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Read))
+            {
+                byte[] loaded;
+                Assert.True(ZipArchiveUtils.LoadBinary(archive, "Page_1_BackgroundImage.png", out loaded));
+                Assert.Equal(data, loaded);
+                Assert.False(ZipArchiveUtils.LoadBinary(archive, "missing", out loaded));
+                Assert.Null(loaded);
+            }
+        }
+    }
+}

@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Android.Graphics;
+using Newtonsoft.Json.Linq;
+using Norritec.Shared.Graphics;
+using Norritec.Shared.Pointer;
+using Norritec.WhiteboardApp;
+using Xunit;
+
+namespace Whiteboard.Tests
+{
+    /// <summary>
+    /// The display side as WhiteboardApp sees it, until the activity is in the build.
+    /// </summary>
+    class TestUserIO : IUserIO
+    {
+        public readonly List<string> Messages = new List<string>();
+        public int Layers;
+
+        public void RedrawLayer(int layer) { Layers |= layer; }
+        public void ExecuteRedraw() { }
+        public void EnableTools() { }
+        public void DisableTools() { }
+        public void DisplayMessageDialog(string msg) { Messages.Add(msg); }
+        public void ShowConnectionState() { }
+        public void closeConnectionPopup_Click() { }
+        public void SetBackgroundImageIconState() { }
+        public void ShowAds() { }
+        public void DisableAds() { }
+        public void ShowPenRequest(int state) { }
+        public void ChooseTool(GraphicType newTool, GraphicType oldTool) { }
+        public void SetWidthToolRect(int thicknessIndex) { }
+        public void SetColorToolRect(uint color) { }
+        public void UpdateUserList(int count, string jsonData) { }
+        public void UpdateCountdownTimer(int secondsToGo) { }
+    }
+
+    public class WhiteboardTests
+    {
+        private const int Width = 800, Height = 600;
+        private readonly TestUserIO io = new TestUserIO();
+        private readonly WhiteboardApp app;
+
+        public WhiteboardTests()
+        {
+            app = new WhiteboardApp(io);
+            app.NewProject();
+            app.SetDPIScaling(1);
+            Render();
+        }
+
+        // Draws the whiteboard layer (grid, graphics, ruler) as the activity's layer does.
+        private Bitmap Render()
+        {
+            Bitmap bitmap = Bitmap.CreateBitmap(Width, Height, Bitmap.Config.Argb8888);
+            app.BackgroundLayerOnDraw(this, new LayerOnDrawEventArg(new Canvas(bitmap), Width, Height));
+            app.WhiteboardLayerOnDraw(this, new LayerOnDrawEventArg(new Canvas(bitmap), Width, Height));
+            return bitmap;
+        }
+
+        // Pixels of the stroke colour (blue) inside the box, in canvas pixels.
+        private static int BluePixels(Bitmap bitmap, int left, int top, int right, int bottom)
+        {
+            int count = 0;
+            for (int x = left; x < right; x++)
+                for (int y = top; y < bottom; y++)
+                {
+                    Color c = new Color(bitmap.GetPixel(x, y));
+                    if (c.A > 200 && c.B > 200 && c.R < 80 && c.G < 80)
+                        count++;
+                }
+            return count;
+        }
+
+        private void Pointer(PointerActions action, float x, float y)
+        {
+            app.PointerEvents(this, new PointerEventsArg(action, x, y, 0, PointerDeviceType.Touch));
+        }
+
+        private void Drag(params float[] xy)
+        {
+            Pointer(PointerActions.Down, xy[0], xy[1]);
+            for (int i = 2; i < xy.Length; i += 2)
+                Pointer(PointerActions.Move, xy[i], xy[i + 1]);
+            Pointer(PointerActions.Up, xy[xy.Length - 2], xy[xy.Length - 1]);
+        }
+
+        private byte[] Save()
+        {
+            MemoryStream stream = new MemoryStream();
+            Assert.True(app.Save(stream));
+            return stream.ToArray();
+        }
+
+        private static JObject ProjectJson(byte[] mbw)
+        {
+            using (ZipArchive archive = new ZipArchive(new MemoryStream(mbw), ZipArchiveMode.Read))
+            using (StreamReader reader = new StreamReader(archive.GetEntry("project.json").Open()))
+            {
+                return JObject.Parse(reader.ReadToEnd());
+            }
+        }
+
+        private static List<JObject> Graphics(JObject project)
+        {
+            return ((JArray)project["Pages"][0]["Content"]["Graphics"]).Cast<JObject>().ToList();
+        }
+
+        private List<string> GraphicTypes()
+        {
+            return Graphics(ProjectJson(Save())).Select(g => g.Properties().Single().Name).ToList();
+        }
+
+        [Theory]
+        [InlineData(GraphicType.MultiLine, "FreehandLine")]
+        [InlineData(GraphicType.Line, "Line")]
+        [InlineData(GraphicType.Rectangle, "Rectangle")]
+        [InlineData(GraphicType.Ellipse, "Ellipse")]
+        public void DraggingWithAToolAddsItsGraphicAndDrawsIt(GraphicType tool, string objType)
+        {
+            app.ChangeTool(tool);
+            Assert.Equal(0, BluePixels(Render(), 0, 0, Width, Height));
+
+            Drag(200, 150, 260, 190, 330, 250, 400, 300);
+
+            Assert.Equal(new[] { objType }, GraphicTypes());
+            Assert.True(BluePixels(Render(), 180, 130, 420, 320) > 100);
+        }
+
+        [Fact]
+        public void TapWithTheTextToolAsksForTheTextAndAddsIt()
+        {
+            TextEventArgs asked = null;
+            app.OnGetTextforTextToolEvent += (sender, e) => asked = e;
+            app.ChangeTool(GraphicType.Text);
+
+            Pointer(PointerActions.SingleTap, 300, 200);
+            Assert.NotNull(asked);
+            app.TextReadyForTextTool("Hello", 40);
+
+            JObject text = (JObject)Graphics(ProjectJson(Save())).Single()["Text"];
+            Assert.Equal("Hello", (string)text["Value"]);
+            Assert.Equal(40, (int)text["FontSize"]);
+            Assert.True(BluePixels(Render(), 290, 190, 420, 260) > 50);
+        }
+
+        [Fact]
+        public void UndoRemovesTheLastGraphicAndClearEmptiesThePage()
+        {
+            app.ChangeTool(GraphicType.Line);
+            Drag(100, 100, 300, 300);
+            app.ChangeTool(GraphicType.Rectangle);
+            Drag(400, 100, 500, 200);
+
+            app.Undo();
+            Assert.Equal(new[] { "Line" }, GraphicTypes());
+
+            app.ClearPage();
+            Assert.Empty(GraphicTypes());
+            Assert.Equal(0, BluePixels(Render(), 0, 0, Width, Height));
+        }
+
+        [Fact]
+        public void FreehandRectangleStrokeBecomesARectangle()
+        {
+            app.ChangeTool(GraphicType.FreehandToObject);
+            List<float> stroke = new List<float>();
+            for (int i = 0; i <= 20; i++) { stroke.Add(200 + i * 15); stroke.Add(150 + (i % 2)); }
+            for (int i = 1; i <= 12; i++) { stroke.Add(500 - (i % 2)); stroke.Add(150 + i * 15); }
+            for (int i = 1; i <= 20; i++) { stroke.Add(500 - i * 15); stroke.Add(330 + (i % 2)); }
+            for (int i = 1; i <= 12; i++) { stroke.Add(200 + (i % 2)); stroke.Add(330 - i * 15); }
+
+            Drag(stroke.ToArray());
+
+            Assert.Equal(new[] { "Rectangle" }, GraphicTypes());
+        }
+
+        [Fact]
+        public void TapSelectsAGraphicAndDraggingMovesIt()
+        {
+            app.ChangeTool(GraphicType.Rectangle);
+            Drag(200, 150, 400, 300);
+            JObject before = (JObject)Graphics(ProjectJson(Save())).Single()["Rectangle"];
+
+            Pointer(PointerActions.SingleTap, 300, 220);
+            Bitmap handles = Bitmap.CreateBitmap(Width, Height, Bitmap.Config.Argb8888);
+            app.InteractiveLayerOnDraw(this, new LayerOnDrawEventArg(new Canvas(handles), Width, Height));
+            Assert.Equal(unchecked((int)0xFFE60000), handles.GetPixel(200, 150));
+            Drag(300, 220, 330, 240, 350, 250);
+
+            JObject after = (JObject)Graphics(ProjectJson(Save())).Single()["Rectangle"];
+            float scale = app.session.Scale;
+            Assert.Equal((float)before["X1"] + 50 * scale, (float)after["X1"], 1);
+            Assert.Equal((float)before["Y2"] + 30 * scale, (float)after["Y2"], 1);
+            Assert.Equal((float)before["X2"] - (float)before["X1"], (float)after["X2"] - (float)after["X1"], 1);
+        }
+
+        [Fact]
+        public void SavedProjectLoadsBackWithTheSameGraphics()
+        {
+            app.ChangeTool(GraphicType.MultiLine);
+            Drag(100, 100, 150, 120, 200, 180);
+            app.ChangeTool(GraphicType.Ellipse);
+            Drag(300, 100, 450, 250);
+            app.ChangeTool(GraphicType.Text);
+            Pointer(PointerActions.SingleTap, 500, 400);
+            app.TextReadyForTextTool("Saved", 30);
+            byte[] saved = Save();
+            int drawn = BluePixels(Render(), 0, 0, Width, Height);
+
+            WhiteboardApp other = new WhiteboardApp(new TestUserIO());
+            Assert.True(other.Load(new MemoryStream(saved)));
+            MemoryStream again = new MemoryStream();
+            other.Save(again);
+
+            Assert.True(JToken.DeepEquals(ProjectJson(saved), ProjectJson(again.ToArray())));
+            Assert.Equal(3, Graphics(ProjectJson(saved)).Count);
+            Assert.True(drawn > 100);
+        }
+    }
+}
