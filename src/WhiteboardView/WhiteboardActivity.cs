@@ -627,7 +627,6 @@ namespace WhiteboardAndroid.WhiteboardView
                     catch (System.Exception e)
                     {
                         TraceLog.WriteLineThr("Exception in saving file: " + e.Message);
-                        whiteboard.NewProject();
                         whiteboard.ShowMessageOnPage("Can not save file. Check permissions for this app and storage space");
                     }
 

@@ -50,7 +50,15 @@ namespace Android.Content
     public class ContentResolver : Java.Lang.Object
     {
         public Stream OpenInputStream(Net.Uri uri) => File.OpenRead(uri.Path);
-        public Stream OpenOutputStream(Net.Uri uri) => new FileStream(uri.Path, FileMode.Create, FileAccess.Write);
+        public Stream OpenOutputStream(Net.Uri uri) =>
+            Device.StorageFull ? new FullStream() : new FileStream(uri.Path, FileMode.Create, FileAccess.Write);
+
+        class FullStream : MemoryStream
+        {
+            public override void Write(byte[] buffer, int offset, int count) => throw new IOException("No space left on device");
+            public override void Write(ReadOnlySpan<byte> buffer) => throw new IOException("No space left on device");
+            public override void WriteByte(byte value) => throw new IOException("No space left on device");
+        }
     }
 
     public enum DialogButtonType { Positive = -1, Negative = -2, Neutral = -3 }

@@ -113,6 +113,9 @@ namespace Android.Host
             set => picturesDir = value;
         }
 
+        /// <summary>When set, the storage is full: documents open for writing but take no bytes.</summary>
+        public static bool StorageFull { get; set; }
+
         /// <summary>Answer of ContextCompat.CheckSelfPermission for every permission.</summary>
         public static bool PermissionsGranted { get; set; } = true;
 

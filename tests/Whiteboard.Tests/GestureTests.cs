@@ -6,17 +6,6 @@ using Norritec.Shared.Pointer;
 using WhiteboardAndroid.WhiteboardView;
 using Xunit;
 
-namespace WhiteboardAndroid.WhiteboardView
-{
-    // The activity comes into the build with its own issue; the layer only asks it to redraw.
-    static class WhiteboardActivity
-    {
-        public static void ExecuteRedrawStatic()
-        {
-        }
-    }
-}
-
 namespace Whiteboard.Tests
 {
     public class GestureTests

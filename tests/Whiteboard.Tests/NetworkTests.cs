@@ -1,14 +1,133 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Threading;
+using Bitmap = Android.Graphics.Bitmap;
+using Canvas = Android.Graphics.Canvas;
+using Norritec.Shared.Graphics;
 using Norritec.Shared.Network;
+using Norritec.Shared.Pointer;
+using Norritec.WhiteboardApp;
+using WhiteboardServer;
 using Xunit;
 
 namespace Whiteboard.Tests
 {
+    /// <summary>
+    /// The display side of a session member: also keeps the user count the server pushes.
+    /// </summary>
+    class SessionUserIO : TestUserIO, IUserIO
+    {
+        public int Users;
+
+        void IUserIO.UpdateUserList(int count, string jsonData) { Users = count; }
+    }
+
     public class NetworkTests
     {
+        private const string PaidSession = "{\"ProductID\":\"norritecwhiteboard.30min.p2.1\",\"MaxParticipants\":2}";
+        private const string FreeSession = "{\"ProductID\":\"Free\",\"MaxParticipants\":1}";
+
+        // The stand-in server with the certificate stubs/WhiteboardServer/setup-host.sh made and this machine trusts.
+        private static SessionServer StartServer()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "WhiteboardServer")))
+            {
+                dir = Path.GetDirectoryName(dir);
+            }
+            string certDir = Path.Combine(dir, "stubs", "WhiteboardServer", "cert");
+            Assert.True(File.Exists(Path.Combine(certDir, "server.crt")), "run stubs/WhiteboardServer/setup-host.sh first");
+            return new SessionServer(0, SessionServer.LoadCertificate(certDir), "localhost");
+        }
+
+        private static WhiteboardApp NewMember(SessionUserIO io)
+        {
+            WhiteboardApp app = new WhiteboardApp(io);
+            app.NewProject();
+            app.SetDPIScaling(1);
+            Bitmap bitmap = Bitmap.CreateBitmap(800, 600, Bitmap.Config.Argb8888);
+            app.WhiteboardLayerOnDraw(null, new LayerOnDrawEventArg(new Canvas(bitmap), 800, 600));
+            return app;
+        }
+
+        private static void Drag(WhiteboardApp app, GraphicType tool)
+        {
+            app.ChangeTool(tool);
+            app.PointerEvents(null, new PointerEventsArg(PointerActions.Down, 200, 150, 0, PointerDeviceType.Touch));
+            app.PointerEvents(null, new PointerEventsArg(PointerActions.Move, 300, 250, 0, PointerDeviceType.Touch));
+            app.PointerEvents(null, new PointerEventsArg(PointerActions.Up, 400, 300, 0, PointerDeviceType.Touch));
+        }
+
+        private static void WaitFor(Func<bool> condition, string what)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting for: " + what);
+                Thread.Sleep(20);
+            }
+        }
+
+        [Fact]
+        public void MembersCreateJoinRelayDrawingsPassThePenAndEndWithTheOrganizer()
+        {
+            using SessionServer server = StartServer();
+            string url = "localhost:" + server.Port;
+            SessionUserIO aliceIO = new SessionUserIO(), bobIO = new SessionUserIO(), carolIO = new SessionUserIO();
+            WhiteboardApp alice = NewMember(aliceIO), bob = NewMember(bobIO), carol = NewMember(carolIO);
+
+            alice.Connect_CreateSession("", "", "Alice", url, PaidSession);
+            Assert.Equal(CustomerConnectionState.Connected, alice.ConnectionState);
+            Assert.InRange(alice.sessInfo.ParticipantKey, 100000000UL, 999999999UL);
+            bob.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Bob", url);
+            Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
+            Assert.False(bob.PenAvailable);
+            WaitFor(() => aliceIO.Users == 2, "user list after Bob joined");
+
+            Drag(alice, GraphicType.Line);
+            WaitFor(() => bob.HasDrawing(), "Alice's line on Bob's page");
+            alice.ClearPage();
+            WaitFor(() => !bob.HasDrawing(), "Alice's clear page on Bob's page");
+
+            bob.PenRequest();
+            WaitFor(() => bob.PenAvailable && !alice.PenAvailable, "the pen moved to Bob");
+            Drag(bob, GraphicType.Rectangle);
+            WaitFor(() => alice.HasDrawing(), "Bob's rectangle on Alice's page");
+
+            carol.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Carol", url);
+            WaitFor(() => carol.HasDrawing() && aliceIO.Users == 3, "the page and user list for Carol");
+
+            bob.PenRequest();
+            WaitFor(() => !bob.PenAvailable, "Bob released the pen");
+            alice.Disconnect_CloseSession();
+            WaitFor(() => bob.ConnectionState == CustomerConnectionState.NotConnected
+                && carol.ConnectionState == CustomerConnectionState.NotConnected, "the session ended for Bob and Carol");
+        }
+
+        [Fact]
+        public void JoiningAnUnknownOrFullSessionIsRefused()
+        {
+            using SessionServer server = StartServer();
+            string url = "localhost:" + server.Port;
+            SessionUserIO aliceIO = new SessionUserIO(), bobIO = new SessionUserIO(), carolIO = new SessionUserIO();
+            WhiteboardApp alice = NewMember(aliceIO), bob = NewMember(bobIO), carol = NewMember(carolIO);
+            alice.Connect_CreateSession("", "", "Alice", url, FreeSession);
+            string sessionID = alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey);
+
+            carol.Connect_JoinSession(sessionID == "100-000-000" ? "100-000-001" : "100-000-000", "Carol", url);
+            Assert.Equal(CustomerConnectionState.NotConnected, carol.ConnectionState);
+            Assert.StartsWith("Unable to join the session.", carolIO.Messages[^1]);
+
+            bob.Connect_JoinSession(sessionID, "Bob", url);
+            Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
+            carol.Connect_JoinSession(sessionID, "Carol", url);
+            Assert.Equal(CustomerConnectionState.NotConnected, carol.ConnectionState);
+            Assert.Equal(2, carolIO.Messages.Count);
+        }
         [Fact]
         public void DataBufferWritesLittleEndianInTheSizesItsCallersCompute()
         {

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using Android.Graphics;
 using Newtonsoft.Json.Linq;
 using Norritec.Shared.Graphics;
 using Norritec.Shared.Pointer;
 using Norritec.WhiteboardApp;
+using WhiteboardServer;
 using Xunit;
 
 namespace Whiteboard.Tests
@@ -219,6 +221,61 @@ namespace Whiteboard.Tests
             Assert.True(JToken.DeepEquals(ProjectJson(saved), ProjectJson(again.ToArray())));
             Assert.Equal(3, Graphics(ProjectJson(saved)).Count);
             Assert.True(drawn > 100);
+            // Loaded back here, the graphics draw as they were drawn (the text filled, not outlined).
+            Assert.True(app.Load(new MemoryStream(saved)));
+            Assert.Equal(drawn, BluePixels(Render(), 0, 0, Width, Height));
+        }
+
+        [Fact]
+        public void LoadedBackgroundImageKeepsItsSavedPositionAndSize()
+        {
+            Bitmap picture = Bitmap.CreateBitmap(40, 20, Bitmap.Config.Argb8888);
+            new Canvas(picture).DrawColor(Color.Blue);
+            MemoryStream png = new MemoryStream();
+            picture.Compress(Bitmap.CompressFormat.Png, 100, png);
+            // A file whose picture was moved and resized before it was saved.
+            JObject project = ProjectJson(Save());
+            JObject placed = new JObject { ["X1"] = -100f, ["Y1"] = -50f, ["X2"] = 20f, ["Y2"] = 10f, ["Source"] = "Picture", ["Value"] = ".png" };
+            project["Pages"][0]["Content"]["BackgroundImage"] = placed;
+            MemoryStream file = new MemoryStream();
+            using (ZipArchive archive = new ZipArchive(file, ZipArchiveMode.Create, true))
+            {
+                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("project.json").Open()))
+                    writer.Write(project.ToString());
+                using (Stream image = archive.CreateEntry("Picture.png").Open())
+                {
+                    image.Write(BitConverter.GetBytes((int)png.Length));
+                    image.Write(png.ToArray());
+                }
+            }
+
+            Assert.True(app.Load(new MemoryStream(file.ToArray())));
+            Render();
+
+            JObject loaded = (JObject)ProjectJson(Save())["Pages"][0]["Content"]["BackgroundImage"];
+            foreach (string corner in new[] { "X1", "Y1", "X2", "Y2" })
+                Assert.Equal((float)placed[corner], (float)loaded[corner]);
+        }
+
+        [Fact]
+        public void FreehandLineDrawnBeforeTheSessionReachesWhoJoinsIt()
+        {
+            app.ChangeTool(GraphicType.MultiLine);
+            Drag(200, 150, 260, 190, 330, 250);
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(System.IO.Path.Combine(dir, "stubs", "WhiteboardServer")))
+                dir = System.IO.Path.GetDirectoryName(dir);
+            using (SessionServer server = new SessionServer(0, SessionServer.LoadCertificate(System.IO.Path.Combine(dir, "stubs", "WhiteboardServer", "cert")), "localhost"))
+            {
+                string url = "localhost:" + server.Port;
+                app.Connect_CreateSession("", "", "Alice", url, "{\"ProductID\":\"Free\",\"MaxParticipants\":1}");
+                WhiteboardApp bob = new WhiteboardApp(new TestUserIO());
+                bob.NewProject();
+                bob.Connect_JoinSession(app.UserReadableParticipantKey(app.sessInfo.ParticipantKey), "Bob", url);
+
+                Assert.True(SpinWait.SpinUntil(bob.HasDrawing, 10000), "Alice's freehand line on Bob's page");
+                app.Disconnect_CloseSession();
+            }
         }
     }
 }

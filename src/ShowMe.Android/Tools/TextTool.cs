@@ -108,7 +108,7 @@ namespace Norritec.Shared.Graphics.Tools
                 this.Clear();
             }
 
-            this.session.RefreshGraphics(1);
+            this.session.RefreshGraphics(MBCanvas.IMAGE);
 
             session.RefreshGraphics(MBCanvas.OVERLAY); // Turn off the temporary Text icon bounding box
         }

@@ -1075,7 +1075,7 @@ namespace Norritec.WhiteboardApp.Project
             DataBuffer db = new DataBuffer(100 + svgPathBuffer.Length);
 
             db.EncodeInt16((short)0, ByteOrder.LittleEndian);
-            db.EncodeInt16((short)GraphicType.FreehandToObject, ByteOrder.LittleEndian);
+            db.EncodeInt16((short)GraphicType.MultiLine, ByteOrder.LittleEndian);
 
             db.EncodeInt32(svgPathBuffer.Length, ByteOrder.LittleEndian);
             db.SetBytes(svgPathBuffer);

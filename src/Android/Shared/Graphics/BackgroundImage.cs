@@ -72,7 +72,7 @@ namespace Norritec.Shared.Graphics
 
             if (imageBytes != null)
             {
-                if (SendMsg)
+                if (SendMsg && !BitmapSizeSet)
                     SetInitialImageSize(mbGraphics);
 
                 Android.Graphics.Rect source = new Android.Graphics.Rect(0, 0, imageBytes.Width, imageBytes.Height);

@@ -1,4 +1,3 @@
-using Norritec.Shared.Geometry;
 using Norritec.Shared.Graphics;
 using Android.Graphics;
 using Android.App;

@@ -43,6 +43,7 @@ namespace Norritec.Shared.Graphics
 
         public Text()
         {
+            DrawMode = DrawModes.FillAndStroke;
         }
         public Text(String text, float x, float y)
         {
