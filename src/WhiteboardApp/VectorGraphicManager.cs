@@ -143,7 +143,7 @@ namespace Norritec.WhiteboardApp
         // A way to find out what happened.
         public string GetLastCustomerSessionError()
         {
-            if (iNetwork != null)
+            if (iNetwork != null && iNetwork.GetLastError() != string.Empty)
                 return iNetwork.GetLastError();
             if (LastCustomerSessionError != null)
                 return LastCustomerSessionError;

@@ -178,7 +178,7 @@ namespace Android.Widget
                 var (ch, chm) = ChildSpec(h - padH - (vertical ? used : 0), hm, lp.Height);
                 c.Measure(cw, cwm, ch, chm);
                 used += vertical ? c.MeasuredHeight : c.MeasuredWidth;
-                cross = Math.Max(cross, vertical ? c.MeasuredWidth : c.MeasuredHeight);
+                if ((vertical ? lp.Width : lp.Height) != LayoutParams.MatchParent || (vertical ? wm : hm) == Spec.Exactly) cross = Math.Max(cross, vertical ? c.MeasuredWidth : c.MeasuredHeight);
             }
             MeasuredWidth = Resolve((vertical ? cross : used) + padW, w, wm);
             MeasuredHeight = Resolve((vertical ? used : cross) + padH, h, hm);

@@ -28,12 +28,13 @@ static class Program
   item N                     list or grid item N of the newest dialog
   pick PATH                  answers the oldest file-picker request with that file
   wait MS                    lets MS ms pass while the UI queue runs
+  wait-for TEXT              runs the UI queue until a toast since the last wait-for or the status bar holds TEXT (20 s)
   status                     selected tool, colour swatch, thickness icon, status texts
   shot FILE.png              the three drawing layers; screen FILE.png: the whole window";
 
     static WhiteboardActivity activity;
     static readonly Dictionary<Dialog, string> shown = new Dictionary<Dialog, string>();
-    static int toasts, requests;
+    static int toasts, requests, waited;
     static long downTime;
 
     static int Main(string[] args)
@@ -114,6 +115,12 @@ static class Program
                 activity.DispatchActivityResult(request.RequestCode, Result.Ok, new Intent { Data = Android.Net.Uri.Parse(new Uri(System.IO.Path.GetFullPath(w[1])).AbsoluteUri) });
                 break;
             case "wait": UiQueue.Pump((int)n[0]); break;
+            case "wait-for":
+                string want = line.Substring(w[0].Length).Trim();
+                for (var clock = System.Diagnostics.Stopwatch.StartNew(); !Toast.Texts.Skip(waited).Append(StatusBar()).Any(t => t.Contains(want)); UiQueue.Pump(50))
+                    if (clock.ElapsedMilliseconds > 20000) throw new Exception("not seen: " + want);
+                waited = Toast.Texts.Length;
+                break;
             case "status": Status(); break;
             case "shot": Save(Shot(), w[1]); break;
             case "screen": Save(Device.Capture(activity.ContentView), w[1]); break;
@@ -184,8 +191,12 @@ static class Program
         Console.WriteLine($"tools: {string.Join(" ", All(activity.ContentView).OfType<ImageView>().Where(v => v.Id > 0).Select(v => v.Id + (v.Parent.Alpha * v.Alpha < 1 ? "(dim)" : "")))}");
         Console.WriteLine($"selected: {string.Join(" ", selected.Select(v => v.Id + " " + ResourceName("Drawable", v.ImageResource)))}");
         Console.WriteLine($"colour: #{swatch.GetPixel(swatch.Width / 2, swatch.Height / 2):X8}  thickness: {ResourceName("Drawable", ((ImageView)activity.FindViewById(12)).ImageResource)}");
-        Console.WriteLine($"status bar: {string.Join(" | ", All(activity.ContentView).OfType<TextView>().Where(t => t.Visibility == ViewStates.Visible && t.Text != "").Select(t => t.Text.Trim()))}");
+        Console.WriteLine($"status bar: {StatusBar()}");
+        var ad = All(activity.ContentView).OfType<Android.Gms.Ads.AdView>().First();
+        Console.WriteLine($"banner ad: {(ad.Parent.Visibility == ViewStates.Visible && ad.LoadCount > 0 ? "shown" : "hidden")}");
     }
+
+    static string StatusBar() => string.Join(" | ", All(activity.ContentView).OfType<TextView>().Where(t => t.Visibility == ViewStates.Visible && t.Text != "").Select(t => t.Text.Trim()));
 
     // the background, whiteboard and interactive layers over white, as the drawing area shows them
     static Bitmap Shot()

@@ -64,6 +64,11 @@ namespace WhiteboardServer
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
+        /// <summary>
+        /// The SubscriptionID a free session gets (2: the app shows ads); a paid one gets 1.
+        /// </summary>
+        public int FreeSubscriptionID { get; set; } = 2;
+
         private string WorkerUrl { get { return workerHost + ":" + Port; } }
 
         /// <summary>
@@ -231,7 +236,7 @@ namespace WhiteboardServer
                 }
                 JsonElement json = JsonDocument.Parse(request.DecodeString()).RootElement;
                 session.MaxParticipants = json.GetProperty("MaxParticipants").GetInt32();
-                session.SubscriptionID = json.GetProperty("ProductID").GetString() == "Free" ? 2 : 1;   // 2 = show ads
+                session.SubscriptionID = json.GetProperty("ProductID").GetString() == "Free" ? FreeSubscriptionID : 1;
             }
             catch (Exception)
             {

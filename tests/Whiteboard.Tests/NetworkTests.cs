@@ -22,8 +22,11 @@ namespace Whiteboard.Tests
     class SessionUserIO : TestUserIO, IUserIO
     {
         public int Users;
+        public bool? Ads;
 
         void IUserIO.UpdateUserList(int count, string jsonData) { Users = count; }
+        void IUserIO.ShowAds() { Ads = true; }
+        void IUserIO.DisableAds() { Ads = false; }
     }
 
     public class NetworkTests
@@ -32,7 +35,7 @@ namespace Whiteboard.Tests
         private const string FreeSession = "{\"ProductID\":\"Free\",\"MaxParticipants\":1}";
 
         // The stand-in server with the certificate stubs/WhiteboardServer/setup-host.sh made and this machine trusts.
-        private static SessionServer StartServer()
+        private static SessionServer StartServer(int port = 0, string host = "localhost")
         {
             string dir = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs", "WhiteboardServer")))
@@ -41,7 +44,7 @@ namespace Whiteboard.Tests
             }
             string certDir = Path.Combine(dir, "stubs", "WhiteboardServer", "cert");
             Assert.True(File.Exists(Path.Combine(certDir, "server.crt")), "run stubs/WhiteboardServer/setup-host.sh first");
-            return new SessionServer(0, SessionServer.LoadCertificate(certDir), "localhost");
+            return new SessionServer(port, SessionServer.LoadCertificate(certDir), host);
         }
 
         private static WhiteboardApp NewMember(SessionUserIO io)
@@ -60,6 +63,22 @@ namespace Whiteboard.Tests
             app.PointerEvents(null, new PointerEventsArg(PointerActions.Down, 200, 150, 0, PointerDeviceType.Touch));
             app.PointerEvents(null, new PointerEventsArg(PointerActions.Move, 300, 250, 0, PointerDeviceType.Touch));
             app.PointerEvents(null, new PointerEventsArg(PointerActions.Up, 400, 300, 0, PointerDeviceType.Touch));
+        }
+
+        // Pixels of the touch-here indicator's red rings on the member's interactive layer.
+        private static int RedPixels(WhiteboardApp app)
+        {
+            Bitmap bitmap = Bitmap.CreateBitmap(800, 600, Bitmap.Config.Argb8888);
+            app.InteractiveLayerOnDraw(null, new LayerOnDrawEventArg(new Canvas(bitmap), 800, 600));
+            int red = 0;
+            for (int y = 0; y < 600; y += 2)
+            {
+                for (int x = 0; x < 800; x += 2)
+                {
+                    red += (uint)bitmap.GetPixel(x, y) == 0xFFE60000 ? 1 : 0;
+                }
+            }
+            return red;
         }
 
         private static void WaitFor(Func<bool> condition, string what)
@@ -86,6 +105,7 @@ namespace Whiteboard.Tests
             bob.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Bob", url);
             Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
             Assert.False(bob.PenAvailable);
+            Assert.False(bobIO.Ads);   // the paid session's SubscriptionID is not 2
             WaitFor(() => aliceIO.Users == 2, "user list after Bob joined");
 
             Drag(alice, GraphicType.Line);
@@ -97,6 +117,8 @@ namespace Whiteboard.Tests
             WaitFor(() => bob.PenAvailable && !alice.PenAvailable, "the pen moved to Bob");
             Drag(bob, GraphicType.Rectangle);
             WaitFor(() => alice.HasDrawing(), "Bob's rectangle on Alice's page");
+            alice.PointerEvents(null, new PointerEventsArg(PointerActions.SingleTap, 600, 100, 0, PointerDeviceType.Touch));
+            WaitFor(() => RedPixels(bob) > 0, "Alice's touch-here indicator on Bob's screen");
 
             carol.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Carol", url);
             WaitFor(() => carol.HasDrawing() && aliceIO.Users == 3, "the page and user list for Carol");
@@ -121,12 +143,37 @@ namespace Whiteboard.Tests
             carol.Connect_JoinSession(sessionID == "100-000-000" ? "100-000-001" : "100-000-000", "Carol", url);
             Assert.Equal(CustomerConnectionState.NotConnected, carol.ConnectionState);
             Assert.StartsWith("Unable to join the session.", carolIO.Messages[^1]);
+            Assert.Contains("No such Session exists.", carolIO.Messages[^1]);
 
             bob.Connect_JoinSession(sessionID, "Bob", url);
             Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
+            Assert.True(bobIO.Ads);   // a free session's SubscriptionID is 2
             carol.Connect_JoinSession(sessionID, "Carol", url);
             Assert.Equal(CustomerConnectionState.NotConnected, carol.ConnectionState);
-            Assert.Equal(2, carolIO.Messages.Count);
+            Assert.Contains("Max participants reached.", carolIO.Messages[^1]);
+        }
+
+        [Fact]
+        public void ThePaidProductAnsweredUnpaidCreatesNoSession()
+        {
+            SessionServer server = null;
+            try
+            {
+                server = StartServer(443, "whiteboard-server.example");
+            }
+            catch (SocketException)
+            {
+                // the stand-in server is already running on whiteboard-server.example:443
+            }
+            using (server)
+            {
+                SessionUserIO io = new SessionUserIO();
+                WhiteboardApp app = NewMember(io);
+                app.PurchaseConsumableItem("Alice", "norritecwhiteboard.30min.p2.1");
+                WaitFor(() => io.Messages.Count > 0, "the purchase's answer");
+                Assert.Equal("Can not purchase item at this time. Try again later.", io.Messages[0]);
+                Assert.Equal(CustomerConnectionState.NotConnected, app.ConnectionState);
+            }
         }
         [Fact]
         public void DataBufferWritesLittleEndianInTheSizesItsCallersCompute()
