@@ -113,7 +113,10 @@ typedef struct
 #define QUEUE 1024
 static Event queue[QUEUE];
 static int head, count, dispatching;    /* guarded by hlock */
-static struct { int xtype, xdetail, swallow; DWORD xtime; } done;   /* the last press dispatched */
+/* the last presses dispatched: while the keyboard is frozen, later presses can reach the hooks
+ * before hold has had the first one back */
+static struct { int xtype, xdetail, swallow; DWORD xtime; } done[32];
+static unsigned ndone;
 
 static void *dispatch(void *unused)
 {
@@ -144,7 +147,8 @@ static void *dispatch(void *unused)
         pthread_mutex_lock(&hlock);
         if (e.xtype == KeyPress || e.xtype == ButtonPress || e.xtype == ButtonRelease)
         {
-            done.xtype = e.xtype; done.xdetail = e.xdetail; done.xtime = e.xtime; done.swallow = swallow;
+            unsigned i = ndone++ % 32;
+            done[i].xtype = e.xtype; done[i].xdetail = e.xdetail; done[i].xtime = e.xtime; done[i].swallow = swallow;
             pthread_cond_broadcast(&changed);
         }
     }
@@ -189,6 +193,17 @@ static int hooked(int type)
     return 0;
 }
 
+/* the hooks' answer for a press they have had: 1 drop it, 0 let it through, -1 not had yet */
+static int answer(int xtype, int xdetail, DWORD xtime)
+{
+    for (unsigned i = 0; i < 32 && i < ndone; i++)
+    {
+        unsigned j = (ndone - 1 - i) % 32;
+        if (done[j].xtype == xtype && done[j].xdetail == xdetail && done[j].xtime == xtime) return done[j].swallow;
+    }
+    return -1;
+}
+
 /* waits (at most a second) until the hooks have had this event; true when one wants it dropped */
 static int swallowed(int xtype, int xdetail, DWORD xtime)
 {
@@ -197,10 +212,9 @@ static int swallowed(int xtype, int xdetail, DWORD xtime)
     until.tv_sec += 1;
     pthread_mutex_lock(&hlock);
     int type = xtype == KeyPress ? WH_KEYBOARD_LL : WH_MOUSE_LL;
-#define HAD (done.xtype == xtype && done.xdetail == xdetail && done.xtime == xtime)
-    while (recording == 2 && hooked(type) && !HAD)
+    while (recording == 2 && hooked(type) && answer(xtype, xdetail, xtime) < 0)
         if (pthread_cond_timedwait(&changed, &hlock, &until) != 0) break;
-    int r = HAD && done.swallow;
+    int r = answer(xtype, xdetail, xtime) > 0;
     pthread_mutex_unlock(&hlock);
     return r;
 }

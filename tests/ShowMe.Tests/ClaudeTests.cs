@@ -9,7 +9,7 @@ using Xunit;
 public class ClaudeTests
 {
     // an 800x600 picture of a window at (100, 50), taken at half size
-    static Shot Shot()
+    internal static Shot Shot()
     {
         return new Shot
         {
