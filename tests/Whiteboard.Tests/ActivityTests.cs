@@ -187,6 +187,8 @@ namespace Whiteboard.Tests
             var text = Graphics().Single()["Text"];
             Assert.Equal("Hello", (string)text["Value"]);
             Assert.Equal(30, (int)text["FontSize"]);
+            UiQueue.Advance(50);
+            Assert.True(Count(Layer<WhiteboardLayer>().GetBitmap(), Blue) > 50);
         }
 
         [Fact]
