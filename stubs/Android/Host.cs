@@ -135,7 +135,7 @@ namespace Android.Host
             var p = new Graphics.Paint { Color = Graphics.Color.Argb((int)(alpha * 255), 255, 255, 255) };
             if (v.BackgroundColor is Graphics.Color bg)
                 c.DrawRect(x, y, x + v.Width, y + v.Height, new Graphics.Paint { Color = Graphics.Color.Argb((int)(alpha * bg.A), bg.R, bg.G, bg.B) });
-            var picture = (v as Views.TextureView)?.GetBitmap() ?? v.LastFrame ?? (v as Widget.ImageView)?.ImageBitmap;
+            var picture = (v as Views.TextureView)?.GetBitmap() ?? (v as Widget.ImageView)?.ImageBitmap ?? v.LastFrame;
             if (picture != null) c.DrawBitmap(picture, x + (v is Widget.ImageView ? v.PaddingLeft : 0), y + (v is Widget.ImageView ? v.PaddingTop : 0), p);
             if (v is Views.ViewGroup g)
                 for (int i = 0; i < g.ChildCount; i++) Paint(g.GetChildAt(i), c, x, y, alpha);

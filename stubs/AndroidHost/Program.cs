@@ -34,7 +34,8 @@ static class Program
 
     static WhiteboardActivity activity;
     static readonly Dictionary<Dialog, string> shown = new Dictionary<Dialog, string>();
-    static int toasts, requests, waited;
+    static int toasts, requests, waited, started;
+    static Xamarin.Essentials.ShareTextRequest shared;
     static long downTime;
 
     static int Main(string[] args)
@@ -105,7 +106,7 @@ static class Program
                 v.PerformClick();
                 break;
             case "type": ((EditText)Find(dialog.ContentView, w[1])).Text = line.Substring(line.IndexOf(w[1]) + w[1].Length).Trim(); break;
-            case "button": ((AlertDialog)dialog).GetButton((int)Enum.Parse<DialogButtonType>(w[1], true)).PerformClick(); break;
+            case "button": ((dialog as AlertDialog)?.GetButton((int)Enum.Parse<DialogButtonType>(w[1], true)) ?? throw new Exception("no button " + w[1])).PerformClick(); break;
             case "item":
                 if (dialog is AlertDialog alert) alert.ClickItem((int)n[0]);
                 else All(dialog.ContentView).OfType<AdapterView>().First().PerformItemClick(null, (int)n[0], (int)n[0]);
@@ -157,7 +158,7 @@ static class Program
         return All(root).OfType<ImageView>().FirstOrDefault(v => v.ImageResource == drawable);
     }
 
-    // what the user would now see: toasts, dialogs that opened, pickers that were asked for
+    // what the user would now see: toasts, dialogs that opened, pickers that were asked for, links opened and shared
     static void Report()
     {
         foreach (var t in Toast.Texts.Skip(toasts)) Console.WriteLine("toast: " + t);
@@ -180,6 +181,13 @@ static class Program
             Console.WriteLine($"request {r.RequestCode}: {inner.Action} {inner.Type} {inner.GetStringExtra(Intent.ExtraTitle)}");
         }
         requests = activity.PendingRequests.Count;
+        foreach (var i in activity.StartedActivities.Skip(started)) Console.WriteLine($"started: {i.Action} {i.Data}");
+        started = activity.StartedActivities.Count;
+        if (Xamarin.Essentials.Share.LastRequest != shared)
+        {
+            shared = Xamarin.Essentials.Share.LastRequest;
+            Console.WriteLine($"share: {shared.Title} | {shared.Subject} | {shared.Uri}");
+        }
     }
 
     static string Name(View v) => v.Id > 0 ? ResourceName("Id", v.Id) : "?";

@@ -68,10 +68,10 @@ namespace Whiteboard.Tests
                 xy.Where((c, i) => i % 2 == 0).Select(c => c + at[0]).ToArray(), xy.Where((c, i) => i % 2 == 1).Select(c => c + at[1]).ToArray()));
         }
 
-        private void Drag(float x1, float y1, float x2, float y2, int hold = 150)
+        private void Drag(float x1, float y1, float x2, float y2)
         {
             Touch(MotionEventActions.Down, x1, y1);
-            UiQueue.Advance(hold);
+            UiQueue.Advance(150);
             for (int i = 1; i <= 10; i++) Touch(MotionEventActions.Move, x1 + (x2 - x1) * i / 10, y1 + (y2 - y1) * i / 10);
             Touch(MotionEventActions.Up, x2, y2);
             UiQueue.Advance(50);
@@ -167,6 +167,7 @@ namespace Whiteboard.Tests
             UiQueue.Advance(50);
 
             Assert.Equal(new[] { "Rectangle" }, Types());
+            Assert.True(Count(Layer<WhiteboardLayer>().GetBitmap(), Blue) > 100);
         }
 
         [Fact]
@@ -192,7 +193,7 @@ namespace Whiteboard.Tests
         }
 
         [Fact]
-        public void TapSelectsAShapeAndDragMovesIt()
+        public void TapSelectsAShapeDragMovesItAndATapOnItsXDeletesIt()
         {
             Start();
             Click(8);
@@ -203,6 +204,8 @@ namespace Whiteboard.Tests
 
             Assert.Equal(new[] { "Rectangle" }, Types());
             Assert.True(P(Graphics()[0], "X1") > x1);
+            Tap(522, 380);
+            Assert.Empty(Types());
         }
 
         [Fact]
@@ -259,7 +262,7 @@ namespace Whiteboard.Tests
             Click(8);
             Drag(500, 300, 700, 450);
             Click(13);
-            Drag(600, 400, 400, 300, hold: 0);
+            Drag(600, 400, 400, 300);
             Click(8);
             Drag(500, 300, 700, 450);
             Touch(MotionEventActions.Down, 500, 375);

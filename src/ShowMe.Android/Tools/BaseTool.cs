@@ -248,6 +248,21 @@ namespace Norritec.Shared.Graphics.Tools
             return true;
         }
 
+        /// <summary>
+        /// A tap while editing: on the delete icon it deletes, as a press and release there do.
+        /// </summary>
+        internal bool TapDelete(PointerEventsArg e)
+        {
+            SetHandleGrabbed(e.x, e.y);
+            if (ActiveHandle != HandleType.Delete)
+            {
+                ActiveHandle = HandleType.None;
+                return false;
+            }
+            OnEditPointerUp(e);
+            return true;
+        }
+
         public virtual void EditAction()
         {
         }

@@ -86,7 +86,7 @@ namespace Norritec.Shared.Graphics.Tools
         }
 
         /// <summary>
-        /// A tap selects the topmost graphic under it (a second tap on a text edits it) or deselects;
+        /// A tap on the delete icon deletes; a tap selects the topmost graphic under it (a second tap on a text edits it) or deselects;
         /// while editing, down/move/up go to the graphic's tool.
         /// </summary>
         /// <returns>true when the event was used.</returns>
@@ -94,6 +94,8 @@ namespace Norritec.Shared.Graphics.Tools
         {
             if (e.action == PointerActions.SingleTap)
             {
+                if (IsEditing && !remoteEditMode && tool.TapDelete(e))
+                    return true;
                 BaseGraphics hit = container.GetContains(e.x, e.y);
                 if (hit == null && backgroundImage != null && backgroundImage.Contains(e.x, e.y))
                     hit = backgroundImage;

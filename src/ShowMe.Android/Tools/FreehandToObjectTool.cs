@@ -170,7 +170,7 @@ namespace Norritec.Shared.Graphics.Tools
             this.currentPoints.Clear();
             this.session.SetSnapToSpacing(SnapToFactor);
 
-            this.session.RefreshGraphics(1);
+            this.session.RefreshGraphics(MBCanvas.IMAGE);
 
             // Clear the gesture overlay
             this.session.RefreshGraphics(MBCanvas.OVERLAY);

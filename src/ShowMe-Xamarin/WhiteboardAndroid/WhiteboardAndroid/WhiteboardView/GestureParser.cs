@@ -391,7 +391,7 @@ namespace WhiteboardAndroid.WhiteboardView
                 {
                     case GestureEvents.PointerScroll:
                         Exit(context, e);
-                        context.state = GraphicObjectStarted.Instance;
+                        context.state = context.PanAndZoomMode ? (GestureState)PanAndScale.Instance : GraphicObjectStarted.Instance;
                         context.state.Enter(context, e);
                         break;
                     case GestureEvents.SingleTap:
