@@ -71,12 +71,9 @@ namespace Android.App
         /// <summary>Stand-in: StartActivityForResult requests not yet answered, oldest first.</summary>
         public List<(Intent Intent, int RequestCode)> PendingRequests { get; } = new List<(Intent, int)>();
 
-        /// <summary>Stand-in: permission requests made, oldest first.</summary>
-        public List<string[]> PermissionRequests { get; } = new List<string[]>();
-
         public View FindViewById(int id) => content.FindViewById(id);
         public bool RequestWindowFeature(WindowFeatures featureId) => true;
-        public void RequestPermissions(string[] permissions, int requestCode) { PermissionRequests.Add(permissions); }
+        public void RequestPermissions(string[] permissions, int requestCode) { }
         public void StartActivityForResult(Intent intent, int requestCode) { PendingRequests.Add((intent, requestCode)); }
 
         public void SetContentView(View view)
@@ -145,7 +142,6 @@ namespace Android.App
         public Context Context { get; }
         public Window Window { get; } = new Window();
         public string Title { get; private set; }
-        public bool IsShowing { get; private set; }
 
         /// <summary>The first text field of the dialog (the one with the keyboard's focus).</summary>
         public View CurrentFocus => Content.Descendants().OfType<EditText>().FirstOrDefault();
@@ -168,13 +164,11 @@ namespace Android.App
         public virtual void Show()
         {
             lock (showing) if (!showing.Contains(this)) showing.Add(this);
-            IsShowing = true;
         }
 
         public void Dismiss()
         {
             lock (showing) showing.Remove(this);
-            IsShowing = false;
         }
     }
 
@@ -187,7 +181,6 @@ namespace Android.App
             View view;
             IListAdapter adapter;
             EventHandler<DialogClickEventArgs> itemClick;
-            bool cancelable = true;
             readonly Dictionary<DialogButtonType, (string, EventHandler<DialogClickEventArgs>)> buttons = new Dictionary<DialogButtonType, (string, EventHandler<DialogClickEventArgs>)>();
 
             public Builder(Context context) { this.context = context; }
@@ -195,7 +188,7 @@ namespace Android.App
             public Builder SetTitle(string title) { this.title = title; return this; }
             public Builder SetMessage(string message) { this.message = message; return this; }
             public Builder SetView(View view) { this.view = view; return this; }
-            public Builder SetCancelable(bool cancelable) { this.cancelable = cancelable; return this; }
+            public Builder SetCancelable(bool cancelable) { return this; }
             public Builder SetAdapter(IListAdapter adapter, EventHandler<DialogClickEventArgs> handler) { this.adapter = adapter; itemClick = handler; return this; }
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { buttons[DialogButtonType.Positive] = (text, handler); return this; }
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { buttons[DialogButtonType.Negative] = (text, handler); return this; }
@@ -203,7 +196,7 @@ namespace Android.App
 
             public AlertDialog Create()
             {
-                var d = new AlertDialog(context) { Message = message, ListAdapter = adapter, Cancelable = cancelable, itemClick = itemClick };
+                var d = new AlertDialog(context) { Message = message, ListAdapter = adapter, itemClick = itemClick };
                 d.SetTitle(title);
                 var box = new LinearLayout(context) { Orientation = Orientation.Vertical };
                 if (view != null) box.AddView(view);
@@ -234,7 +227,6 @@ namespace Android.App
         AlertDialog(Context context) : base(context) { }
 
         public string Message { get; private set; }
-        public bool Cancelable { get; private set; }
 
         /// <summary>Stand-in: the list given to SetAdapter, or null.</summary>
         public IListAdapter ListAdapter { get; private set; }

@@ -165,9 +165,7 @@ namespace Android.Net
         }
 
         public static Uri Parse(string uriString) => new Uri(uriString);
-        public static Uri FromFile(Java.IO.File file) => new Uri(new System.Uri(file.AbsolutePath).AbsoluteUri);
 
-        public string Scheme => parsed?.Scheme;
         public string Path => parsed == null ? text : System.Uri.UnescapeDataString(parsed.AbsolutePath);
         public string LastPathSegment => System.IO.Path.GetFileName(Path);
         public override string ToString() => text;

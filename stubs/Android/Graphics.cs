@@ -107,7 +107,6 @@ namespace Android.Graphics
         public float TextSize { get; set; } = 12;
 
         public void SetStyle(Style s) { style = s; }
-        public Style GetStyle() => style;
         public void SetARGB(int a, int r, int g, int b) { Color = new Color(r, g, b, a); }
         public PathEffect SetPathEffect(PathEffect effect) { pathEffect = effect; return effect; }
 
@@ -213,13 +212,6 @@ namespace Android.Graphics
                 if (opts != null) { opts.OutWidth = bmp.Width; opts.OutHeight = bmp.Height; }
                 return new Bitmap(bmp);
             }
-        }
-
-        public static Bitmap DecodeStream(Stream stream)
-        {
-            var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return DecodeByteArray(ms.GetBuffer(), 0, (int)ms.Length);
         }
     }
 

@@ -116,9 +116,6 @@ namespace Android.Host
         /// <summary>When set, the storage is full: documents open for writing but take no bytes.</summary>
         public static bool StorageFull { get; set; }
 
-        /// <summary>Answer of ContextCompat.CheckSelfPermission for every permission.</summary>
-        public static bool PermissionsGranted { get; set; } = true;
-
         /// <summary>A picture of a laid-out view tree: background colours, TextureView surfaces, the frames that
         /// views' OnDraw drew and image bitmaps, each with its alpha (texts and resource icons are not drawn).</summary>
         public static Graphics.Bitmap Capture(Views.View root)

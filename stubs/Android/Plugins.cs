@@ -56,29 +56,18 @@ namespace Android.Gms.Ads
         internal override (int w, int h)? ContentSize() => LoadCount > 0 ? (Device.Width, (int)(50 * Device.Density)) : (0, 0);
     }
 
-    /// <summary>Never loaded unless a host sets LoadsAds; Show then "closes" the ad on the UI queue.</summary>
+    /// <summary>Never loaded: Show does nothing.</summary>
     public class InterstitialAd : Java.Lang.Object
     {
         public InterstitialAd(Context context) { }
 
-        /// <summary>Stand-in: whether LoadAd gives a loaded ad (off by default).</summary>
-        public static bool LoadsAds { get; set; }
-
         public AdListener AdListener { get; set; }
         public string AdUnitId { get; set; }
-        public bool IsLoaded { get; private set; }
+        public bool IsLoaded => false;
 
-        public void LoadAd(AdRequest request)
-        {
-            if (LoadsAds) IsLoaded = true;
-        }
+        public void LoadAd(AdRequest request) { }
 
-        public void Show()
-        {
-            if (!IsLoaded) return;
-            IsLoaded = false;
-            UiQueue.Post(() => AdListener?.OnAdClosed());
-        }
+        public void Show() { }
     }
 }
 
@@ -106,9 +95,9 @@ namespace Plugin.InAppBilling.Abstractions
 {
     public enum ItemType { InAppPurchase, Subscription }
 
-    public enum PurchaseState { Purchased, Canceled, Refunded, Purchasing, Failed, Restored, Deferred, Unknown }
+    public enum PurchaseState { Purchased, Canceled }
 
-    public enum PurchaseError { BillingUnavailable, DeveloperError, ItemUnavailable, GeneralError, UserCancelled, AppStoreUnavailable, PaymentNotAllowed, PaymentInvalid, InvalidProduct }
+    public enum PurchaseError { ItemUnavailable }
 
     public class InAppBillingProduct
     {
@@ -147,15 +136,11 @@ namespace Plugin.InAppBilling
     public static class CrossInAppBilling
     {
         public static IInAppBilling Current { get; } = new InAppBillingImplementation();
-
-        /// <summary>Test hook (stand-in only; the app never calls it): makes purchases succeed or answer unpaid.</summary>
-        public static void SetTestPurchasesSucceed(bool succeed) { InAppBillingImplementation.PurchasesSucceed = succeed; }
     }
 
-    /// <summary>A store that lists its one paid product and, unless a test said otherwise, leaves every purchase unpaid.</summary>
+    /// <summary>A store that lists its one paid product and leaves every purchase unpaid.</summary>
     public class InAppBillingImplementation : IInAppBilling
     {
-        internal static volatile bool PurchasesSucceed;
         static readonly InAppBillingProduct[] products =
         {
             new InAppBillingProduct { ProductId = "norritecwhiteboard.30min.p2.1",
@@ -176,14 +161,11 @@ namespace Plugin.InAppBilling
             return Task.FromResult(new InAppBillingPurchase
             {
                 ProductId = productId,
-                PurchaseToken = PurchasesSucceed ? Guid.NewGuid().ToString() : null,
-                State = PurchasesSucceed ? PurchaseState.Purchased : PurchaseState.Canceled,
+                State = PurchaseState.Canceled,
             });
         }
 
-        public Task<InAppBillingPurchase> ConsumePurchaseAsync(string productId, string purchaseToken) =>
-            Task.FromResult(PurchasesSucceed && purchaseToken != null
-                ? new InAppBillingPurchase { ProductId = productId, PurchaseToken = purchaseToken, State = PurchaseState.Purchased } : null);
+        public Task<InAppBillingPurchase> ConsumePurchaseAsync(string productId, string purchaseToken) => Task.FromResult<InAppBillingPurchase>(null);
     }
 }
 
@@ -219,7 +201,7 @@ namespace Android.Support.V4.Content
     public static class ContextCompat
     {
         public static Android.Content.PM.Permission CheckSelfPermission(Context context, string permission) =>
-            Device.PermissionsGranted ? Android.Content.PM.Permission.Granted : Android.Content.PM.Permission.Denied;
+            Android.Content.PM.Permission.Granted;
     }
 }
 
@@ -247,8 +229,8 @@ namespace Android.Media
 
 namespace Android.Provider
 {
+    /// <summary>Only so that the activity's `using Android.Provider;` resolves: it names no member.</summary>
     public static class OpenableColumns
     {
-        public const string DisplayName = "_display_name";
     }
 }

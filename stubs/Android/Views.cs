@@ -32,12 +32,11 @@ namespace Android.Views
 
         public class LayoutChangeEventArgs : EventArgs
         {
-            public LayoutChangeEventArgs(int l, int t, int r, int b, int ol, int ot, int or, int ob)
+            public LayoutChangeEventArgs(int l, int t, int r, int b)
             {
-                Left = l; Top = t; Right = r; Bottom = b; OldLeft = ol; OldTop = ot; OldRight = or; OldBottom = ob;
+                Left = l; Top = t; Right = r; Bottom = b;
             }
             public int Left { get; } public int Top { get; } public int Right { get; } public int Bottom { get; }
-            public int OldLeft { get; } public int OldTop { get; } public int OldRight { get; } public int OldBottom { get; }
         }
 
         // ---- the frame loop shared by all windows -------------------------------------------------------------
@@ -278,7 +277,7 @@ namespace Android.Views
             }
             LayoutChildren(changed);
             if (ol != Left || ot != Top || ow != Width || oh != Height)
-                changed.Add(() => LayoutChange?.Invoke(this, new LayoutChangeEventArgs(Left, Top, Left + Width, Top + Height, ol, ot, ol + ow, ot + oh)));
+                changed.Add(() => LayoutChange?.Invoke(this, new LayoutChangeEventArgs(Left, Top, Left + Width, Top + Height)));
         }
 
         internal virtual void LayoutChildren(List<Action> changed) { }
@@ -372,9 +371,7 @@ namespace Android.Views
         public TextureView(Context context) : base(context) { }
 
         public ISurfaceTextureListener SurfaceTextureListener { get; set; }
-        public bool IsAvailable => buffer != null;
-        public bool IsOpaque { get; private set; } = true;
-        public void SetOpaque(bool opaque) { IsOpaque = opaque; }
+        public void SetOpaque(bool opaque) { }
 
         internal void UpdateSurface()
         {

@@ -344,7 +344,6 @@ namespace Android.Widget
     {
         public GridView(Context context) : base(context) { }
 
-        public int NumColumns { get; private set; } = 1;
-        public void SetNumColumns(int numColumns) { NumColumns = numColumns; }
+        public void SetNumColumns(int numColumns) { }
     }
 }

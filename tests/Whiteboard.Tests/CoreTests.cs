@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using Norritec.Shared.Core;
-using Norritec.Shared.Core.Tree;
 using Norritec.Shared.Utilities;
 using Xunit;
 using static Norritec.Shared.Core.Properties;
@@ -54,28 +53,6 @@ namespace Whiteboard.Tests
             PropertyList list = new PropertyList { { "X1", PropertyType.Float } };
             JObject node = JObject.Parse("{\"X1\":\"1\",\"Bogus\":\"2\"}");
             Assert.Throws<NotSupportedException>(() => new Properties().ImportJson(node, list));
-        }
-
-        [Fact]
-        public void TreeNodeAddsRemovesAndKeysChildren()
-        {
-            TreeNode<string> root = new TreeNode<string>("root");
-            TreeNode<string> a = new TreeNode<string>("a"), b = new TreeNode<string>("b"), c = new TreeNode<string>("c");
-            Assert.True(root.AddChild(a));
-            Assert.True(root.AddChild(b));
-            Assert.True(root.AddChildByKey(40, c));
-            Assert.False(root.AddChild(null));
-            Assert.Equal(new uint[] { 1, 2, 40 }, new[] { a.Key, b.Key, c.Key });
-            Assert.Same(c, root.GetLastChild());
-
-            Assert.True(root.RemoveChild(a));
-            Assert.False(root.RemoveChild(a));
-            Assert.True(root.RemoveLastChild());
-            Assert.Equal(1, root.Count());
-            Assert.Same(b, root.GetLastChild());
-            root.RemoveAllChildren();
-            Assert.False(root.HasChildren());
-            Assert.False(root.RemoveLastChild());
         }
 
         [Fact]

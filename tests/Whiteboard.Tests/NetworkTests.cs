@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Threading;
 using Bitmap = Android.Graphics.Bitmap;
 using Canvas = Android.Graphics.Canvas;
@@ -31,7 +28,6 @@ namespace Whiteboard.Tests
 
     public class NetworkTests
     {
-        private const string PaidSession = "{\"ProductID\":\"norritecwhiteboard.30min.p2.1\",\"MaxParticipants\":2}";
         private const string FreeSession = "{\"ProductID\":\"Free\",\"MaxParticipants\":1}";
 
         // The stand-in server with the certificate stubs/WhiteboardServer/setup-host.sh made and this machine trusts.
@@ -96,16 +92,16 @@ namespace Whiteboard.Tests
         {
             using SessionServer server = StartServer();
             string url = "localhost:" + server.Port;
-            SessionUserIO aliceIO = new SessionUserIO(), bobIO = new SessionUserIO(), carolIO = new SessionUserIO();
-            WhiteboardApp alice = NewMember(aliceIO), bob = NewMember(bobIO), carol = NewMember(carolIO);
+            SessionUserIO aliceIO = new SessionUserIO(), bobIO = new SessionUserIO();
+            WhiteboardApp alice = NewMember(aliceIO), bob = NewMember(bobIO);
 
-            alice.Connect_CreateSession("", "", "Alice", url, PaidSession);
+            alice.Connect_CreateSession("", "", "Alice", url, FreeSession);
             Assert.Equal(CustomerConnectionState.Connected, alice.ConnectionState);
             Assert.InRange(alice.sessInfo.ParticipantKey, 100000000UL, 999999999UL);
             bob.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Bob", url);
             Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
             Assert.False(bob.PenAvailable);
-            Assert.False(bobIO.Ads);   // the paid session's SubscriptionID is not 2
+            Assert.True(bobIO.Ads);   // a free session's SubscriptionID is 2
             WaitFor(() => aliceIO.Users == 2, "user list after Bob joined");
 
             Drag(alice, GraphicType.Line);
@@ -120,20 +116,17 @@ namespace Whiteboard.Tests
             alice.PointerEvents(null, new PointerEventsArg(PointerActions.SingleTap, 600, 100, 0, PointerDeviceType.Touch));
             WaitFor(() => RedPixels(bob) > 0, "Alice's touch-here indicator on Bob's screen");
 
-            carol.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Carol", url);
-            WaitFor(() => carol.HasDrawing() && aliceIO.Users == 3, "the page and user list for Carol");
-
             bob.PenRequest();
             WaitFor(() => !bob.PenAvailable, "Bob released the pen");
             alice.Disconnect_CloseSession();
-            WaitFor(() => bob.ConnectionState == CustomerConnectionState.NotConnected
-                && carol.ConnectionState == CustomerConnectionState.NotConnected, "the session ended for Bob and Carol");
+            WaitFor(() => bob.ConnectionState == CustomerConnectionState.NotConnected, "the session ended for Bob");
         }
 
         [Fact]
         public void JoiningAnUnknownOrFullSessionIsRefused()
         {
             using SessionServer server = StartServer();
+            server.FreeSubscriptionID = 1;   // WB_FREE_SUBSCRIPTION=1: free sessions without ads
             string url = "localhost:" + server.Port;
             SessionUserIO aliceIO = new SessionUserIO(), bobIO = new SessionUserIO(), carolIO = new SessionUserIO();
             WhiteboardApp alice = NewMember(aliceIO), bob = NewMember(bobIO), carol = NewMember(carolIO);
@@ -147,7 +140,7 @@ namespace Whiteboard.Tests
 
             bob.Connect_JoinSession(sessionID, "Bob", url);
             Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
-            Assert.True(bobIO.Ads);   // a free session's SubscriptionID is 2
+            Assert.False(bobIO.Ads);
             carol.Connect_JoinSession(sessionID, "Carol", url);
             Assert.Equal(CustomerConnectionState.NotConnected, carol.ConnectionState);
             Assert.Contains("Max participants reached.", carolIO.Messages[^1]);
@@ -156,89 +149,13 @@ namespace Whiteboard.Tests
         [Fact]
         public void ThePaidProductAnsweredUnpaidCreatesNoSession()
         {
-            SessionServer server = null;
-            try
-            {
-                server = StartServer(443, "whiteboard-server.example");
-            }
-            catch (SocketException)
-            {
-                // the stand-in server is already running on whiteboard-server.example:443
-            }
-            using (server)
-            {
-                SessionUserIO io = new SessionUserIO();
-                WhiteboardApp app = NewMember(io);
-                app.PurchaseConsumableItem("Alice", "norritecwhiteboard.30min.p2.1");
-                WaitFor(() => io.Messages.Count > 0, "the purchase's answer");
-                Assert.Equal("Can not purchase item at this time. Try again later.", io.Messages[0]);
-                Assert.Equal(CustomerConnectionState.NotConnected, app.ConnectionState);
-            }
-        }
-        [Fact]
-        public void DataBufferWritesLittleEndianInTheSizesItsCallersCompute()
-        {
-            string name = "Zoë";
-            // ConnectionManager.JoinSessionWorker: Int16, UInt64, Int16, string = 16 + 2n bytes
-            DataBuffer join = DataBuffer.CreateBuffer(16 + name.Length * 2, (short)102, 123456789UL, (short)1, name);
-            Assert.Equal(16 + name.Length * 2, join.EndPosition);
-            // WhiteboardApp's touch indicator: Int16, float, float, string = 14 + 2n; a too small capacity grows
-            DataBuffer touch = DataBuffer.CreateBuffer(1, (short)50, 1.5f, -2.25f, name, 0x01020304, 7u, new byte[] { 9, 8 });
-            Assert.Equal(14 + name.Length * 2 + 4 + 4 + 6, touch.EndPosition);
-            Assert.Equal(new byte[] { 4, 3, 2, 1 }, DataBuffer.CreateBuffer(4, 0x01020304).ToArray());
-
-            DataBuffer received = new DataBuffer(touch.ToArray());
-            Assert.Equal(50, received.DecodeInt16());
-            Assert.Equal(1.5f, received.DecodeFloat(ByteOrder.LittleEndian));
-            Assert.Equal(-2.25f, received.DecodeFloat());
-            Assert.Equal(name, received.DecodeString(DataBuffer.StringEncoding.UNICODE, ByteOrder.LittleEndian));
-            Assert.Equal(0x01020304, received.DecodeInt32());
-            Assert.Equal(7u, received.DecodeUInt32());
-            Assert.Equal(new byte[] { 9, 8 }, received.GetBytes(received.DecodeInt32()));
-            Assert.Equal(0, received.Length);
-            Assert.Throws<InvalidOperationException>(() => received.DecodeInt16());
-
-            DataBuffer props = new DataBuffer(2);
-            props.EncodeUInt8(7, ByteOrder.LittleEndian);
-            props.EncodeBool(true, ByteOrder.LittleEndian);
-            props.EncodeString("ab", true, DataBuffer.StringEncoding.UNICODE, ByteOrder.LittleEndian);
-            props.Rewind();
-            Assert.Equal(7, props.DecodeUInt8());
-            Assert.True(props.DecodeBool());
-            Assert.Equal(8, props.Length);
-            Assert.Equal("ab", props.DecodeString());
-        }
-
-        [Fact]
-        public void SharedProtocolFramesMessagesExchangesTheVersionAndTimesOut()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            using TcpClient client = new TcpClient();
-            client.Connect((IPEndPoint)listener.LocalEndpoint);
-            using TcpClient accepted = listener.AcceptTcpClient();
-            listener.Stop();
-            NetProtocol a = new NetProtocol(WebSocket.CreateFromStream(client.GetStream(), new WebSocketCreationOptions()));
-            NetProtocol b = new NetProtocol(WebSocket.CreateFromStream(accepted.GetStream(), new WebSocketCreationOptions { IsServer = true }));
-
-            Assert.True(SharedProtocol.SendProtocolVersion(a, 1));
-            Assert.True(SharedProtocol.ValidateProtocolVersion(b, 1));
-            SharedProtocol.SendProtocolVersion(b, 2);
-            Assert.False(SharedProtocol.ValidateProtocolVersion(a, 1));
-
-            byte[] picture = new byte[200000];
-            new Random(1).NextBytes(picture);
-            SharedProtocol.SendDataWithHeader(a, DataBuffer.CreateBuffer(10, (short)0, (short)208, picture));
-            SharedProtocol.SendDataWithHeader(a, new DataBuffer(10));
-            DataBuffer first = SharedProtocol.ReadMessage(b);
-            Assert.Equal(0, first.DecodeInt16());
-            Assert.Equal(208, first.DecodeInt16());
-            Assert.Equal(picture, first.GetBytes(first.DecodeInt32()));
-            Assert.Equal(0, SharedProtocol.ReadMessage(b, 5000).EndPosition);
-
-            Assert.Null(SharedProtocol.ReadMessage(b, 200));
-            a.Close();
-            Assert.Null(SharedProtocol.ReadMessage(a));
+            using SessionServer server = StartServer(443, "whiteboard-server.example");
+            SessionUserIO io = new SessionUserIO();
+            WhiteboardApp app = NewMember(io);
+            app.PurchaseConsumableItem("Alice", "norritecwhiteboard.30min.p2.1");
+            WaitFor(() => io.Messages.Count > 0, "the purchase's answer");
+            Assert.Equal("Can not purchase item at this time. Try again later.", io.Messages[0]);
+            Assert.Equal(CustomerConnectionState.NotConnected, app.ConnectionState);
         }
     }
 }

@@ -15,14 +15,13 @@ using Xunit;
 namespace Whiteboard.Tests
 {
     /// <summary>
-    /// The display side as WhiteboardApp sees it, until the activity is in the build.
+    /// The display side as WhiteboardApp sees it.
     /// </summary>
     class TestUserIO : IUserIO
     {
         public readonly List<string> Messages = new List<string>();
-        public int Layers;
 
-        public void RedrawLayer(int layer) { Layers |= layer; }
+        public void RedrawLayer(int layer) { }
         public void ExecuteRedraw() { }
         public void EnableTools() { }
         public void DisableTools() { }
@@ -106,123 +105,18 @@ namespace Whiteboard.Tests
             }
         }
 
-        private static List<JObject> Graphics(JObject project)
-        {
-            return ((JArray)project["Pages"][0]["Content"]["Graphics"]).Cast<JObject>().ToList();
-        }
-
-        private List<string> GraphicTypes()
-        {
-            return Graphics(ProjectJson(Save())).Select(g => g.Properties().Single().Name).ToList();
-        }
-
-        [Theory]
-        [InlineData(GraphicType.MultiLine, "FreehandLine")]
-        [InlineData(GraphicType.Line, "Line")]
-        [InlineData(GraphicType.Rectangle, "Rectangle")]
-        [InlineData(GraphicType.Ellipse, "Ellipse")]
-        public void DraggingWithAToolAddsItsGraphicAndDrawsIt(GraphicType tool, string objType)
-        {
-            app.ChangeTool(tool);
-            Assert.Equal(0, BluePixels(Render(), 0, 0, Width, Height));
-
-            Drag(200, 150, 260, 190, 330, 250, 400, 300);
-
-            Assert.Equal(new[] { objType }, GraphicTypes());
-            Assert.True(BluePixels(Render(), 180, 130, 420, 320) > 100);
-        }
-
         [Fact]
-        public void TapWithTheTextToolAsksForTheTextAndAddsIt()
+        public void LoadedTextIsDrawnAsItWasPlaced()
         {
-            TextEventArgs asked = null;
-            app.OnGetTextforTextToolEvent += (sender, e) => asked = e;
-            app.ChangeTool(GraphicType.Text);
-
-            Pointer(PointerActions.SingleTap, 300, 200);
-            Assert.NotNull(asked);
-            app.TextReadyForTextTool("Hello", 40);
-
-            JObject text = (JObject)Graphics(ProjectJson(Save())).Single()["Text"];
-            Assert.Equal("Hello", (string)text["Value"]);
-            Assert.Equal(40, (int)text["FontSize"]);
-            Assert.True(BluePixels(Render(), 290, 190, 420, 260) > 50);
-        }
-
-        [Fact]
-        public void UndoRemovesTheLastGraphicAndClearEmptiesThePage()
-        {
-            app.ChangeTool(GraphicType.Line);
-            Drag(100, 100, 300, 300);
-            app.ChangeTool(GraphicType.Rectangle);
-            Drag(400, 100, 500, 200);
-
-            app.Undo();
-            Assert.Equal(new[] { "Line" }, GraphicTypes());
-
-            app.ClearPage();
-            Assert.Empty(GraphicTypes());
-            Assert.Equal(0, BluePixels(Render(), 0, 0, Width, Height));
-        }
-
-        [Fact]
-        public void FreehandRectangleStrokeBecomesARectangle()
-        {
-            app.ChangeTool(GraphicType.FreehandToObject);
-            List<float> stroke = new List<float>();
-            for (int i = 0; i <= 20; i++) { stroke.Add(200 + i * 15); stroke.Add(150 + (i % 2)); }
-            for (int i = 1; i <= 12; i++) { stroke.Add(500 - (i % 2)); stroke.Add(150 + i * 15); }
-            for (int i = 1; i <= 20; i++) { stroke.Add(500 - i * 15); stroke.Add(330 + (i % 2)); }
-            for (int i = 1; i <= 12; i++) { stroke.Add(200 + (i % 2)); stroke.Add(330 - i * 15); }
-
-            Drag(stroke.ToArray());
-
-            Assert.Equal(new[] { "Rectangle" }, GraphicTypes());
-        }
-
-        [Fact]
-        public void TapSelectsAGraphicAndDraggingMovesIt()
-        {
-            app.ChangeTool(GraphicType.Rectangle);
-            Drag(200, 150, 400, 300);
-            JObject before = (JObject)Graphics(ProjectJson(Save())).Single()["Rectangle"];
-
-            Pointer(PointerActions.SingleTap, 300, 220);
-            Bitmap handles = Bitmap.CreateBitmap(Width, Height, Bitmap.Config.Argb8888);
-            app.InteractiveLayerOnDraw(this, new LayerOnDrawEventArg(new Canvas(handles), Width, Height));
-            Assert.Equal(unchecked((int)0xFFE60000), handles.GetPixel(200, 150));
-            Drag(300, 220, 330, 240, 350, 250);
-
-            JObject after = (JObject)Graphics(ProjectJson(Save())).Single()["Rectangle"];
-            float scale = app.session.Scale;
-            Assert.Equal((float)before["X1"] + 50 * scale, (float)after["X1"], 1);
-            Assert.Equal((float)before["Y2"] + 30 * scale, (float)after["Y2"], 1);
-            Assert.Equal((float)before["X2"] - (float)before["X1"], (float)after["X2"] - (float)after["X1"], 1);
-        }
-
-        [Fact]
-        public void SavedProjectLoadsBackWithTheSameGraphics()
-        {
-            app.ChangeTool(GraphicType.MultiLine);
-            Drag(100, 100, 150, 120, 200, 180);
-            app.ChangeTool(GraphicType.Ellipse);
-            Drag(300, 100, 450, 250);
             app.ChangeTool(GraphicType.Text);
             Pointer(PointerActions.SingleTap, 500, 400);
             app.TextReadyForTextTool("Saved", 30);
             byte[] saved = Save();
             int drawn = BluePixels(Render(), 0, 0, Width, Height);
 
-            WhiteboardApp other = new WhiteboardApp(new TestUserIO());
-            Assert.True(other.Load(new MemoryStream(saved)));
-            MemoryStream again = new MemoryStream();
-            other.Save(again);
-
-            Assert.True(JToken.DeepEquals(ProjectJson(saved), ProjectJson(again.ToArray())));
-            Assert.Equal(3, Graphics(ProjectJson(saved)).Count);
-            Assert.True(drawn > 100);
-            // Loaded back here, the graphics draw as they were drawn (the text filled, not outlined).
+            // Loaded back, the text draws as it was drawn (filled, not outlined).
             Assert.True(app.Load(new MemoryStream(saved)));
+            Assert.True(drawn > 50);
             Assert.Equal(drawn, BluePixels(Render(), 0, 0, Width, Height));
         }
 

@@ -5,8 +5,7 @@ namespace Norritec.Shared.Network
 {
     public enum ByteOrder
     {
-        LittleEndian,
-        BigEndian
+        LittleEndian
     }
 
     /// <summary>
@@ -17,8 +16,7 @@ namespace Norritec.Shared.Network
     {
         public enum StringEncoding
         {
-            UNICODE,
-            UTF8
+            UNICODE
         }
 
         private byte[] data;
@@ -100,7 +98,7 @@ namespace Norritec.Shared.Network
             int start = Reserve(size);
             for (int i = 0; i < size; i++)
             {
-                data[start + (order == ByteOrder.LittleEndian ? i : size - 1 - i)] = (byte)(bits >> (8 * i));
+                data[start + i] = (byte)(bits >> (8 * i));
             }
         }
 
@@ -113,7 +111,7 @@ namespace Norritec.Shared.Network
             ulong bits = 0;
             for (int i = 0; i < size; i++)
             {
-                bits |= (ulong)data[position + (order == ByteOrder.LittleEndian ? i : size - 1 - i)] << (8 * i);
+                bits |= (ulong)data[position + i] << (8 * i);
             }
             position += size;
             return bits;
@@ -128,28 +126,18 @@ namespace Norritec.Shared.Network
         public void EncodeFloat(float v, ByteOrder order = ByteOrder.LittleEndian) { Put(BitConverter.SingleToUInt32Bits(v), 4, order); }
 
         public byte DecodeUInt8(ByteOrder order = ByteOrder.LittleEndian) { return (byte)Get(1, order); }
-        public bool DecodeBool(ByteOrder order = ByteOrder.LittleEndian) { return Get(1, order) != 0; }
         public short DecodeInt16(ByteOrder order = ByteOrder.LittleEndian) { return (short)Get(2, order); }
         public int DecodeInt32(ByteOrder order = ByteOrder.LittleEndian) { return (int)Get(4, order); }
         public uint DecodeUInt32(ByteOrder order = ByteOrder.LittleEndian) { return (uint)Get(4, order); }
         public ulong DecodeUInt64(ByteOrder order = ByteOrder.LittleEndian) { return Get(8, order); }
         public float DecodeFloat(ByteOrder order = ByteOrder.LittleEndian) { return BitConverter.UInt32BitsToSingle((uint)Get(4, order)); }
 
-        private static Encoding TextEncoding(StringEncoding encoding, ByteOrder order)
-        {
-            if (encoding == StringEncoding.UTF8)
-            {
-                return Encoding.UTF8;
-            }
-            return order == ByteOrder.LittleEndian ? Encoding.Unicode : Encoding.BigEndianUnicode;
-        }
-
         /// <summary>
         /// Writes a string, with its Int32 byte count first when withLength is set (-1 for null).
         /// </summary>
         public void EncodeString(string s, bool withLength = true, StringEncoding encoding = StringEncoding.UNICODE, ByteOrder order = ByteOrder.LittleEndian)
         {
-            byte[] bytes = s == null ? null : TextEncoding(encoding, order).GetBytes(s);
+            byte[] bytes = s == null ? null : Encoding.Unicode.GetBytes(s);
             if (withLength)
             {
                 EncodeInt32(bytes == null ? -1 : bytes.Length, order);
@@ -166,7 +154,7 @@ namespace Norritec.Shared.Network
         public string DecodeString(StringEncoding encoding = StringEncoding.UNICODE, ByteOrder order = ByteOrder.LittleEndian)
         {
             int count = DecodeInt32(order);
-            return count < 0 ? null : TextEncoding(encoding, order).GetString(GetBytes(count));
+            return count < 0 ? null : Encoding.Unicode.GetString(GetBytes(count));
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ namespace Norritec.Shared.Network
     /// </summary>
     public static class SharedProtocol
     {
-        private const int MaxMessageLength = 64 * 1024 * 1024;
         private const int VersionTimeout = 15000; // ms
 
         public static bool SendDataWithHeader(NetProtocol net, DataBuffer message)
@@ -48,7 +47,7 @@ namespace Norritec.Shared.Network
                 return null;
             }
             int length = new DataBuffer(header).DecodeInt32();
-            if (length < 0 || length > MaxMessageLength)
+            if (length < 0)
             {
                 return null;
             }
