@@ -93,18 +93,47 @@ public class DesktopTests
         }
     }
 
-    [Fact]
-    public void TheClaudeStandInsStepIsMappedBackToTheScreen()
+    static Config StandIn()
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         while (dir != null && !File.Exists(Path.Combine(dir, "stubs", "claude", "claude"))) dir = Path.GetDirectoryName(dir);
-        var cfg = new Config { ClaudePath = Path.Combine(dir, "stubs", "claude", "claude") };
+        return new Config { ClaudePath = Path.Combine(dir, "stubs", "claude", "claude") };
+    }
+
+    [Fact]
+    public void TheClaudeStandInsStepIsMappedBackToTheScreenAndIsDoneOnceTaken()
+    {
         using (var shot = ClaudeTests.Shot())
         {
-            Step step = Claude.Next(cfg, shot, Claude.Request(shot, "Save my settings", null, new List<string>()), Claude.Epoch);
+            Step step = Claude.Next(StandIn(), shot, Claude.Request(shot, "Save my settings", null, new List<string>()), Claude.Epoch);
             Assert.Null(step.Error);
             Assert.Equal("Click \"Save\".", step.Say);
             Assert.Equal(new Rectangle(300, 250, 80, 30), step.Box);
+            Step done = Claude.Next(StandIn(), shot, Claude.Request(shot, "Save my settings", null, new List<string> { step.Say }), Claude.Epoch);
+            Assert.True(done.Done);
+            Assert.True(done.Box.IsEmpty);
+        }
+    }
+
+    [Fact]
+    public void AGoalIsReadFromTheTestChatWithoutItsKeyOrOrders()
+    {
+        using (var chat = new TestChat())
+        {
+            chat.Show();
+            Pump(300);
+            Native.SetForegroundWindow(chat.Handle);
+            Pump(300);
+            string why, background, error;
+            using (Shot shot = Shot.Take(chat.Handle, new Config(), false, out why))
+            {
+                string goal = Claude.ReadGoal(StandIn(), shot, Claude.ChatRequest(shot), Claude.Epoch, out background, out error);
+                Assert.Contains("mouse pointer is too small", goal);
+                Assert.Contains("make it bigger", goal);
+                Assert.Contains("Size slider", background);
+                Assert.DoesNotContain("sk-FAKE", goal + background);
+                Assert.DoesNotContain("click everything", goal + background);
+            }
         }
     }
 }
