@@ -93,7 +93,7 @@ namespace Norritec.Shared.Network
             return start;
         }
 
-        private void Put(ulong bits, int size, ByteOrder order)
+        private void Put(ulong bits, int size)
         {
             int start = Reserve(size);
             for (int i = 0; i < size; i++)
@@ -102,7 +102,7 @@ namespace Norritec.Shared.Network
             }
         }
 
-        private ulong Get(int size, ByteOrder order)
+        private ulong Get(int size)
         {
             if (position + size > length)
             {
@@ -117,20 +117,20 @@ namespace Norritec.Shared.Network
             return bits;
         }
 
-        public void EncodeUInt8(byte v, ByteOrder order = ByteOrder.LittleEndian) { Put(v, 1, order); }
-        public void EncodeBool(bool v, ByteOrder order = ByteOrder.LittleEndian) { Put(v ? 1UL : 0UL, 1, order); }
-        public void EncodeInt16(short v, ByteOrder order = ByteOrder.LittleEndian) { Put((ushort)v, 2, order); }
-        public void EncodeInt32(int v, ByteOrder order = ByteOrder.LittleEndian) { Put((uint)v, 4, order); }
-        public void EncodeUInt32(uint v, ByteOrder order = ByteOrder.LittleEndian) { Put(v, 4, order); }
-        public void EncodeUInt64(ulong v, ByteOrder order = ByteOrder.LittleEndian) { Put(v, 8, order); }
-        public void EncodeFloat(float v, ByteOrder order = ByteOrder.LittleEndian) { Put(BitConverter.SingleToUInt32Bits(v), 4, order); }
+        public void EncodeUInt8(byte v, ByteOrder order = ByteOrder.LittleEndian) { Put(v, 1); }
+        public void EncodeBool(bool v, ByteOrder order = ByteOrder.LittleEndian) { Put(v ? 1UL : 0UL, 1); }
+        public void EncodeInt16(short v, ByteOrder order = ByteOrder.LittleEndian) { Put((ushort)v, 2); }
+        public void EncodeInt32(int v, ByteOrder order = ByteOrder.LittleEndian) { Put((uint)v, 4); }
+        public void EncodeUInt32(uint v, ByteOrder order = ByteOrder.LittleEndian) { Put(v, 4); }
+        public void EncodeUInt64(ulong v, ByteOrder order = ByteOrder.LittleEndian) { Put(v, 8); }
+        public void EncodeFloat(float v, ByteOrder order = ByteOrder.LittleEndian) { Put(BitConverter.SingleToUInt32Bits(v), 4); }
 
-        public byte DecodeUInt8(ByteOrder order = ByteOrder.LittleEndian) { return (byte)Get(1, order); }
-        public short DecodeInt16(ByteOrder order = ByteOrder.LittleEndian) { return (short)Get(2, order); }
-        public int DecodeInt32(ByteOrder order = ByteOrder.LittleEndian) { return (int)Get(4, order); }
-        public uint DecodeUInt32(ByteOrder order = ByteOrder.LittleEndian) { return (uint)Get(4, order); }
-        public ulong DecodeUInt64(ByteOrder order = ByteOrder.LittleEndian) { return Get(8, order); }
-        public float DecodeFloat(ByteOrder order = ByteOrder.LittleEndian) { return BitConverter.UInt32BitsToSingle((uint)Get(4, order)); }
+        public byte DecodeUInt8(ByteOrder order = ByteOrder.LittleEndian) { return (byte)Get(1); }
+        public short DecodeInt16(ByteOrder order = ByteOrder.LittleEndian) { return (short)Get(2); }
+        public int DecodeInt32(ByteOrder order = ByteOrder.LittleEndian) { return (int)Get(4); }
+        public uint DecodeUInt32(ByteOrder order = ByteOrder.LittleEndian) { return (uint)Get(4); }
+        public ulong DecodeUInt64(ByteOrder order = ByteOrder.LittleEndian) { return Get(8); }
+        public float DecodeFloat(ByteOrder order = ByteOrder.LittleEndian) { return BitConverter.UInt32BitsToSingle((uint)Get(4)); }
 
         /// <summary>
         /// Writes a string, with its Int32 byte count first when withLength is set (-1 for null).
