@@ -311,6 +311,7 @@ namespace ShowMe
             var sb = new StringBuilder();
             int depth = 0;
             bool str = false;
+            bool esc = false;   // the character before began an escape inside a string
             foreach (char ch in s)
             {
                 // strings are copied through untouched, so a comma or bracket inside
@@ -318,8 +319,9 @@ namespace ShowMe
                 if (ch == '"')
                 {
                     // an escaped quote doesn't open or close a string
-                    if (sb.Length == 0 || sb[sb.Length - 1] != '\\') str = !str;
+                    if (!esc) str = !str;
                 }
+                esc = str && !esc && ch == '\\';
                 if (str) { sb.Append(ch); continue; }
                 if (ch == '{' || ch == '[') { sb.Append(ch).Append('\n').Append(' ', ++depth * 2); }
                 else if (ch == '}' || ch == ']') { sb.Append('\n').Append(' ', --depth * 2).Append(ch); }
