@@ -841,6 +841,9 @@ namespace ShowMe
                 Look();
                 return;
             }
+            // its picture isn't needed past here (only its signature, controls and place are compared),
+            // and a capture made stale by a newer look never calls back
+            shot.Dispose();
             Capture(true, (now, refusal) => {
                 try {
                     if (now == null) {
@@ -955,7 +958,9 @@ namespace ShowMe
             int pid = Native.ProcessId(hwnd);
             string started = "?";
             try {
-                started = Process.GetProcessById(pid).StartTime.Ticks.ToString();
+                using (Process p = Process.GetProcessById(pid)) {
+                    started = p.StartTime.Ticks.ToString();
+                }
             } catch (Exception) {
             }
             return hwnd.ToInt64() + ":" + pid + ":" + started;
