@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
@@ -45,6 +46,25 @@ namespace Whiteboard.Tests
             Assert.Equal(0x80FF00FFu, loaded.PropGetAsUInt("Color"));
             Assert.Equal(12.5f, loaded.PropGetAsFloat("F"));
             Assert.Equal("hello world", loaded.PropGetAsString("S"));
+        }
+
+        [Fact]
+        public void PropertiesKeepDecimalsAcrossCulturesAndTakeANewAttributeValue()
+        {
+            Properties source = new Properties();
+            source.Add("F", -12.5f);
+            JObject node = new JObject();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { source.ExportJson(node); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Properties loaded = new Properties();
+            loaded.ImportJson(node, new PropertyList { { "F", PropertyType.Float } });
+            Assert.Equal(-12.5f, loaded.PropGetAsFloat("F"));
+
+            source.AttribSet("F", "Unit", "cm");
+            source.AttribSet("F", "Unit", "mm");
+            Assert.Equal("mm", source.AttribGetAsString("F", "Unit"));
         }
 
         [Fact]

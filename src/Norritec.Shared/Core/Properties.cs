@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
 
@@ -88,6 +89,9 @@ namespace Norritec.Shared.Core {
             else if (value is double) {
                 this.Add(name, (float)(double)value);
             }
+            else if (value is bool) {
+                this.Add(name, (bool)value);
+            }
         }
 
         public void Add(string name, string value) {
@@ -100,14 +104,14 @@ namespace Norritec.Shared.Core {
                 int number = 0;
                 try {
                     number = System.Convert.ToInt32(hexValue, 16);
-                }
-                catch { return; }
 
-                Property p2 = new Property();
-                p2.propertyType = PropertyType.Int32;
-                p2.valueUnion.intValue = number;
-                props.Add(name, p2);
-                return;
+                    Property p2 = new Property();
+                    p2.propertyType = PropertyType.Int32;
+                    p2.valueUnion.intValue = number;
+                    props.Add(name, p2);
+                    return;
+                }
+                catch { }
             }
 
             Property p = new Property();
@@ -336,7 +340,7 @@ namespace Norritec.Shared.Core {
             union = new ValueUnion();
             union.strValue = attribValue;
 
-            propValue.attribs.Add(attribName, union);
+            propValue.attribs[attribName] = union;
         }
 
         public void AttribSet(string prop, string attribName, int attribValue) {
@@ -349,7 +353,7 @@ namespace Norritec.Shared.Core {
             union = new ValueUnion();
             union.intValue = attribValue;
 
-            propValue.attribs.Add(attribName, union);
+            propValue.attribs[attribName] = union;
         }
 
         public string AttribGetAsString(string prop, string attribName) {
@@ -535,16 +539,16 @@ namespace Norritec.Shared.Core {
                         return prop.valueUnion.boolValue.ToString();
                     }
             case PropertyType.Float: {
-                        return prop.valueUnion.floatValue.ToString();
+                        return prop.valueUnion.floatValue.ToString(CultureInfo.InvariantCulture);
                     }
             case PropertyType.Int8: {
-                        return prop.valueUnion.int8Value.ToString();
+                        return prop.valueUnion.int8Value.ToString(CultureInfo.InvariantCulture);
                     }
             case PropertyType.UInt8: {
                         return prop.valueUnion.uint8Value.ToString();
                     }
             case PropertyType.Int32: {
-                        return prop.valueUnion.intValue.ToString();
+                        return prop.valueUnion.intValue.ToString(CultureInfo.InvariantCulture);
                     }
             case PropertyType.UInt32: {
                         return prop.valueUnion.uintValue.ToString();
