@@ -76,6 +76,38 @@ namespace Whiteboard.Tests
         }
 
         [Fact]
+        public void CrashReportWritesWhereSetOutputSays()
+        {
+            CrashReport.CrashReportOutputEnum toFile = CrashReport.CrashReportOutputEnum.File;
+            string a = Directory.CreateTempSubdirectory("wb-crash").FullName, b = Directory.CreateTempSubdirectory("wb-crash").FullName;
+            File.WriteAllText(Path.Combine(b, "CrashReport0000.txt"), "old");
+            Assert.True(CrashReport.SetOutput(toFile, a) && CrashReport.SetOutput(toFile, b));
+            Assert.Empty(Directory.GetFiles(a));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(b, "CrashReport0000.txt")));
+
+            string given = Path.Combine(a, "given.txt"), fresh = Path.Combine(a, "fresh.txt");
+            File.WriteAllText(given, "earlier\r\n");
+            Assert.True(CrashReport.SetOutput(toFile, given));
+            Assert.Single(Directory.GetFiles(b));
+            new CrashReport().DumpStack(null, null, "first");
+            new CrashReport().DumpStack(null, null, "second");
+            string text = File.ReadAllText(given);
+            Assert.True(text.StartsWith("earlier") && text.Contains("first") && text.Contains("second"), text);
+
+            Assert.True(CrashReport.SetOutput(toFile, b) && CrashReport.SetOutput(toFile, fresh));
+            new CrashReport().DumpStack(null, null, "third");
+            Assert.Contains("third", File.ReadAllText(fresh));
+            using (new FileStream(fresh, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                CrashReport report = new CrashReport();
+                report.DumpStack(null, null, "locked");
+                Assert.NotEmpty(report.GetLastError());
+            }
+            Directory.Delete(a, true);
+            Directory.Delete(b, true);
+        }
+
+        [Fact]
         public void CompressStringRoundTrip()
         {
             string path = "L 1.5 2 3 4 2 L 3 4 5 6 2 ünïcode";

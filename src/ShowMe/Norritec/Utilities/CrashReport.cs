@@ -142,11 +142,11 @@ namespace Norritec.Shared.Utilities
             if (File.Exists(details))
             {
                 CrashReportFilename = details;
+                UseOneFile = true;
                 FileStream crashReportFileStream;
                 if (OpenTextFile(out crashReportFileStream, false, out LastError))
                 {
                     CloseTextFile(crashReportFileStream);
-                    UseOneFile = true;
                     return true;
                 }
             }
@@ -158,7 +158,7 @@ namespace Norritec.Shared.Utilities
                 string[] files = System.IO.Directory.EnumerateFiles(details, "CrashReport?*.txt").ToArray();
                 foreach (string file in files)
                 {
-                    int beg = file.LastIndexOf('\\') + "\\CrashReport".Length;
+                    int beg = file.LastIndexOf(Path.DirectorySeparatorChar) + "\\CrashReport".Length;
                     int end = file.LastIndexOf('.');
                     string withNumber = file.Substring(beg, end - beg);
 
@@ -177,13 +177,13 @@ namespace Norritec.Shared.Utilities
                 // Generate the next Crash Report file name, using a sequenced number.
                 CrashReportFilename = Path.Combine(details, String.Format("CrashReport{0:D4}.txt", CrashReportFileNumber));
 
+                CrashReportFilePath = details;
+                UseOneFile = false;
                 FileStream crashReportFileStream;
                 if (OpenTextFile(out crashReportFileStream, false, out LastError))
                 {
-                    CrashReportFilePath = details;
                     CloseTextFile(crashReportFileStream);
                     File.Delete(CrashReportFilename);
-                    UseOneFile = false;
                     return true;
                 }
                 else
@@ -202,6 +202,7 @@ namespace Norritec.Shared.Utilities
                     if (crashReportFile != null)
                     {
                         CrashReportFilename = details;
+                        UseOneFile = true;
                         crashReportFile.Dispose();
                         crashReportFile = null;
                         File.Delete(details);
@@ -269,16 +270,16 @@ namespace Norritec.Shared.Utilities
                 CrashFileMutex.ReleaseMutex();
             }
 
-            // If there is an existing file, open it for writing.
+            // If there is an existing file, open it for appending.
             if (File.Exists(localFilename))
             {
                 try
                 {
-                    crashReportFileStream = new FileStream(localFilename, FileMode.Open);
+                    crashReportFileStream = new FileStream(localFilename, FileMode.Append);
                     lastError = String.Empty;
                     return true;
                 }
-                catch (FileNotFoundException exc)
+                catch (Exception exc) when (exc is IOException || exc is UnauthorizedAccessException)
                 {
                     lastError = String.Format("Could not open '{0}' as a text file. {1}", localFilename, exc.ToString());
                 }
@@ -291,7 +292,7 @@ namespace Norritec.Shared.Utilities
                     lastError = String.Empty;
                     return true;
                 }
-                catch (IOException exc)
+                catch (Exception exc) when (exc is IOException || exc is UnauthorizedAccessException)
                 {
                     lastError = String.Format("Could not create '{0}' as a text file. {1}", localFilename, exc.ToString());
                 }
@@ -472,7 +473,7 @@ namespace Norritec.Shared.Utilities
                     Exception innerExc = x.InnerException;
                     if (innerExc != null)
                     {
-                        DebugWriteLine("{0}: {1} in {2} at:\r\n", innerExc.GetType(), innerExc.Message.Substring(0, innerExc.Message.Length - 1), innerExc.Source);
+                        DebugWriteLine("{0}: {1} in {2} at:\r\n", innerExc.GetType(), innerExc.Message, innerExc.Source);
                         foreach (StackFrame sf in new StackTrace(innerExc, true).GetFrames())
                         {
                             frame = sf;
@@ -528,7 +529,7 @@ namespace Norritec.Shared.Utilities
 
                         for (int lcl = 0; lcl < locals.Length; lcl += 2)
                         {
-                            DebugWriteLine("  {0} {1} = {2}", locals[lcl].GetType().ToString(), locals[lcl + 1], locals[lcl].ToString());
+                            DebugWriteLine("  {0} {1} = {2}", locals[lcl]?.GetType(), lcl + 1 < locals.Length ? locals[lcl + 1] : null, locals[lcl]);
                         }
                     }
                 }
