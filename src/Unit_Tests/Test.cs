@@ -6,8 +6,6 @@ namespace Norritec.Shared.Utilities
 {
     abstract class Test
     {
-        const string name = "Test";
-
         protected object systemUnderTest;
         protected ulong activeTests;
         protected string lastError;
@@ -18,7 +16,7 @@ namespace Norritec.Shared.Utilities
         {
             get
             {
-                return name;
+                return GetType().Name;
             }
         }
 

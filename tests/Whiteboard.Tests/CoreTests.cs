@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Norritec.Shared.Core;
 using Norritec.Shared.Utilities;
@@ -73,6 +74,24 @@ namespace Whiteboard.Tests
             PropertyList list = new PropertyList { { "X1", PropertyType.Float } };
             JObject node = JObject.Parse("{\"X1\":\"1\",\"Bogus\":\"2\"}");
             Assert.Throws<NotSupportedException>(() => new Properties().ImportJson(node, list));
+        }
+
+        private class Group : TestGroup
+        {
+            internal override bool Run(CancellationToken cancelToken) => true;
+        }
+
+        private class OtherTest : Group
+        {
+        }
+
+        [Fact]
+        public void TestGroupTakesEachDifferentTestOnce()
+        {
+            TestGroup group = new Group();
+            Assert.True(group + new Group());
+            Assert.True(group + new OtherTest());
+            Assert.False(group + new OtherTest());
         }
 
         [Fact]

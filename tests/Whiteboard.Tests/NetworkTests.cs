@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Bitmap = Android.Graphics.Bitmap;
 using Canvas = Android.Graphics.Canvas;
+using Path = System.IO.Path;
 using Norritec.Shared.Graphics;
 using Norritec.Shared.Network;
 using Norritec.Shared.Pointer;
