@@ -72,7 +72,8 @@ namespace Norritec.Shared.Utilities
                         int read = ds.Read(data, offset, size - offset);
                         if (read <= 0)
                         {
-                            break;
+                            data = null;
+                            return false;
                         }
                         offset += read;
                     }

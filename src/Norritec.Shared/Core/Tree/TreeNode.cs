@@ -83,8 +83,10 @@ namespace Norritec.Shared.Core.Tree {
 
 
         public bool AddChild(TreeNode<T> node) {
+            this.TreeMutex.WaitOne();
             bool result = this.AddChildByKey(keyIndex, node);
             if (result) { keyIndex++; }
+            this.TreeMutex.ReleaseMutex();
             return result;
         }
 

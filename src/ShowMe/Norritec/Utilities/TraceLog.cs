@@ -15,6 +15,7 @@ namespace Norritec.Shared.Utilities
         {
             OutControl = outControl;
             ControlType = typeof(T);
+            UiActivity = (outControl as View)?.Context as Activity;
         }
 
         public static void Write(Object value)
