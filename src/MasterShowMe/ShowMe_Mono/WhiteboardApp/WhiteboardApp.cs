@@ -1004,11 +1004,12 @@ namespace Norritec.WhiteboardApp
                     break;
                 case (short)Defines.PenMsg.PenRequestReject:     // The whiteboard is busy with other users.  The client requesting pen must wait.
                     UserIO.ShowPenRequest(2);
-                    project.ShowMessageOnPage(0,0, "Pen is available", 0);
+                    project.ShowMessageOnPage(0,0, "Pen is not available", 0);
                     this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
                     this.UserIO.ExecuteRedraw();
                     break;
                 case (short)Defines.PenMsg.ControlRejected:     //Server forcibly removed the client's ability to draw.  The client should stop drawing.
+                    session.HavePen = false;
                     UserIO.DisableTools();
                     UserIO.ShowPenRequest(1);
                     break;
