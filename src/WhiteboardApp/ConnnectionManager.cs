@@ -95,6 +95,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
                 Net.Close();
                 Net = null;
             }
+            stopQueueThread = true;
             return true;
         }
 
@@ -143,10 +144,11 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
         public void NetworkReceiveMessageHandler()
         {
             TraceLog.WriteLineThr(">");
-            while (Net.IsConnected)
+            NetProtocol net = Net;
+            while (net.IsConnected)
             {
                 // Blocking I/O:
-                DataBuffer message = SharedProtocol.ReadMessage(Net);
+                DataBuffer message = SharedProtocol.ReadMessage(net);
                 if (message == null)   // response indicating no more messages
                     break;
                 messageQueue.Add(message);
@@ -306,6 +308,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
 
             if (CheckCancel())
             {
+                this.Net.Close();
                 return sessionInfo;
             }
 
@@ -336,6 +339,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
 
             if (CheckCancel())
             {
+                this.Net.Close();
                 return sessionInfo;
             }
 
@@ -344,11 +348,13 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
 
             if (replyMsg == null)
             {
+                this.Net.Close();
                 LastError = String.Format("*****Organizer.CreateSession(): Failed to receive a new session key from the Manager in time.");
                 return sessionInfo;
             }
             if (CheckCancel())
             {
+                this.Net.Close();
                 return sessionInfo;
             }
 
@@ -396,6 +402,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
 
             if (CheckCancel())
             {
+                this.Net.Close();
                 return false;
             }
 
@@ -420,6 +427,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
 
             if (CheckCancel())
             {
+                this.Net.Close();
                 return false;
             }
 
@@ -550,6 +558,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
             if (CheckCancel())
             {
                 TraceLog.WriteLineThr("<Canceled.");
+                Net.Close();
                 return null;
             }
             if (!SendMessage(message)) // Send message.
@@ -563,6 +572,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
             if (CheckCancel())
             {
                 TraceLog.WriteLineThr("<Cancelled.");
+                Net.Close();
                 return null;
             }
 
@@ -579,6 +589,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
             if (CheckCancel())
             {
                 TraceLog.WriteLineThr("<Cancelled.");
+                Net.Close();
                 return null;
             }
 
@@ -618,6 +629,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
             LastError = null;
             OperationCanceled = false;
             this.ParticipantKey = participantKey;
+            this.ManagerUrl = managerUrl;
             if (Net == null)
             {
                 LastError = String.Format("*****Participant.JoinSession(): The network is null.");
