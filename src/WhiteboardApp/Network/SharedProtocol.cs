@@ -10,6 +10,7 @@ namespace Norritec.Shared.Network
     public static class SharedProtocol
     {
         private const int VersionTimeout = 15000; // ms
+        private const int MaxMessageLength = 64 * 1024 * 1024; // bytes: the largest message is a background picture's file
 
         public static bool SendDataWithHeader(NetProtocol net, DataBuffer message)
         {
@@ -21,7 +22,7 @@ namespace Norritec.Shared.Network
         }
 
         /// <summary>
-        /// Blocks until one whole message has arrived. Null when the channel is closed.
+        /// Blocks until one whole message has arrived. Null when the channel is closed or the header's length is bad.
         /// </summary>
         public static DataBuffer ReadMessage(NetProtocol net)
         {
@@ -47,7 +48,7 @@ namespace Norritec.Shared.Network
                 return null;
             }
             int length = new DataBuffer(header).DecodeInt32();
-            if (length < 0)
+            if (length < 0 || length > MaxMessageLength)
             {
                 return null;
             }
