@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.WebSockets;
 using System.Threading;
 using Bitmap = Android.Graphics.Bitmap;
 using Canvas = Android.Graphics.Canvas;
@@ -8,6 +9,7 @@ using Path = System.IO.Path;
 using Norritec.Shared.Graphics;
 using Norritec.Shared.Network;
 using Norritec.Shared.Pointer;
+using Norritec.VgmMessage;
 using Norritec.WhiteboardApp;
 using WhiteboardServer;
 using Xunit;
@@ -121,6 +123,33 @@ namespace Whiteboard.Tests
             WaitFor(() => !bob.PenAvailable, "Bob released the pen");
             alice.Disconnect_CloseSession();
             WaitFor(() => bob.ConnectionState == CustomerConnectionState.NotConnected, "the session ended for Bob");
+        }
+
+        [Fact]
+        public void TheServerTakingThePenAwayStopsDrawingAndAJoinedMemberReconnects()
+        {
+            using SessionServer server = StartServer();
+            string url = "localhost:" + server.Port;
+            WhiteboardApp alice = NewMember(new SessionUserIO()), bob = NewMember(new SessionUserIO());
+            alice.Connect_CreateSession("", "", "Alice", url, FreeSession);
+            Assert.True(alice.PenAvailable);
+            DataBuffer rejected = DataBuffer.CreateBuffer(4, (short)VgmMessageType.VgmPenControl, (short)Defines.PenMsg.ControlRejected);
+            rejected.Rewind();
+            alice.session.Vgm.NetworkReceiveMessages(rejected);   // as the message queue hands it on
+            Assert.False(alice.PenAvailable);
+
+            bob.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Bob", url);
+            Assert.True(bob.RecoverCustomerSession());
+            Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
+        }
+
+        [Fact]
+        public void AHeaderAnnouncingMoreThanAMessageHoldsReadsAsNoMessage()
+        {
+            // one WebSocket frame from the peer holding just a header: a length of int.MaxValue
+            MemoryStream stream = new MemoryStream(new byte[] { 0x82, 4, 0xFF, 0xFF, 0xFF, 0x7F });
+            NetProtocol net = new NetProtocol(WebSocket.CreateFromStream(stream, false, null, TimeSpan.Zero));
+            Assert.Null(SharedProtocol.ReadMessage(net, 5000));
         }
 
         [Fact]
