@@ -671,6 +671,10 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
                 TraceLog.WriteLineThr("<JoinSessionWorker() returned -1: Return = false.");
                 return false;
             }
+            // CloseSession stopped both message threads: the queue thread that runs this reconnect goes on, with a new receive thread
+            stopQueueThread = false;
+            networkReceiveThread = new Thread(NetworkReceiveMessageHandler);
+            networkReceiveThread.Start();
 
             TraceLog.WriteLineThr("<Return = true."); ;
             return true;

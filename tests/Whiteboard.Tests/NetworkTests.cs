@@ -132,15 +132,17 @@ namespace Whiteboard.Tests
             string url = "localhost:" + server.Port;
             WhiteboardApp alice = NewMember(new SessionUserIO()), bob = NewMember(new SessionUserIO());
             alice.Connect_CreateSession("", "", "Alice", url, FreeSession);
+            bob.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Bob", url);
+            Assert.True(bob.RecoverCustomerSession());
+            Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
+            Drag(alice, GraphicType.Line);
+            WaitFor(() => bob.HasDrawing(), "Alice's line on Bob's page after his reconnect");
+
             Assert.True(alice.PenAvailable);
             DataBuffer rejected = DataBuffer.CreateBuffer(4, (short)VgmMessageType.VgmPenControl, (short)Defines.PenMsg.ControlRejected);
             rejected.Rewind();
             alice.session.Vgm.NetworkReceiveMessages(rejected);   // as the message queue hands it on
             Assert.False(alice.PenAvailable);
-
-            bob.Connect_JoinSession(alice.UserReadableParticipantKey(alice.sessInfo.ParticipantKey), "Bob", url);
-            Assert.True(bob.RecoverCustomerSession());
-            Assert.Equal(CustomerConnectionState.Connected, bob.ConnectionState);
         }
 
         [Fact]
