@@ -152,6 +152,14 @@ namespace Whiteboard.Tests
         }
 
         [Fact]
+        public void CentreOfAShapeDrawnRightToLeft()
+        {
+            Point centre = new Rectangle(300, 100, 100, 200).Center();
+            Assert.Equal(200f, centre.X);
+            Assert.Equal(150f, centre.Y);
+        }
+
+        [Fact]
         public void FreehandLineDrawnBeforeTheSessionReachesWhoJoinsIt()
         {
             app.ChangeTool(GraphicType.MultiLine);

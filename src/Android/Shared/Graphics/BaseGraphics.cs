@@ -114,7 +114,7 @@ namespace Norritec.Shared.Graphics
 
         public Point Center()
         {
-            return new Point((X + Width / 2), Y + (Height / 2));
+            return new Point((X + X2) / 2, (Y + Y2) / 2);
         }
         #endregion
 

@@ -14,7 +14,7 @@ namespace Norritec.Shared.Graphics
             Android.Graphics.Canvas canvas = (Android.Graphics.Canvas)context;
             Paint p = mbGraphics.platfromGraphics.fgPaint;
             mbGraphics.SetPaintAttributes(p, this);
-            float middle = X + Width/2;
+            float middle = (X + X2)/2;
             canvas.DrawLine(mbGraphics.ToCanvasX(middle), mbGraphics.ToCanvasY(Y), mbGraphics.ToCanvasX(X2), mbGraphics.ToCanvasY(Y2), p);
             canvas.DrawLine(mbGraphics.ToCanvasX(X2), mbGraphics.ToCanvasY(Y2), mbGraphics.ToCanvasX(X), mbGraphics.ToCanvasY(Y2), p);
             canvas.DrawLine(mbGraphics.ToCanvasX(X), mbGraphics.ToCanvasY(Y2), mbGraphics.ToCanvasX(middle), mbGraphics.ToCanvasY(Y), p);
