@@ -160,6 +160,17 @@ namespace Whiteboard.Tests
         }
 
         [Fact]
+        public void ASideDraggedPastTheOtherMovesWhereItIsGrabbed()
+        {
+            app.ChangeTool(GraphicType.Rectangle);
+            Drag(300, 200, 500, 400);
+            Pointer(PointerActions.SingleTap, 400, 300);
+            Drag(500, 300, 200, 300);   // the right side past the left one
+            Drag(200, 300, 150, 300);   // the side now on the left, further left
+            Assert.True(BluePixels(Render(), 145, 0, 155, Height) > 50);
+        }
+
+        [Fact]
         public void FreehandLineDrawnBeforeTheSessionReachesWhoJoinsIt()
         {
             app.ChangeTool(GraphicType.MultiLine);

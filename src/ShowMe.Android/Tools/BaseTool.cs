@@ -310,7 +310,7 @@ namespace Norritec.Shared.Graphics.Tools
 
         private void HandleCentre(HandleType handle, out float x, out float y)
         {
-            float l = CanvasLeft, t = CanvasTop, r = CanvasRight, b = CanvasBottom;
+            float l = mbGraphics.ToCanvasX(graphic.X), t = mbGraphics.ToCanvasY(graphic.Y), r = mbGraphics.ToCanvasX(graphic.X2), b = mbGraphics.ToCanvasY(graphic.Y2);
             x = handle == HandleType.UpAndLeft || handle == HandleType.LeftAndMiddle || handle == HandleType.DownAndLeft ? l
                 : handle == HandleType.UpAndRight || handle == HandleType.RightAndMiddle || handle == HandleType.DownAndRight ? r : (l + r) / 2;
             y = handle == HandleType.UpAndLeft || handle == HandleType.UpAndMiddle || handle == HandleType.UpAndRight ? t

@@ -144,7 +144,7 @@ namespace Norritec.Shared.Graphics
 
         public virtual bool Contains(float x, float y)
         {
-            return (x >= X && y >= Y && x <= X2 && y <= Y2);
+            return (x >= Math.Min(X, X2) && y >= Math.Min(Y, Y2) && x <= Math.Max(X, X2) && y <= Math.Max(Y, Y2));
         }
         #endregion Geo
 
