@@ -171,6 +171,22 @@ namespace Whiteboard.Tests
         }
 
         [Fact]
+        public void LoadedPathFollowsAZoom()
+        {
+            JObject project = ProjectJson(Save());
+            project["Pages"][0]["Content"]["Graphics"] = JArray.Parse("[{'Path':{'StrokeWidth':'3','StrokeColor':'4278190335','Value':'M -1000 0 L 1000 0'}}]");
+            MemoryStream file = new MemoryStream();
+            using (ZipArchive archive = new ZipArchive(file, ZipArchiveMode.Create, true))
+            using (StreamWriter writer = new StreamWriter(archive.CreateEntry("project.json").Open()))
+                writer.Write(project.ToString());
+            Assert.True(app.Load(new MemoryStream(file.ToArray())));
+            int before = BluePixels(Render(), 0, 0, Width, Height);
+
+            app.PointerEvents(this, new PointerEventsArg(PointerActions.Scale, 2f));
+            Assert.True(BluePixels(Render(), 0, 0, Width, Height) > before * 3 / 2);
+        }
+
+        [Fact]
         public void FreehandLineDrawnBeforeTheSessionReachesWhoJoinsIt()
         {
             app.ChangeTool(GraphicType.MultiLine);

@@ -11,6 +11,7 @@ namespace Norritec.Shared.Graphics
     class Path : BaseGraphics
     {
         private Android.Graphics.Path androidPath;
+        private (float, float, float) androidPathView;  // canvas position of the page origin and scale androidPath was built for
         public new const string objType = "Path";
 
         public override void Draw(object context, MBGraphics mbGraphics)
@@ -19,8 +20,10 @@ namespace Norritec.Shared.Graphics
             Paint p = mbGraphics.platfromGraphics.fgPaint;
             mbGraphics.SetPaintAttributes(p, this);
 
-            if (androidPath == null)
+            var view = (mbGraphics.ToCanvasX(0), mbGraphics.ToCanvasY(0), mbGraphics.CurrentScale());
+            if (androidPath == null || view != androidPathView)
                 Parse(PropGetAsString(PropS_Value), mbGraphics);
+            androidPathView = view;
             if (androidPath != null)
                 canvas.DrawPath(androidPath, p);
         }
