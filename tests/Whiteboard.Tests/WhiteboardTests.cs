@@ -7,6 +7,7 @@ using System.Threading;
 using Android.Graphics;
 using Newtonsoft.Json.Linq;
 using Norritec.Shared.Graphics;
+using Norritec.Shared.Network;
 using Norritec.Shared.Pointer;
 using Norritec.WhiteboardApp;
 using WhiteboardServer;
@@ -87,6 +88,17 @@ namespace Whiteboard.Tests
             for (int i = 2; i < xy.Length; i += 2)
                 Pointer(PointerActions.Move, xy[i], xy[i + 1]);
             Pointer(PointerActions.Up, xy[xy.Length - 2], xy[xy.Length - 1]);
+        }
+
+        // A freehand line message as another device sends it: corners, colour, width and key.
+        private void Receive(GraphicType type, float x1, float y1, float x2, float y2, uint key = 0)
+        {
+            DataBuffer db = new DataBuffer(64);
+            db.EncodeInt16((short)type);
+            db.EncodeUInt8(1); db.EncodeFloat(x1); db.EncodeUInt8(2); db.EncodeFloat(y1);
+            db.EncodeUInt8(3); db.EncodeFloat(x2); db.EncodeUInt8(4); db.EncodeFloat(y2);
+            db.EncodeUInt8(7); db.EncodeUInt32(0xFF0000FF); db.EncodeUInt8(6); db.EncodeInt32(3); db.EncodeUInt8(5); db.EncodeUInt32(key);
+            app.ReceiveGraphicObject(new DataBuffer(db.ToArray()));
         }
 
         private byte[] Save()
@@ -184,6 +196,19 @@ namespace Whiteboard.Tests
 
             app.PointerEvents(this, new PointerEventsArg(PointerActions.Scale, 2f));
             Assert.True(BluePixels(Render(), 0, 0, Width, Height) > before * 3 / 2);
+        }
+
+        [Fact]
+        public void RemoteFreehandLineIsBuiltFromItsOwnSegmentsOnly()
+        {
+            Receive(GraphicType.MultiLine0, 100, 100, 200, 200, 7);   // an end whose start was never received
+            Assert.False(app.HasDrawing());
+
+            Receive(GraphicType.MultiLine1, 1000, 1000, 1100, 1100);
+            app.ReceiveGraphicObject(new DataBuffer(BitConverter.GetBytes((short)GraphicType.MultiLineClear)));
+            Receive(GraphicType.MultiLine1, 2000, 2000, 2100, 2100);
+            Receive(GraphicType.MultiLine0, 2100, 2100, 2100, 2100, 8);
+            Assert.Equal(2000f, (float)ProjectJson(Save())["Pages"][0]["Content"]["Graphics"][0]["FreehandLine"]["X1"]);
         }
 
         [Fact]

@@ -245,6 +245,8 @@ namespace Norritec.Shared.Graphics.Tools
                     {
                         if (!DecodeReceviedPropertiesMessage(graphicObjectData))
                             return true;    // There was no info, nothing to do.
+                        if (!PathStarted)
+                            return true;    // No segment of this path was received, nothing to add.
                         x1 = receivedData.x1;
                         y1 = receivedData.y1;
                         x2 = receivedData.x2;
@@ -315,6 +317,7 @@ namespace Norritec.Shared.Graphics.Tools
                     {
                         currentPoints.Clear();
                         rect.Clear();
+                        PathStarted = false;
 
                         if (data != null)
                             data.Clear();
