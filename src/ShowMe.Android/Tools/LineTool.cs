@@ -242,8 +242,8 @@ namespace Norritec.Shared.Graphics.Tools
             var lineDistance = (float)Math.Sqrt(Math.Pow(x2Scaled - x1Scaled, 2) + Math.Pow(y2Scaled - y1Scaled, 2));
 
             // The ratio of X and Y pixels required to get the point a set distance from target
-            delXCanvas = Math.Abs(x2Scaled - x1Scaled) * handleMarginPixels / lineDistance;
-            delYCanvas = Math.Abs(y2Scaled - y1Scaled) * handleMarginPixels / lineDistance;
+            delXCanvas = lineDistance == 0 ? handleMarginPixels : Math.Abs(x2Scaled - x1Scaled) * handleMarginPixels / lineDistance;
+            delYCanvas = lineDistance == 0 ? 0 : Math.Abs(y2Scaled - y1Scaled) * handleMarginPixels / lineDistance;
 
             float deleteIconScale = 3.3f;
 

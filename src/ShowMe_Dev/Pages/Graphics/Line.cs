@@ -124,7 +124,7 @@ namespace Norritec.Shared.Graphics
                 {
                     length = (float)Math.Sqrt(Math.Pow((X - X2), 2) + Math.Pow((Y - Y2), 2));
                 }
-                return Math.Abs((Y2 - Y) * x - (X2 - X) * y + X2 * Y - Y2 * X) / length < 75f;
+                return length == 0 || Math.Abs((Y2 - Y) * x - (X2 - X) * y + X2 * Y - Y2 * X) / length < 75f;
             }
             return false;
         }
