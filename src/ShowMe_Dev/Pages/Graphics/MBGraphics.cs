@@ -104,8 +104,8 @@ namespace Norritec.Shared.Graphics
         public void GetTextBounds(Object context, string text, int fontSize, out float width, out float height)
         {
             using (Android.Graphics.Rect r = new Android.Graphics.Rect())
+            using (Android.Graphics.Paint p = new Android.Graphics.Paint())
             {
-                Android.Graphics.Paint p = new Android.Graphics.Paint();
                 p.TextSize = fontSize * DisplayScaleFactor;
                 p.GetTextBounds(text, 0, text.Length, r);
                 width = r.Width();
