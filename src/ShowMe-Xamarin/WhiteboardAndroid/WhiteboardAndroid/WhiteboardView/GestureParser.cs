@@ -229,8 +229,7 @@ namespace WhiteboardAndroid.WhiteboardView
                         break;
                 }
 
-                if (e.Event == GestureEvents.PointerScroll ||
-                    e.Event == GestureEvents.Fling ||
+                if (e.Event == GestureEvents.Fling ||
                     e.Event == GestureEvents.ShowPress ||
                     e.Event == GestureEvents.PointerUp ||
                     e.Event == GestureEvents.SingleTap)
