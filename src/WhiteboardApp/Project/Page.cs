@@ -487,7 +487,7 @@ namespace Norritec.WhiteboardApp.Project
                     return false;
                 }
 
-                this.TransmitGraphicData(GraphicType.Select, (byte)5, (uint)0);
+                this.TransmitGraphicData(GraphicType.Select, (byte)5, this.editTool.GetEditObjectKey());
             }
 
             return true;
