@@ -156,7 +156,8 @@ namespace Norritec.WhiteboardApp.Project
         {
             using (var jsonEntry = archive.CreateEntry(InternalJSONProjectFile).Open())
             {
-                ExportJson(jsonEntry);
+                if (ExportJson(jsonEntry) != true)
+                    return false;
             }
 
             pagelist.ExportBinary(archive);
@@ -166,29 +167,31 @@ namespace Norritec.WhiteboardApp.Project
         {
             using (var jsonEntry = archive.GetEntry(InternalJSONProjectFile).Open())
             {
-                ImportJson(jsonEntry);
+                if (ImportJson(jsonEntry) != true)
+                    return false;
             }
 
             pagelist.ImportBinary(archive);
             return true;
         }
 
-        public void ExportJson(Stream stream) {
+        public bool ExportJson(Stream stream) {
 
             var top = new JObject();
             top.Add(defMBprojInternal, JSONmbProjVers);   // must be first property of the project file for easier detection
             if (pagelist.ExportJson(top) != true) {
                 TraceLog.WriteLineThr("*****Error: PageList.ExportJson() returned false.");
-                return;
+                return false;
             }
             using (JsonTextWriter writer = new JsonTextWriter(new StreamWriter(stream)))
             {
                 top.WriteTo(writer);
             }
             TraceLog.WriteLine(top.ToString());
+            return true;
         }
 
-        public void ImportJson(Stream stream) {
+        public bool ImportJson(Stream stream) {
             var top = new JObject();
             using (JsonTextReader reader = new JsonTextReader(new StreamReader(stream)))
             {
@@ -196,12 +199,13 @@ namespace Norritec.WhiteboardApp.Project
             }
 
             if (string.IsNullOrEmpty((string)top[defMBprojInternal]))
-                return;
+                return false;
 
             if (pagelist.ImportJson(top) != true) {
                 TraceLog.WriteLineThr("*****Error: PageList.ImportJson() returned false.");
-                return;
+                return false;
             }
+            return true;
         }
 
         private const string  defMBprojInternal = "Norritec.Whiteboard";
