@@ -565,6 +565,7 @@ namespace WhiteboardAndroid.WhiteboardView
                         return;
                     }
 
+                    using (inputStream)
                     using (var ms = new MemoryStream())
                     {
                         inputStream.CopyTo(ms);
@@ -665,6 +666,7 @@ namespace WhiteboardAndroid.WhiteboardView
                 catch (System.Exception e)
                 {
                     TraceLog.WriteLineThr("Exception in loading file: " + e.Message);
+                    inputStream.Close();
                     whiteboard.NewProject();
                     whiteboard.ShowMessageOnPage("Can not open file. Check permissions for this app, and make sure it's a Norritec Whiteboard file");
                 }
