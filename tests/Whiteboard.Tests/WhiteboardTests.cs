@@ -201,6 +201,7 @@ namespace Whiteboard.Tests
         [Fact]
         public void RemoteFreehandLineIsBuiltFromItsOwnSegmentsOnly()
         {
+            app.ChangeTool(GraphicType.MultiLine);   // a local line drawn after the received ones takes a key of its own
             Receive(GraphicType.MultiLine0, 100, 100, 200, 200, 7);   // an end whose start was never received
             Assert.False(app.HasDrawing());
 
@@ -209,6 +210,9 @@ namespace Whiteboard.Tests
             Receive(GraphicType.MultiLine1, 2000, 2000, 2100, 2100);
             Receive(GraphicType.MultiLine0, 2100, 2100, 2100, 2100, 8);
             Assert.Equal(2000f, (float)ProjectJson(Save())["Pages"][0]["Content"]["Graphics"][0]["FreehandLine"]["X1"]);
+
+            Drag(100, 100, 200, 150, 300, 200);
+            Assert.Equal(2, ProjectJson(Save())["Pages"][0]["Content"]["Graphics"].Count());
         }
 
         [Fact]

@@ -508,9 +508,9 @@ namespace Norritec.WhiteboardApp.Project
 
             uint key = this.graphicsContainer.AddChildByKey(e.Key, e.BaseGraphicsToEmit);
 
-            if (this.drawTool != null)
+            if (sender is BaseTool)
             {
-                this.drawTool.SetKey(key);
+                ((BaseTool)sender).SetKey(key);
             }
         }
 
