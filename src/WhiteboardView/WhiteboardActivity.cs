@@ -658,7 +658,8 @@ namespace WhiteboardAndroid.WhiteboardView
 
                 try
                 {
-                    whiteboard.Load(inputStream);
+                    if (!whiteboard.Load(inputStream))
+                        throw new System.IO.InvalidDataException("no whiteboard project in the file");
                     this.DisplayMessageDialog("File loaded");
                     inputStream.Close();
 

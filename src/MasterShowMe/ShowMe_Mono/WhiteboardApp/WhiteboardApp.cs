@@ -174,15 +174,16 @@ namespace Norritec.WhiteboardApp
         public bool Load(Stream stream)
         {
             NewProject();
+            bool loaded;
             using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Read))
             {
-                project.LoadProject(archive);
+                loaded = project.LoadProject(archive);
             }
 
             UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
             UserIO.RedrawLayer(DisplayLayer.Background);
             UserIO.ExecuteRedraw();
-            return true;
+            return loaded;
         }
 
         /// <summary>
