@@ -7,19 +7,19 @@ using Norritec.Shared.Graphics.Tools;
 namespace Norritec.Shared.Graphics {
     public class NWProperties {
 
-        public const byte X1 = (byte)1;
-        public const byte Y1 = (byte)2;
-        public const byte X2 = (byte)3;
-        public const byte Y2 = (byte)4;
-        public const byte Key = (byte)5;
-        public const byte StrokeWidth = (byte)6;
-        public const byte StrokeColor = (byte)7;
-        public const byte Font = (byte)8;
-        public const byte FontSize = (byte)9;
-        public const byte Value = (byte)10;
-        public const byte ByteArray = (byte)11;
-        public const byte Rotation = (byte)12;
-        public const byte Style = (byte)13;
+        public const byte X1 = 1;
+        public const byte Y1 = 2;
+        public const byte X2 = 3;
+        public const byte Y2 = 4;
+        public const byte Key = 5;
+        public const byte StrokeWidth = 6;
+        public const byte StrokeColor = 7;
+        public const byte Font = 8;
+        public const byte FontSize = 9;
+        public const byte Value = 10;
+        public const byte ByteArray = 11;
+        public const byte Rotation = 12;
+        public const byte Style = 13;
 
 
 
