@@ -285,31 +285,31 @@ namespace Norritec.Shared.Graphics
                     byte propType = (byte)properties[i];
                     switch (propType)
                     {
-                        case 1:
+                        case NWProperties.X1:
                             X = (float)properties[i + 1];
                             continue;
-                        case 2:
+                        case NWProperties.Y1:
                             Y = (float)properties[i + 1];
                             continue;
-                        case 3:
+                        case NWProperties.X2:
                             X2 = (float)properties[i + 1];
                             continue;
-                        case 4:
+                        case NWProperties.Y2:
                             Y2 = (float)properties[i + 1];
                             continue;
-                        case 7:
+                        case NWProperties.StrokeColor:
                             StrokeColor = (uint)properties[i + 1];
                             continue;
-                        case 6:
+                        case NWProperties.StrokeWidth:
                             StrokeWidth = (int)properties[i + 1];
                             continue;
-                        case 10:
+                        case NWProperties.Value:
                             PropAdd(PropS_Value, (string)properties[i + 1]);
                             continue;
-                        case 9:
+                        case NWProperties.FontSize:
                             FontSize = (int)properties[i + 1];
                             continue;
-                        case 12:
+                        case NWProperties.Rotation:
                             Rotation = (float)properties[i + 1];
                             continue;
 

@@ -155,7 +155,7 @@ namespace Norritec.Shared.Graphics.Tools
             {
                 float left = Math.Min(x1, x2), top = Math.Min(y1, y2), right = Math.Max(x1, x2), bottom = Math.Max(y1, y2);
                 x1 = left; y1 = top; x2 = right; y2 = bottom;
-                AddGraphicsToPage((byte)1, x1, (byte)2, y1, (byte)3, x2, (byte)4, y2, (byte)7, mbGraphics.StrokeColor, (byte)6, mbGraphics.StrokeWidth);
+                AddGraphicsToPage(NWProperties.X1, x1, NWProperties.Y1, y1, NWProperties.X2, x2, NWProperties.Y2, y2, NWProperties.StrokeColor, mbGraphics.StrokeColor, NWProperties.StrokeWidth, mbGraphics.StrokeWidth);
                 TransmitCommmonGraphicData(ReceivedKey);
                 ReceivedKey = 0;
                 added = true;
@@ -389,7 +389,7 @@ namespace Norritec.Shared.Graphics.Tools
         {
             uint color = graphic != null ? graphic.StrokeColor : mbGraphics.StrokeColor;
             int width = graphic != null ? graphic.StrokeWidth : mbGraphics.StrokeWidth;
-            TransmitGraphicData(NWProperties.MapGraphicsType(this), (byte)1, x1, (byte)2, y1, (byte)3, x2, (byte)4, y2, (byte)7, color, (byte)6, width, (byte)5, key);
+            TransmitGraphicData(NWProperties.MapGraphicsType(this), NWProperties.X1, x1, NWProperties.Y1, y1, NWProperties.X2, x2, NWProperties.Y2, y2, NWProperties.StrokeColor, color, NWProperties.StrokeWidth, width, NWProperties.Key, key);
         }
 
         protected void AddGraphicsToPage(params object[] properties)
@@ -463,7 +463,7 @@ namespace Norritec.Shared.Graphics.Tools
                 session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
                 return true;
             }
-            AddGraphicsToPage((byte)1, x1, (byte)2, y1, (byte)3, x2, (byte)4, y2, (byte)7, receivedData.StrokeColor, (byte)6, receivedData.StrokeWidth);
+            AddGraphicsToPage(NWProperties.X1, x1, NWProperties.Y1, y1, NWProperties.X2, x2, NWProperties.Y2, y2, NWProperties.StrokeColor, receivedData.StrokeColor, NWProperties.StrokeWidth, receivedData.StrokeWidth);
             Clear();
             session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
             return false;

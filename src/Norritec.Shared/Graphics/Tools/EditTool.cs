@@ -58,7 +58,7 @@ namespace Norritec.Shared.Graphics.Tools
             tool.TransmitGraphicDataCB += editToolHandler;
             tool.BeginEdit(remote, selected);
             if (!remote)
-                TransmitGraphicData(GraphicType.Select, (byte)5, selected.Key);
+                TransmitGraphicData(GraphicType.Select, NWProperties.Key, selected.Key);
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace Norritec.Shared.Graphics.Tools
             {
                 graphic.DeselectObject();
                 if (transmit && !remoteEditMode)
-                    TransmitGraphicData(GraphicType.Select, (byte)5, 0u);
+                    TransmitGraphicData(GraphicType.Select, NWProperties.Key, 0u);
                 tool.TransmitGraphicDataCB -= editToolHandler;
             }
             graphic = null;

@@ -123,7 +123,7 @@ namespace Norritec.Shared.Graphics.Tools
             x2 = e.x;
             y2 = e.y;
 
-            TransmitGraphicData(GraphicType.MultiLine1, new object[] { (byte)1, segment.x1, (byte)2, segment.y1, (byte)3, segment.x2, (byte)4, segment.y2, (byte)7, mbGraphics.StrokeColor, (byte)6, segment.stroke, (byte)5, 0u });
+            TransmitGraphicData(GraphicType.MultiLine1, new object[] { NWProperties.X1, segment.x1, NWProperties.Y1, segment.y1, NWProperties.X2, segment.x2, NWProperties.Y2, segment.y2, NWProperties.StrokeColor, mbGraphics.StrokeColor, NWProperties.StrokeWidth, segment.stroke, NWProperties.Key, 0u });
 
             x1 = x2;
             y1 = y2;
@@ -142,7 +142,7 @@ namespace Norritec.Shared.Graphics.Tools
                 // Don't allow a complete empty file.
                 if (rect.Height > session.ToPagePoint(MinSize) || rect.Width > session.ToPagePoint(MinSize))
                 {
-                    AddGraphicsToPage(new object[] { (byte)1, rect.X1, (byte)2, rect.Y1, (byte)3, rect.X2, (byte)4, rect.Y2, (byte)10, data.ToString(), (byte)7, mbGraphics.StrokeColor, (byte)6, mbGraphics.StrokeWidth, });
+                    AddGraphicsToPage(new object[] { NWProperties.X1, rect.X1, NWProperties.Y1, rect.Y1, NWProperties.X2, rect.X2, NWProperties.Y2, rect.Y2, NWProperties.Value, data.ToString(), NWProperties.StrokeColor, mbGraphics.StrokeColor, NWProperties.StrokeWidth, mbGraphics.StrokeWidth, });
 
                     x2 = e.x;
                     y2 = e.y;
@@ -151,7 +151,7 @@ namespace Norritec.Shared.Graphics.Tools
                     // FreehandLineTool only needs to know about two coordinates to determine
                     // the start of a gesture/dot.
                     TransmitGraphicData(GraphicType.MultiLine0,
-                        new object[] { (byte)1, x1, (byte)2, y1, (byte)3, x2, (byte)4, y2, (byte)7, mbGraphics.StrokeColor, (byte)6, mbGraphics.StrokeWidth, (byte)5, ReceivedKey });
+                        new object[] { NWProperties.X1, x1, NWProperties.Y1, y1, NWProperties.X2, x2, NWProperties.Y2, y2, NWProperties.StrokeColor, mbGraphics.StrokeColor, NWProperties.StrokeWidth, mbGraphics.StrokeWidth, NWProperties.Key, ReceivedKey });
                     ReceivedKey = 0;
                     success = true;
                 }
@@ -235,7 +235,7 @@ namespace Norritec.Shared.Graphics.Tools
                                 throw new System.ArgumentException("ReceivedKey: The received key value is 0, which is not allowed.");
                         }
 
-                        AddGraphicsToPage(new object[] { (byte)1, receivedData.x1, (byte)2, receivedData.y1, (byte)3, receivedData.x2, (byte)4, receivedData.y2, (byte)10, path, (byte)7, receivedData.StrokeColor, (byte)6, receivedData.StrokeWidth, });
+                        AddGraphicsToPage(new object[] { NWProperties.X1, receivedData.x1, NWProperties.Y1, receivedData.y1, NWProperties.X2, receivedData.x2, NWProperties.Y2, receivedData.y2, NWProperties.Value, path, NWProperties.StrokeColor, receivedData.StrokeColor, NWProperties.StrokeWidth, receivedData.StrokeWidth, });
                         break;
                     }
             //
@@ -263,7 +263,7 @@ namespace Norritec.Shared.Graphics.Tools
                                 throw new System.ArgumentException("ReceivedKey: The received key value is 0, which is not allowed.");
                         }
 
-                        AddGraphicsToPage(new object[] { (byte)1, rect.X1, (byte)2, rect.Y1, (byte)3, rect.X2, (byte)4, rect.Y2, (byte)10, data.ToString(), (byte)7, receivedData.StrokeColor, (byte)6, receivedData.StrokeWidth, });
+                        AddGraphicsToPage(new object[] { NWProperties.X1, rect.X1, NWProperties.Y1, rect.Y1, NWProperties.X2, rect.X2, NWProperties.Y2, rect.Y2, NWProperties.Value, data.ToString(), NWProperties.StrokeColor, receivedData.StrokeColor, NWProperties.StrokeWidth, receivedData.StrokeWidth, });
 
                         currentPoints.Clear();
                         PathStarted = false;

@@ -92,13 +92,13 @@ namespace Norritec.Shared.Graphics.Tools
 
             // Send this new point to the other side
             this.TransmitGraphicData(GraphicType.MultiLine1,
-                (byte)1, newPoint.x1,
-                (byte)2, newPoint.y1,
-                (byte)3, newPoint.x2,
-                (byte)4, newPoint.y2,
-                (byte)7, mbGraphics.StrokeColor,
-                (byte)6, newPoint.stroke,
-                (byte)5, 0u); // Indicates no key - i.e. not an exisiting receipt.
+                NWProperties.X1, newPoint.x1,
+                NWProperties.Y1, newPoint.y1,
+                NWProperties.X2, newPoint.x2,
+                NWProperties.Y2, newPoint.y2,
+                NWProperties.StrokeColor, mbGraphics.StrokeColor,
+                NWProperties.StrokeWidth, newPoint.stroke,
+                NWProperties.Key, 0u); // Indicates no key - i.e. not an exisiting receipt.
 
             // Convert x2 and y2 to x1 and y1 for the next time
             this.x1 = this.x2;  this.y1 = this.y2;
@@ -159,7 +159,7 @@ namespace Norritec.Shared.Graphics.Tools
                     {
                         this.AddGraphicsToPage(graphicAdded);
                         TransmitGraphicData(GraphicType.MultiLineClear);
-                        TransmitGraphicData(NWProperties.MapGraphicsType(graphicAdded), (byte)1, graphicAdded.X, (byte)2, graphicAdded.Y, (byte)3, graphicAdded.X2, (byte)4, graphicAdded.Y2, (byte)7, this.mbGraphics.StrokeColor, (byte)6, this.mbGraphics.StrokeWidth, (byte)5, this.ReceivedKey);
+                        TransmitGraphicData(NWProperties.MapGraphicsType(graphicAdded), NWProperties.X1, graphicAdded.X, NWProperties.Y1, graphicAdded.Y, NWProperties.X2, graphicAdded.X2, NWProperties.Y2, graphicAdded.Y2, NWProperties.StrokeColor, this.mbGraphics.StrokeColor, NWProperties.StrokeWidth, this.mbGraphics.StrokeWidth, NWProperties.Key, this.ReceivedKey);
                     }
                     this.ReceivedKey = 0;
 

@@ -78,7 +78,7 @@ namespace Norritec.Shared.Graphics.Tools
             if (Math.Abs(this.x1 - this.x2) > session.ToPagePoint(MinSize) || Math.Abs(this.y1 - this.y2) > session.ToPagePoint(MinSize))
             {
                 // Note: by creating a Graphics object this also adds it to the ServerList of Graphics and assigns a local key
-                AddGraphicsToPage((byte)1, this.x1, (byte)2, this.y1, (byte)3, this.x2, (byte)4, this.y2, (byte)7, this.mbGraphics.StrokeColor, (byte)6, this.mbGraphics.StrokeWidth);
+                AddGraphicsToPage(NWProperties.X1, this.x1, NWProperties.Y1, this.y1, NWProperties.X2, this.x2, NWProperties.Y2, this.y2, NWProperties.StrokeColor, this.mbGraphics.StrokeColor, NWProperties.StrokeWidth, this.mbGraphics.StrokeWidth);
                 this.TransmitCommmonGraphicData( this.ReceivedKey);
 
                 this.ReceivedKey = 0;

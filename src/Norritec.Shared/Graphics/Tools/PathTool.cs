@@ -100,13 +100,13 @@ namespace Norritec.Shared.Graphics.Tools
                 {
 
                     // Note: by creating a Graphics object this also adds it to the ServerList of Graphics and assigns a local key
-                    AddGraphicsToPage((byte)1, this.rect.X1,
-                        (byte)2, this.rect.Y1,
-                        (byte)3, this.rect.X2,
-                        (byte)4, this.rect.Y2,
-                        (byte)10, this.data.ToString(),
-                        (byte)7, this.mbGraphics.StrokeColor,
-                        (byte)6, this.mbGraphics.StrokeWidth);
+                    AddGraphicsToPage(NWProperties.X1, this.rect.X1,
+                        NWProperties.Y1, this.rect.Y1,
+                        NWProperties.X2, this.rect.X2,
+                        NWProperties.Y2, this.rect.Y2,
+                        NWProperties.Value, this.data.ToString(),
+                        NWProperties.StrokeColor, this.mbGraphics.StrokeColor,
+                        NWProperties.StrokeWidth, this.mbGraphics.StrokeWidth);
 
                     this.x2 = e.x; this.y2 = e.y;
 
@@ -195,13 +195,13 @@ namespace Norritec.Shared.Graphics.Tools
                         throw new ArgumentException("ReceivedKey: The received key value is 0, which is not allowed.");
                     }
 
-                    AddGraphicsToPage((byte)1, this.rect.X1,
-                               (byte)2, this.rect.Y1,
-                               (byte)3, this.rect.X2,
-                               (byte)4, this.rect.Y2,
-                               (byte)10, this.data.ToString(),
-                               (byte)7, this.receivedData.StrokeColor,
-                               (byte)6, this.receivedData.StrokeWidth);
+                    AddGraphicsToPage(NWProperties.X1, this.rect.X1,
+                               NWProperties.Y1, this.rect.Y1,
+                               NWProperties.X2, this.rect.X2,
+                               NWProperties.Y2, this.rect.Y2,
+                               NWProperties.Value, this.data.ToString(),
+                               NWProperties.StrokeColor, this.receivedData.StrokeColor,
+                               NWProperties.StrokeWidth, this.receivedData.StrokeWidth);
                     this.currentPoints.Clear();
 
                     this.PathStarted = false;

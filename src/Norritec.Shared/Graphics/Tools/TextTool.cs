@@ -78,30 +78,30 @@ namespace Norritec.Shared.Graphics.Tools
 
                 // Send updated object
                 this.TransmitGraphicData(GraphicType.Text,
-                    (byte)1, this.x1,
-                    (byte)2, this.y1,
-                    (byte)7, this.mbGraphics.StrokeColor,
-                    (byte)10, text,
-                    (byte)9, fontSize,
-                    (byte)5, this.graphic.Key);
+                    NWProperties.X1, this.x1,
+                    NWProperties.Y1, this.y1,
+                    NWProperties.StrokeColor, this.mbGraphics.StrokeColor,
+                    NWProperties.Value, text,
+                    NWProperties.FontSize, fontSize,
+                    NWProperties.Key, this.graphic.Key);
             }
             else
             {
                 // New object
-                AddGraphicsToPage((byte)1, this.x1,
-                    (byte)2, this.y1,
-                    (byte)10, text,
-                    (byte)9, fontSize,
-                    (byte)7, this.mbGraphics.StrokeColor,
-                    (byte)6, this.mbGraphics.StrokeWidth);
+                AddGraphicsToPage(NWProperties.X1, this.x1,
+                    NWProperties.Y1, this.y1,
+                    NWProperties.Value, text,
+                    NWProperties.FontSize, fontSize,
+                    NWProperties.StrokeColor, this.mbGraphics.StrokeColor,
+                    NWProperties.StrokeWidth, this.mbGraphics.StrokeWidth);
 
                 this.TransmitGraphicData(GraphicType.Text,
-                    (byte)1, this.x1,
-                    (byte)2, this.y1,
-                    (byte)7, this.mbGraphics.StrokeColor,
-                    (byte)10, text,
-                    (byte)9, fontSize,
-                    (byte)5, this.ReceivedKey);
+                    NWProperties.X1, this.x1,
+                    NWProperties.Y1, this.y1,
+                    NWProperties.StrokeColor, this.mbGraphics.StrokeColor,
+                    NWProperties.Value, text,
+                    NWProperties.FontSize, fontSize,
+                    NWProperties.Key, this.ReceivedKey);
 
                 this.ReceivedKey = 0;
                
@@ -137,12 +137,12 @@ namespace Norritec.Shared.Graphics.Tools
             if (this.receivedData.Key != 0)
             {
                 // Graphic is new
-                this.AddGraphicsToPage((byte)1, this.receivedData.x1,
-                               (byte)2, this.receivedData.y1,
-                               (byte)7, this.receivedData.StrokeColor,
-                               (byte)12, this.receivedData.Rotation,
-                               (byte)9, this.receivedData.FontSize,
-                               (byte)10, this.receivedData.Value);
+                this.AddGraphicsToPage(NWProperties.X1, this.receivedData.x1,
+                               NWProperties.Y1, this.receivedData.y1,
+                               NWProperties.StrokeColor, this.receivedData.StrokeColor,
+                               NWProperties.Rotation, this.receivedData.Rotation,
+                               NWProperties.FontSize, this.receivedData.FontSize,
+                               NWProperties.Value, this.receivedData.Value);
 
                 this.Clear();
 

@@ -33,7 +33,7 @@ namespace Norritec.Shared.Graphics.Tools
             float bottom = message.DecodeFloat(ByteOrder.LittleEndian);
 
             session.SetPresenterViewport(right - left, bottom - top, (left + right) / 2, (top + bottom) / 2);
-            AddGraphicsToPage((byte)1, left, (byte)2, top, (byte)3, right, (byte)4, bottom);
+            AddGraphicsToPage(NWProperties.X1, left, NWProperties.Y1, top, NWProperties.X2, right, NWProperties.Y2, bottom);
             session.GridRecalculate();
             session.RefreshGraphics(DrawInvalidateType.drawtype_interactive | DrawInvalidateType.drawtype_whiteboard | DrawInvalidateType.drawtype_background);
             return false;
