@@ -127,7 +127,7 @@ namespace Norritec.Shared.Graphics.Tools
 
             x1 = x2;
             y1 = y2;
-            session.RefreshGraphics(1);//invalidate canvas
+            session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);//invalidate canvas
             return true;
         }
 
@@ -160,8 +160,8 @@ namespace Norritec.Shared.Graphics.Tools
             currentPoints.Clear();
 
             session.SetSnapToSpacing(SnapToFactor);
-            session.RefreshGraphics(1);//invalidate canvas
-            session.RefreshGraphics(2);//invalidate heads up display(so it won't linger after drawing is complete)
+            session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);//invalidate canvas
+            session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);//invalidate heads up display(so it won't linger after drawing is complete)
             return success;
         }
 
@@ -267,8 +267,8 @@ namespace Norritec.Shared.Graphics.Tools
 
                         currentPoints.Clear();
                         PathStarted = false;
-                        session.RefreshGraphics(1);//invalidate canvas
-                        session.RefreshGraphics(2);//invalidate canvas
+                        session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);//invalidate canvas
+                        session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);//invalidate canvas
                         success = false;
                         break;
                     }
@@ -306,7 +306,7 @@ namespace Norritec.Shared.Graphics.Tools
                         currentPoints.Add(segment);
 
                         data.Append("L " + x1.ToString() + " " + y1.ToString() + " " + x2.ToString() + " " + y2.ToString() + " " + receivedData.StrokeWidth.ToString() + " ");
-                        session.RefreshGraphics(1);//invalidate canvas
+                        session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);//invalidate canvas
 
                         pathKey = receivedData.Key;
                         success = true; // compatible with NetView version 1.1.3

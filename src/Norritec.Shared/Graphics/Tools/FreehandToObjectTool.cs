@@ -106,7 +106,7 @@ namespace Norritec.Shared.Graphics.Tools
             // PDollar gesture recognition
             gesturePoints.Add(new PDollarGestureRecognizer.Point(session.ToCanvasX(e.x), session.ToCanvasY(e.y), gestureStrokeID));
 
-            this.session.RefreshGraphics(1);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             return true; // Need to refresh
         }

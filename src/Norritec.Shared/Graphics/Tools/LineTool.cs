@@ -63,7 +63,7 @@ namespace Norritec.Shared.Graphics.Tools
 
             this.TransmitCommmonGraphicData(0);
 
-            this.session.RefreshGraphics(1);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             return true; // Need to refresh
         }
@@ -166,7 +166,7 @@ namespace Norritec.Shared.Graphics.Tools
 
             this.areWeInMove = true;
 
-            session.RefreshGraphics(1);
+            session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             return true;
         }
@@ -194,7 +194,7 @@ namespace Norritec.Shared.Graphics.Tools
             // It's not really in edit mode unless it's got handles
             this.ActiveHandle = HandleType.None;
 
-            this.session.RefreshGraphics(1);   
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);   
             
             return needsRefresh;
         }

@@ -85,7 +85,7 @@ namespace Norritec.Shared.Graphics.Tools
             this.x1 = this.x2;
             this.y1 = this.y2;
 
-            this.session.RefreshGraphics(1);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             return true; // Need to refresh
         }
@@ -120,7 +120,7 @@ namespace Norritec.Shared.Graphics.Tools
             this.currentPoints.Clear();
             this.session.SetSnapToSpacing(SnapToFactor);
 
-            this.session.RefreshGraphics(1);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             session.RefreshGraphics(MBCanvas.OVERLAY); // Turn off the temporary rectangle invert
 
@@ -229,7 +229,7 @@ namespace Norritec.Shared.Graphics.Tools
                     this.currentPoints.Add(x2); this.currentPoints.Add(y2);
                     this.data.Append(" L " + x2.ToString() + " " + y2.ToString());
 
-                    this.session.RefreshGraphics(1);
+                    this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
                     this.pathKey = ReceivedKey; // Save in case sender enters edit mode before we finish the stream and switch back to MultiLine0
 

@@ -63,7 +63,7 @@ namespace Norritec.Shared.Graphics.Tools
 
             PlatformGetText(string.Empty, DefaultFontSize);
 
-            this.session.RefreshGraphics(1);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             return true;
         }
