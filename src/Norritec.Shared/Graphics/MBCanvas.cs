@@ -14,9 +14,6 @@ namespace Norritec.Shared.Graphics
     // </summary>
     class MBCanvas : BaseContainer
     {
-        public const int OVERLAY = DrawInvalidateType.drawtype_interactive;
-        public const int IMAGE = DrawInvalidateType.drawtype_whiteboard;
-
         public MBCanvas()
             : base()
         {

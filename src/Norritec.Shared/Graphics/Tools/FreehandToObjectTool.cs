@@ -170,10 +170,10 @@ namespace Norritec.Shared.Graphics.Tools
             this.currentPoints.Clear();
             this.session.SetSnapToSpacing(SnapToFactor);
 
-            this.session.RefreshGraphics(MBCanvas.IMAGE);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);
 
             // Clear the gesture overlay
-            this.session.RefreshGraphics(MBCanvas.OVERLAY);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             return recognised; 
         }

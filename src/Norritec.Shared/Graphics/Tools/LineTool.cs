@@ -88,9 +88,9 @@ namespace Norritec.Shared.Graphics.Tools
 
             this.Clear();
 
-            this.session.RefreshGraphics(MBCanvas.IMAGE);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);
             // Clear the gesture overlay
-            this.session.RefreshGraphics(MBCanvas.OVERLAY);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
             return needsRefresh;
         }

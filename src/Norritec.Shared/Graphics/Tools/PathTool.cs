@@ -122,7 +122,7 @@ namespace Norritec.Shared.Graphics.Tools
 
             this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
 
-            session.RefreshGraphics(MBCanvas.OVERLAY); // Turn off the temporary rectangle invert
+            session.RefreshGraphics(DrawInvalidateType.drawtype_interactive); // Turn off the temporary rectangle invert
 
             return needsRefresh;
         }
@@ -205,8 +205,8 @@ namespace Norritec.Shared.Graphics.Tools
                     this.currentPoints.Clear();
 
                     this.PathStarted = false;
-                    this.session.RefreshGraphics(MBCanvas.IMAGE);
-                    this.session.RefreshGraphics(MBCanvas.OVERLAY); // Clear the overlay for the tool under construction
+                    this.session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);
+                    this.session.RefreshGraphics(DrawInvalidateType.drawtype_interactive); // Clear the overlay for the tool under construction
 
                     msgPartConsumed = false;
                     break;

@@ -108,9 +108,9 @@ namespace Norritec.Shared.Graphics.Tools
                 this.Clear();
             }
 
-            this.session.RefreshGraphics(MBCanvas.IMAGE);
+            this.session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);
 
-            session.RefreshGraphics(MBCanvas.OVERLAY); // Turn off the temporary Text icon bounding box
+            session.RefreshGraphics(DrawInvalidateType.drawtype_interactive); // Turn off the temporary Text icon bounding box
         }
 
         public override void EditAction()
