@@ -151,7 +151,7 @@ namespace Norritec.Shared.Core {
         public void Add(string name, float value) {
             Property p = new Property();
             p.propertyType = PropertyType.Float;
-            p.valueUnion.floatValue = (float)value;
+            p.valueUnion.floatValue = value;
             props.Add(name, p);
         }
 
@@ -210,7 +210,7 @@ namespace Norritec.Shared.Core {
         public void PropSet(string name, float value) {
             Properties.Property prop = this.props[name];
             if (prop != null) {
-                prop.valueUnion.floatValue = (float)value;
+                prop.valueUnion.floatValue = value;
             }
         }
 
@@ -272,7 +272,7 @@ namespace Norritec.Shared.Core {
         public float PropGetAsFloat(string name) {
             Property prop;
             if (this.props.TryGetValue(name, out prop) && prop.propertyType == PropertyType.Float) {
-                return (float)prop.valueUnion.floatValue;
+                return prop.valueUnion.floatValue;
             }
             return 0;
         }

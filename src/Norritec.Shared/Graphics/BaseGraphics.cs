@@ -208,7 +208,7 @@ namespace Norritec.Shared.Graphics
 
         #region Rotation
         public Rect LastPositionRect { get; set; }
-        public float Rotation { get { return PropGetAsFloat(Prop_Rotation); } set { PropSet(Prop_Rotation, (float)value); } }
+        public float Rotation { get { return PropGetAsFloat(Prop_Rotation); } set { PropSet(Prop_Rotation, value); } }
         public Vector2 RotateTranslation { get; set; } = new Vector2();
         public RotationLockPoint RotationLock { get; internal set; }
         public enum RotationLockPoint { X1Y1, X1Y2, X2Y1, X2Y2 }

@@ -36,7 +36,7 @@ namespace Norritec.Shared.Graphics
         }
         public Rectangle(float x1, float y1, float x2, float y2, UInt32 strokeColor) : this(x1, y1, x2, y2)
         {
-            StrokeColor = (uint) strokeColor;
+            StrokeColor = strokeColor;
         }
         public Rectangle(float x1, float y1, float x2, float y2, UInt32 strokeColor, int strokeWidth) : this(x1, y1, x2, y2, strokeColor)
         {

@@ -64,8 +64,8 @@ namespace Norritec.Shared.Graphics
         }
         public Text(String text, float x, float y, int fontSize, UInt32 strokeColor) : this(text, x, y, fontSize)
         {
-            FillColor = (uint) strokeColor;
-            StrokeColor = (uint) strokeColor;
+            FillColor = strokeColor;
+            StrokeColor = strokeColor;
         }
 
         public override void EditMove(float x1, float y1, float x2, float y2, bool inMove = false, MBGraphics mbGraphics = null)

@@ -75,7 +75,7 @@ namespace Norritec.Shared.Graphics
 
         private float canvasWidth = 1000;   // Actual width of the platform's window.
         private float canvasHeight = 600;   // Actual height of the platform's window.
-        private int rulerThickness = (int)(43.0f);
+        private int rulerThickness = 43;
 
         private float localViewportWidth;   // Actual viewport width.
         private float localViewportHeight;
