@@ -13,10 +13,10 @@ namespace Norritec.Shared.Graphics
 {
     public class BackgroundImage : BaseGraphics
     {
-        private Bitmap imageBytes;
+        private Bitmap bitmap;
         public override string ObjType { get { return "BackgroundImage"; } }
-        public int OriginalWidth { get { return imageBytes.Width; } }
-        public int OriginalHeight { get { return imageBytes.Height; } }
+        public int OriginalWidth { get { return bitmap.Width; } }
+        public int OriginalHeight { get { return bitmap.Height; } }
         float userScale = 1.0f;
         public BackgroundImage()
         {
@@ -70,14 +70,14 @@ namespace Norritec.Shared.Graphics
                 BitmapImageCreated = true;
             }
 
-            if (imageBytes != null)
+            if (bitmap != null)
             {
                 if (SendMsg && !BitmapSizeSet)
                     SetInitialImageSize(mbGraphics);
 
-                Android.Graphics.Rect source = new Android.Graphics.Rect(0, 0, imageBytes.Width, imageBytes.Height);
+                Android.Graphics.Rect source = new Android.Graphics.Rect(0, 0, bitmap.Width, bitmap.Height);
                 Android.Graphics.Rect dest = new Android.Graphics.Rect((int)mbGraphics.ToCanvasX(X), (int)mbGraphics.ToCanvasY(Y), (int)(mbGraphics.ToCanvasX(X2)), (int)(mbGraphics.ToCanvasY(Y2)));
-                canvas.DrawBitmap(imageBytes, source, dest, null);
+                canvas.DrawBitmap(bitmap, source, dest, null);
                 if (SendMsg)
                 {
                     SendMsg = false;
@@ -150,17 +150,17 @@ namespace Norritec.Shared.Graphics
         private bool CreateNativeImage(byte[] fileBytes, float canvasHeight,float canvasWidth)
         {
 
-            if (imageBytes != null)
+            if (bitmap != null)
             {
-                imageBytes.Dispose();
-                imageBytes = null;
+                bitmap.Dispose();
+                bitmap = null;
             }
 
             try
             {
                 if (canvasHeight == 0 || canvasWidth == 0)
                 {
-                    imageBytes = BitmapFactory.DecodeByteArray(fileBytes, 0, fileBytes.Length);
+                    bitmap = BitmapFactory.DecodeByteArray(fileBytes, 0, fileBytes.Length);
                 }
                 else
                 {
@@ -171,14 +171,14 @@ namespace Norritec.Shared.Graphics
                     BitmapFactory.DecodeByteArray(fileBytes, 0, fileBytes.Length, options);
                     options.InSampleSize = CalculateInSampleSize(options, (int)canvasWidth, (int)canvasHeight);
                     options.InJustDecodeBounds = false;
-                    imageBytes = BitmapFactory.DecodeByteArray(fileBytes, 0, fileBytes.Length, options);
+                    bitmap = BitmapFactory.DecodeByteArray(fileBytes, 0, fileBytes.Length, options);
                 }
             }
             catch (Exception e)
             {
                 TraceLog.WriteLineThr("Exception decoding bitmap: " + e.Message);
             }
-            return imageBytes != null;
+            return bitmap != null;
 
         }
         int CalculateInSampleSize(BitmapFactory.Options options, int reqWidth, int reqHeight)
