@@ -7,6 +7,7 @@ using Norritec.Shared.Core;
 using Norritec.WhiteboardApp.Project;
 using Norritec.Shared.Network;
 using Norritec.Shared.Utilities;
+using Norritec.VgmMessage;
 using System.IO.Compression;
 
 namespace Norritec.Shared.Graphics
@@ -288,7 +289,7 @@ namespace Norritec.Shared.Graphics
 
         public DataBuffer CreateMessage()
         {
-            return DataBuffer.CreateBuffer(50 + fileBytes.Length, (short)0, (short)208, Width, Height, fileBytes);
+            return DataBuffer.CreateBuffer(50 + fileBytes.Length, (short)VgmMessageType.VgmGraphicObject, (short)GraphicType.BackgroundImage, Width, Height, fileBytes);
         }
 
         #endregion ImageType
