@@ -223,47 +223,47 @@ namespace Norritec.Shared.Graphics
             if (Rotation == 0)
                 return;
 
-            float a = 0;
-            float b = 0;
-            float c = 0;
-            float d = 0;
+            float lockX = 0;
+            float lockY = 0;
+            float lastLockX = 0;
+            float lastLockY = 0;
             switch (RotationLock)
             {
                 case RotationLockPoint.X1Y1:
-                    a = X;
-                    b = Y;
-                    c = LastPositionRect.X1;
-                    d = LastPositionRect.Y1;
+                    lockX = X;
+                    lockY = Y;
+                    lastLockX = LastPositionRect.X1;
+                    lastLockY = LastPositionRect.Y1;
                     break;
                 case RotationLockPoint.X2Y2:
-                    a = X2;
-                    b = Y2;
-                    c = LastPositionRect.X2;
-                    d = LastPositionRect.Y2;
+                    lockX = X2;
+                    lockY = Y2;
+                    lastLockX = LastPositionRect.X2;
+                    lastLockY = LastPositionRect.Y2;
                     break;
                 case RotationLockPoint.X1Y2:
-                    a = X;
-                    b = Y2;
-                    c = LastPositionRect.X1;
-                    d = LastPositionRect.Y2;
+                    lockX = X;
+                    lockY = Y2;
+                    lastLockX = LastPositionRect.X1;
+                    lastLockY = LastPositionRect.Y2;
                     break;
                 case RotationLockPoint.X2Y1:
-                    a = X2;
-                    b = Y;
-                    c = LastPositionRect.X2;
-                    d = LastPositionRect.Y1;
+                    lockX = X2;
+                    lockY = Y;
+                    lastLockX = LastPositionRect.X2;
+                    lastLockY = LastPositionRect.Y1;
                     break;
                 default:
-                    a = X2;
-                    b = Y2;
-                    c = LastPositionRect.X2;
-                    d = LastPositionRect.Y2;
+                    lockX = X2;
+                    lockY = Y2;
+                    lastLockX = LastPositionRect.X2;
+                    lastLockY = LastPositionRect.Y2;
                     break;
             }
             Point vCenter = Center();
-            Vector2 p1 = Geometry.GetPointAfterRotation(a, b, Rotation, vCenter.X, vCenter.Y);
-            Vector2 before = Geometry.GetPointAfterRotation(c, d, Rotation, LastPositionRect.X1, LastPositionRect.Y1, LastPositionRect.X2, LastPositionRect.Y2);
-            RotateTranslation = new Vector2(before.X - p1.X, before.Y - p1.Y);
+            Vector2 after = Geometry.GetPointAfterRotation(lockX, lockY, Rotation, vCenter.X, vCenter.Y);
+            Vector2 before = Geometry.GetPointAfterRotation(lastLockX, lastLockY, Rotation, LastPositionRect.X1, LastPositionRect.Y1, LastPositionRect.X2, LastPositionRect.Y2);
+            RotateTranslation = new Vector2(before.X - after.X, before.Y - after.Y);
 
             X += RotateTranslation.X;
             Y += RotateTranslation.Y;
