@@ -445,11 +445,9 @@ namespace Norritec.Shared.Utilities
                 {
                     DebugWriteLine("{0}: {1} in {2} at:\r\n", x.GetType(), x.Message, x.Source);
 
-                    StackFrame frame;
                     foreach (StackFrame sf in new StackTrace(x, true).GetFrames())
                     {
-                        frame = sf;
-                        WriteFrame(frame);
+                        WriteFrame(sf);
                     }
                     // In addition, if the caller is passing us an "upward" (partial) stack trace,
                     // such as for a sub-thread that dispatched work to a 3rd party DLL...
@@ -457,8 +455,7 @@ namespace Norritec.Shared.Utilities
                     {
                         foreach (StackFrame sf in upwardTrace.GetFrames())
                         {
-                            frame = sf;
-                            WriteFrame(frame);
+                            WriteFrame(sf);
                         }
                     }
                     if (x.Data.Count > 0)
@@ -476,8 +473,7 @@ namespace Norritec.Shared.Utilities
                         DebugWriteLine("{0}: {1} in {2} at:\r\n", innerExc.GetType(), innerExc.Message, innerExc.Source);
                         foreach (StackFrame sf in new StackTrace(innerExc, true).GetFrames())
                         {
-                            frame = sf;
-                            WriteFrame(frame);
+                            WriteFrame(sf);
                         }
                         if (innerExc.Data.Count > 0)
                         {
