@@ -398,27 +398,27 @@ namespace Norritec.Shared.Utilities
             }
         }
 
-        public void DumpStack(Exception x, StackTrace upwardTrace)
+        public void DumpStack(Exception exception, StackTrace upwardTrace)
         {
-            DumpStack(x, upwardTrace, null, null, null);
+            DumpStack(exception, upwardTrace, null, null, null);
         }
 
-        public void DumpStack(Exception x, StackTrace upwardTrace, String message)
+        public void DumpStack(Exception exception, StackTrace upwardTrace, String message)
         {
-            DumpStack(x, upwardTrace, null, message, null);
+            DumpStack(exception, upwardTrace, null, message, null);
         }
 
-        public void DumpStack(Exception x, StackTrace upwardTrace, Object targetInstance)
+        public void DumpStack(Exception exception, StackTrace upwardTrace, Object targetInstance)
         {
-            DumpStack(x, upwardTrace, targetInstance, null, null);
+            DumpStack(exception, upwardTrace, targetInstance, null, null);
         }
 
-        public void DumpStack(Exception x, StackTrace upwardTrace, Object targetInstance, String message)
+        public void DumpStack(Exception exception, StackTrace upwardTrace, Object targetInstance, String message)
         {
-            DumpStack(x, upwardTrace, targetInstance, message, null);
+            DumpStack(exception, upwardTrace, targetInstance, message, null);
         }
 
-        public void DumpStack(Exception x, StackTrace upwardTrace, Object targetInstance, String message, Object[] locals)
+        public void DumpStack(Exception exception, StackTrace upwardTrace, Object targetInstance, String message, Object[] locals)
         {
             try
             {
@@ -441,11 +441,11 @@ namespace Norritec.Shared.Utilities
                 DebugWriteLine("With Client ID {0}.\n\r", ClientID);
 
                 // .NET framework will give us the entire symbolic stack of any Exception.
-                if (x != null)
+                if (exception != null)
                 {
-                    DebugWriteLine("{0}: {1} in {2} at:\r\n", x.GetType(), x.Message, x.Source);
+                    DebugWriteLine("{0}: {1} in {2} at:\r\n", exception.GetType(), exception.Message, exception.Source);
 
-                    foreach (StackFrame sf in new StackTrace(x, true).GetFrames())
+                    foreach (StackFrame sf in new StackTrace(exception, true).GetFrames())
                     {
                         WriteFrame(sf);
                     }
@@ -458,16 +458,16 @@ namespace Norritec.Shared.Utilities
                             WriteFrame(sf);
                         }
                     }
-                    if (x.Data.Count > 0)
+                    if (exception.Data.Count > 0)
                     {
                         DebugWriteLine("Exception data:");
-                        foreach (DictionaryEntry de in x.Data)
+                        foreach (DictionaryEntry de in exception.Data)
                         {
                             DebugWriteLine("{0,-20}:\t\t{1}", de.Key.ToString(), de.Value);
                         }
                     }
                     // If there is an inner exception (ex. like when JIT exceptions are catched by the OS and rethrown inside TargetInvocationException)...
-                    Exception innerExc = x.InnerException;
+                    Exception innerExc = exception.InnerException;
                     if (innerExc != null)
                     {
                         DebugWriteLine("{0}: {1} in {2} at:\r\n", innerExc.GetType(), innerExc.Message, innerExc.Source);
