@@ -10,10 +10,10 @@ namespace Norritec.Shared.Graphics
         /// </summary>
         public static Vector2 GetPointAfterRotation(float x, float y, float angle, float cx, float cy)
         {
-            double a = angle * Math.PI / 180.0;
+            double radians = angle * Math.PI / 180.0;
             float dx = x - cx;
             float dy = y - cy;
-            return new Vector2((float)(cx + dx * Math.Cos(a) - dy * Math.Sin(a)), (float)(cy + dx * Math.Sin(a) + dy * Math.Cos(a)));
+            return new Vector2((float)(cx + dx * Math.Cos(radians) - dy * Math.Sin(radians)), (float)(cy + dx * Math.Sin(radians) + dy * Math.Cos(radians)));
         }
 
         /// <summary>

@@ -7,9 +7,9 @@ namespace Norritec.Shared.Graphics
     public class LayerOnDrawEventArg : EventArgs
     {
         // Add a Constructor to the Event Argument.
-        public LayerOnDrawEventArg(object c, int width, int height)  // c is a Canvas
+        public LayerOnDrawEventArg(object canvas, int width, int height)
         {
-            LayerCanvas = c;
+            LayerCanvas = canvas;
             Width = width;
             Height = height;
         }

@@ -22,14 +22,14 @@ namespace Norritec.Shared.Pointer
             this.scaleFactor = 1.0f;
         }
 
-        public PointerEventsArg(PointerActions action, float sf)
+        public PointerEventsArg(PointerActions action, float scaleFactor)
         {
             this.action = action;
             this.x = 0.0f;
             this.y = 0.0f;
             this.pressure = 0.0f;
             this.deviceType = PointerDeviceType.Touch;
-            this.scaleFactor = sf;
+            this.scaleFactor = scaleFactor;
         }
     }
 }
