@@ -198,8 +198,8 @@ namespace Norritec.Shared.Graphics
             //
             // Ruler Markers
             //
-            float distance = (int)(viewportLeft / (majorDistance)) * (majorDistance);
-            float start = (int)(viewportTop / (majorDistance)) * (majorDistance);
+            float firstMarkX = (int)(viewportLeft / (majorDistance)) * (majorDistance);
+            float firstMarkY = (int)(viewportTop / (majorDistance)) * (majorDistance);
 
             if (session.SnapToGrid == true)
                 session.SetSnapToSpacing(majorDistance);
@@ -211,14 +211,14 @@ namespace Norritec.Shared.Graphics
             if (viewportBottom > maximumViewportDimension)
                 viewportBottom = maximumViewportDimension;
 
-            float majorRulerDistance = (int)(viewportLeft / (majorDistance * 10)) * (majorDistance * 10);
-            float majorRulerStart = (int)(viewportTop / (majorDistance * 10)) * (majorDistance * 10);
+            float firstMajorMarkX = (int)(viewportLeft / (majorDistance * 10)) * (majorDistance * 10);
+            float firstMajorMarkY = (int)(viewportTop / (majorDistance * 10)) * (majorDistance * 10);
 
             // Markers for X.
-            float majorRulerDistanceTemp = majorRulerDistance;
-            for (var x = distance; x <= viewportRight; x += majorDistance)
+            float nextLargeTic = firstMajorMarkX;
+            for (var x = firstMarkX; x <= viewportRight; x += majorDistance)
             {
-                if(x == majorRulerDistanceTemp)
+                if(x == nextLargeTic)
                     r = new Line(
                         x,
                         session.ToPageY(scaledRulerThickness - TicMarkThickness - 4),
@@ -237,14 +237,14 @@ namespace Norritec.Shared.Graphics
 
                 rulerContainer.AddChild(r);
 
-                if (x == majorRulerDistanceTemp)
-                    majorRulerDistanceTemp += majorDistance * 5;
+                if (x == nextLargeTic)
+                    nextLargeTic += majorDistance * 5;
             }
-            majorRulerDistanceTemp = majorRulerStart;
+            nextLargeTic = firstMajorMarkY;
             // Markers for Y.
-            for (var y = start; y <= viewportBottom; y += majorDistance)
+            for (var y = firstMarkY; y <= viewportBottom; y += majorDistance)
             {
-                if (y == majorRulerDistanceTemp)
+                if (y == nextLargeTic)
                     r = new Line(
                         session.ToPageX(scaledRulerThickness - TicMarkThickness - 4),
                         y,
@@ -262,8 +262,8 @@ namespace Norritec.Shared.Graphics
                         RulerMarkerStrokeWidth);
                 rulerContainer.AddChild(r);
 
-                if (y == majorRulerDistanceTemp)
-                    majorRulerDistanceTemp += majorDistance * 5;
+                if (y == nextLargeTic)
+                    nextLargeTic += majorDistance * 5;
             }
 
             //
@@ -272,7 +272,7 @@ namespace Norritec.Shared.Graphics
 
             float rulerText;
             string rulerTextString;
-            for (var x = majorRulerDistance; x <= viewportRight; x += (majorDistance * 10))
+            for (var x = firstMajorMarkX; x <= viewportRight; x += (majorDistance * 10))
             {
                 if (session.ShowGridlines)
                 {
@@ -308,7 +308,7 @@ namespace Norritec.Shared.Graphics
             }
 
             session.mbGraphics.GetTextBounds(context, "-00", textCenterHeight, out width, out height);
-            for (var y = majorRulerStart; y <= viewportBottom; y += (majorDistance * 10))
+            for (var y = firstMajorMarkY; y <= viewportBottom; y += (majorDistance * 10))
             {
                 if (session.ShowGridlines)
                 {
