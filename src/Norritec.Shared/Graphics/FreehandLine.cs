@@ -12,7 +12,7 @@ namespace Norritec.Shared.Graphics
     class FreehandLine : BaseGraphics
     {
         List<LineSegment> currentPoints = null;
-        public new const string objType = "FreehandLine";
+        public const string objType = "FreehandLine";
         bool parsePoints = true;
 
 

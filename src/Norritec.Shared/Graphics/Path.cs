@@ -12,7 +12,7 @@ namespace Norritec.Shared.Graphics
     {
         private Android.Graphics.Path androidPath;
         private (float, float, float) androidPathView;  // canvas position of the page origin and scale androidPath was built for
-        public new const string objType = "Path";
+        public const string objType = "Path";
 
         public override void Draw(object context, MBGraphics mbGraphics)
         {

@@ -7,7 +7,7 @@ namespace Norritec.Shared.Graphics
     /// </summary>
     public class Viewport : BaseGraphics
     {
-        public new const string objType = "Viewport";
+        public const string objType = "Viewport";
         public override void Draw(object context, MBGraphics mbGraphics)
         {
             Android.Graphics.Canvas canvas = (Android.Graphics.Canvas)context;
