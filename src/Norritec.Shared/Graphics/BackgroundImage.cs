@@ -95,10 +95,10 @@ namespace Norritec.Shared.Graphics
             float bmPixelWidth = OriginalWidth / mbGraphics.CurrentScale();
             float bmPixelHeight = OriginalHeight / mbGraphics.CurrentScale();
             userScale = ChooseInitialUserScale(mbGraphics, bmPixelWidth, bmPixelHeight, 0.9f);
-            float cursorPageX = mbGraphics.ToCanvasX(0);
-            float cursorPageY = mbGraphics.ToCanvasY(0);
-            float dx1 = cursorPageX - (bmPixelWidth * userScale) / 2;
-            float dy1 = cursorPageY - (bmPixelHeight * userScale) / 2;
+            float originCanvasX = mbGraphics.ToCanvasX(0);
+            float originCanvasY = mbGraphics.ToCanvasY(0);
+            float dx1 = originCanvasX - (bmPixelWidth * userScale) / 2;
+            float dy1 = originCanvasY - (bmPixelHeight * userScale) / 2;
             X = mbGraphics.ToPageX(dx1);
             Y = mbGraphics.ToPageY(dy1);
             X2 = mbGraphics.ToPageX(dx1 + bmPixelWidth * userScale);
