@@ -297,7 +297,6 @@ namespace Norritec.Shared.Graphics
                 // We are replicating the presenter's viewport so that
                 // no extraneous info is drawn on this device.
 
-                float scale;
                 float magnification1;
                 float magnification2;
 
@@ -305,8 +304,7 @@ namespace Norritec.Shared.Graphics
                 magnification2 = PresenterViewportHeight / canvasHeight;
 
                 // return the larger of the two (to make sure that we completely fit the viewport).
-                scale = Math.Max(magnification1, magnification2);
-                SetScaleValue(scale);
+                SetScaleValue(Math.Max(magnification1, magnification2));
 
                 // Don't adjust center.
                 localViewportCenterX = PresenterViewportCenterX;
