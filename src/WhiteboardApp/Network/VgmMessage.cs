@@ -5,7 +5,7 @@ namespace Norritec.VgmMessage
     /// </summary>
     public enum VgmMessageType : short
     {
-        VgmGraphicObject = 0,       // Page code writes a literal 0 here
+        VgmGraphicObject = 0,
         VgmReqRefresh = 1,
         VgmFreezeSession = 2,
         VgmThawSession = 3,

@@ -9,6 +9,7 @@ namespace Norritec.WhiteboardApp.Project
     using Norritec.Shared.Network;
     using Norritec.Shared.Pointer;
     using Norritec.Shared.Utilities;
+    using Norritec.VgmMessage;
     using Newtonsoft.Json.Linq;
 
     internal class Page : CoreObject
@@ -235,7 +236,7 @@ namespace Norritec.WhiteboardApp.Project
             {
                 this.ClearEditState();
                 this.backgroundImage = null;
-                this.session.SendGraphic(Norritec.Shared.Network.DataBuffer.CreateBuffer(50, (short)0, (short)GraphicType.Delete, (uint)0xFFFFFFFF));
+                this.session.SendGraphic(Norritec.Shared.Network.DataBuffer.CreateBuffer(50, (short)VgmMessageType.VgmGraphicObject, (short)GraphicType.Delete, 0xFFFFFFFF));
                 return;
             }
 
@@ -438,7 +439,7 @@ namespace Norritec.WhiteboardApp.Project
             }
 
             this.ClearEditState();
-            this.session.SendGraphic(Norritec.Shared.Network.DataBuffer.CreateBuffer(10, (short)0, (short)GraphicType.Delete, key));
+            this.session.SendGraphic(Norritec.Shared.Network.DataBuffer.CreateBuffer(10, (short)VgmMessageType.VgmGraphicObject, (short)GraphicType.Delete, key));
         }
 
         /// <summary>
@@ -487,7 +488,7 @@ namespace Norritec.WhiteboardApp.Project
                     return false;
                 }
 
-                this.TransmitGraphicData(GraphicType.Select, (byte)5, this.editTool.GetEditObjectKey());
+                this.TransmitGraphicData(GraphicType.Select, NWProperties.Key, this.editTool.GetEditObjectKey());
             }
 
             return true;
@@ -534,7 +535,7 @@ namespace Norritec.WhiteboardApp.Project
         internal void DataBufferEmitCallback(object sender, DataBufferEmitEventArg e)
         {
             e.DataBufferToEmit.Rewind();
-            e.DataBufferToEmit.EncodeInt16((short)0, ByteOrder.LittleEndian);
+            e.DataBufferToEmit.EncodeInt16((short)VgmMessageType.VgmGraphicObject, ByteOrder.LittleEndian);
             if (e.DataBufferToEmit.Length == 0)
             {
                 Shared.Utilities.TraceLog.WriteLineThr("Sending zero-length VgmGraphicObject message.");
@@ -569,7 +570,7 @@ namespace Norritec.WhiteboardApp.Project
         {
             DataBuffer db = new DataBuffer(1024);
 
-            db.EncodeInt16((short)0, ByteOrder.LittleEndian);
+            db.EncodeInt16((short)VgmMessageType.VgmGraphicObject, ByteOrder.LittleEndian);
             db.EncodeInt16((short)type, ByteOrder.LittleEndian);
 
             this.EncodeGraphicsParams(db, properties);
@@ -1044,11 +1045,11 @@ namespace Norritec.WhiteboardApp.Project
 
             TraceLog.WriteLineThr(" Object : " + graphic.ObjType);
 
-            db.EncodeInt16((short)0, ByteOrder.LittleEndian);
+            db.EncodeInt16((short)VgmMessageType.VgmGraphicObject, ByteOrder.LittleEndian);
             db.EncodeInt16((short)NWProperties.MapGraphicsType(graphic), ByteOrder.LittleEndian);
 
             // Property ID of the object key.
-            db.EncodeUInt8(5, ByteOrder.LittleEndian);
+            db.EncodeUInt8(NWProperties.Key, ByteOrder.LittleEndian);
 
             db.EncodeUInt32(graphic.Key, ByteOrder.LittleEndian);
 
@@ -1074,7 +1075,7 @@ namespace Norritec.WhiteboardApp.Project
             byte[] svgPathBuffer = Shared.Utilities.CompressString.Zip(graphic.PropGetAsString(BaseGraphics.PropS_Value));
             DataBuffer db = new DataBuffer(100 + svgPathBuffer.Length);
 
-            db.EncodeInt16((short)0, ByteOrder.LittleEndian);
+            db.EncodeInt16((short)VgmMessageType.VgmGraphicObject, ByteOrder.LittleEndian);
             db.EncodeInt16((short)GraphicType.MultiLine, ByteOrder.LittleEndian);
 
             db.EncodeInt32(svgPathBuffer.Length, ByteOrder.LittleEndian);
@@ -1082,13 +1083,13 @@ namespace Norritec.WhiteboardApp.Project
 
             this.TransmitGraphicDataBufferProvided(
                 db,
-                (byte)1, graphic.X,
-                (byte)2, graphic.Y,
-                (byte)3, graphic.X2,
-                (byte)4, graphic.Y2,
-                (byte)7, graphic.StrokeColor,
-                (byte)6, graphic.StrokeWidth,
-                (byte)5, graphic.Key);
+                NWProperties.X1, graphic.X,
+                NWProperties.Y1, graphic.Y,
+                NWProperties.X2, graphic.X2,
+                NWProperties.Y2, graphic.Y2,
+                NWProperties.StrokeColor, graphic.StrokeColor,
+                NWProperties.StrokeWidth, graphic.StrokeWidth,
+                NWProperties.Key, graphic.Key);
         }
         #endregion
 
