@@ -12,6 +12,7 @@ using Norritec.Shared.Network;
 using Norritec.Shared.Pointer;
 using Norritec.WhiteboardApp.Project;
 using Norritec.WhiteboardApp.ConnectionMgmt;
+using Norritec.VgmMessage;
 using PDollarGestureRecognizer;
 using Point = PDollarGestureRecognizer.Point;
 
@@ -800,7 +801,7 @@ namespace Norritec.WhiteboardApp
                 {
                     session.SendGraphic(DataBuffer.CreateBuffer(
                         4+4+4+2 + (nameOfUser.Length * 2),
-                        (short)GraphicType.TouchHereIndicator,
+                        (short)VgmMessageType.VgmTouchIndicator,
                         e.x,
                         e.y,
                         nameOfUser

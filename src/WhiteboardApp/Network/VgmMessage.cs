@@ -13,7 +13,7 @@ namespace Norritec.VgmMessage
         VgmSessionEnd = 5,
         VgmUserList = 6,
         VgmPenControl = 7,
-        VgmTouchIndicator = 50,     // = GraphicType.TouchHereIndicator, which the sender writes in its place
+        VgmTouchIndicator = 50,
 
         MsgCreateSession = 100,
         MsgJoinSession = 101,
