@@ -98,7 +98,7 @@ namespace Norritec.WhiteboardApp
             project.DeleteKeyPressed();
 
             UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
-            UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+            UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             UserIO.ExecuteRedraw();
         }
 
@@ -120,7 +120,7 @@ namespace Norritec.WhiteboardApp
             if (returnValue) {
                 session.ShowPresenterViewport = false;
                 this.UserIO.EnableTools();
-                this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+                this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
                 this.UserIO.ExecuteRedraw();
             }
 
@@ -181,7 +181,7 @@ namespace Norritec.WhiteboardApp
                 loaded = project.LoadProject(archive);
             }
 
-            UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+            UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             UserIO.RedrawLayer(DisplayLayer.Background);
             UserIO.ExecuteRedraw();
             return loaded;
@@ -284,7 +284,7 @@ namespace Norritec.WhiteboardApp
             {
                 project.Undo();
                 this.session.SendGraphic(GraphicType.Undo);
-                this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+                this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
                 this.UserIO.ExecuteRedraw();
             }
         }
@@ -307,7 +307,7 @@ namespace Norritec.WhiteboardApp
             {
                 project.SetStrokeWidth(session.StrokeWidth);
                 this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
-                this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+                this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
                 this.UserIO.ExecuteRedraw();
             }
         }
@@ -322,7 +322,7 @@ namespace Norritec.WhiteboardApp
             this.UserIO.SetWidthToolRect(strokeWidthIndex);
 
             this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
-            this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+            this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             this.UserIO.ExecuteRedraw();
         }
 
@@ -339,7 +339,7 @@ namespace Norritec.WhiteboardApp
             {
                 project.SetStrokeColor(color);
                 this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
-                this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+                this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
                 this.UserIO.ExecuteRedraw();
             }
         }
@@ -354,7 +354,7 @@ namespace Norritec.WhiteboardApp
             this.UserIO.SetColorToolRect(color);
 
             this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
-            this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+            this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             this.UserIO.ExecuteRedraw();
         }
 
@@ -381,7 +381,7 @@ namespace Norritec.WhiteboardApp
             session.PenLock = this.settings.lockPen;
             this.session.GridRecalculate();
 
-            this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+            this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
             this.UserIO.ExecuteRedraw();
         }
@@ -826,7 +826,7 @@ namespace Norritec.WhiteboardApp
             else
             {
                 this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
-                this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+                this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             }
             UserIO.ExecuteRedraw();
 
@@ -906,7 +906,7 @@ namespace Norritec.WhiteboardApp
 
             this.UserIO.RedrawLayer(DisplayLayer.InteractiveGraphics);
             this.UserIO.RedrawLayer(DisplayLayer.Background);
-            this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+            this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             this.UserIO.ExecuteRedraw();
         }
 
@@ -993,7 +993,7 @@ namespace Norritec.WhiteboardApp
                     }
                     session.ShowPresenterViewport = false;
                     session.SendViewport();
-                    this.UserIO.RedrawLayer(DisplayLayer.ButtonPanel);
+                    this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
                     this.UserIO.ExecuteRedraw();
                     break;
                 case (short)Defines.PenMsg.PenTimedOut:     //Sent to client when TakePen timer expires.  The client should stop drawing.

@@ -32,7 +32,7 @@ namespace Norritec.WhiteboardApp
     public static class DisplayLayer
     {
         public const int InteractiveGraphics = 1;
-        public const int ButtonPanel = 2;           // the whiteboard layer
+        public const int Whiteboard = 2;
         public const int Background = 4;
     }
 
