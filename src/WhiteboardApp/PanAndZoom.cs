@@ -1,5 +1,6 @@
 using System;
 using Norritec.WhiteboardApp.Project;
+using Norritec.Shared.Graphics;
 using Norritec.Shared.Pointer;
 
 namespace Norritec.WhiteboardApp
@@ -65,9 +66,9 @@ namespace Norritec.WhiteboardApp
                 session.GridRecalculate();
                 session.SendViewport();
 
-                session.RefreshGraphics(4);
-                session.RefreshGraphics(2);
-                session.RefreshGraphics(1);
+                session.RefreshGraphics(DrawInvalidateType.drawtype_background);
+                session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);
+                session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
             }
             return true;
         }
@@ -85,9 +86,9 @@ namespace Norritec.WhiteboardApp
                 session.GridRecalculate(); // re-calc width and height based on new scale.
                 session.SendViewport();
 
-                session.RefreshGraphics(4);
-                session.RefreshGraphics(2);
-                session.RefreshGraphics(1);
+                session.RefreshGraphics(DrawInvalidateType.drawtype_background);
+                session.RefreshGraphics(DrawInvalidateType.drawtype_whiteboard);
+                session.RefreshGraphics(DrawInvalidateType.drawtype_interactive);
             }
             return true;
         }

@@ -243,12 +243,12 @@ namespace Norritec.WhiteboardApp
 
                 // The following messages are broadcasted from the server to all participants,
                 case VgmMessageType.VgmFreezeSession:
-                    WbApp.UserIO.RedrawLayer(2); // remove soft and hard
+                    WbApp.UserIO.RedrawLayer(DisplayLayer.Whiteboard); // remove soft and hard
                     WbApp.UserIO.ExecuteRedraw();
                     break;
 
                 case VgmMessageType.VgmThawSession:
-                    WbApp.UserIO.RedrawLayer(2); // remove soft and hard
+                    WbApp.UserIO.RedrawLayer(DisplayLayer.Whiteboard); // remove soft and hard
                     WbApp.UserIO.ExecuteRedraw();
                     break;
 
