@@ -82,7 +82,6 @@ namespace Norritec.WhiteboardApp
             if (diff > 0.01f)
             {
                 session.ChangeScale(e.scaleFactor);
-                float newScale = session.Scale;
                 session.GridRecalculate(); // re-calc width and height based on new scale.
                 session.SendViewport();
 

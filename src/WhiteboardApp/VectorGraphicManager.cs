@@ -230,7 +230,6 @@ namespace Norritec.WhiteboardApp
             switch (msgType)
             {
                 case VgmMessageType.VgmReqRefresh:
-                    message = null;
                     break;
 
                 case VgmMessageType.VgmGraphicObject:

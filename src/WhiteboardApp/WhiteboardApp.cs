@@ -521,7 +521,6 @@ namespace Norritec.WhiteboardApp
             catch (Exception)
             {
                 UserIO.DisplayMessageDialog($"Session ID is invalid. Only numeric characters are allowed");
-                participantKey = 0;
                 return;
             }
 
@@ -829,8 +828,6 @@ namespace Norritec.WhiteboardApp
                 this.UserIO.RedrawLayer(DisplayLayer.Whiteboard);
             }
             UserIO.ExecuteRedraw();
-
-            message = null;
         }
 
         internal void ReceiveTouchHereIndicator(DataBuffer message)
@@ -1409,7 +1406,7 @@ namespace Norritec.WhiteboardApp
                         };
 
 
-            Gesture[] ret = new Gesture[] {
+            return new Gesture[] {
                             new Gesture (p0, "Rectangle"),
                             new Gesture (p1, "HRectangle"),
                             new Gesture (p2, "Line"),
@@ -1418,8 +1415,6 @@ namespace Norritec.WhiteboardApp
                             new Gesture (p5, "Ellipse2"),
                             new Gesture (p6, "Triangle")
             };
-
-            return ret;
         }
 
         #endregion // Communication

@@ -598,9 +598,8 @@ namespace Norritec.WhiteboardApp.Project
                         {
                             this.EncodeProperty(db, type, properties[i + 1]);
                         }
-                        catch (Exception e) // Ignore properties whose value cannot be encoded.
+                        catch (Exception) // Ignore properties whose value cannot be encoded.
                         {
-                            string errMessage = e.Message;
                         }
                     }
                 }
@@ -1137,8 +1136,7 @@ namespace Norritec.WhiteboardApp.Project
         #region Upload
         public bool UploadGraphics(BaseGraphics graphicsDB)
         {
-            bool status = this.ProcessNode(graphicsDB);
-            return status;
+            return this.ProcessNode(graphicsDB);
         }
 
         private bool ProcessNode(BaseGraphics graphicsDB)
