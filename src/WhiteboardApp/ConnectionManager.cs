@@ -349,7 +349,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
             if (replyMsg == null)
             {
                 this.Net.Close();
-                LastError = String.Format("*****Organizer.CreateSession(): Failed to receive a new session key from the Manager in time.");
+                LastError = "*****Organizer.CreateSession(): Failed to receive a new session key from the Manager in time.";
                 return sessionInfo;
             }
             if (CheckCancel())
@@ -509,7 +509,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
             {
                 TraceLog.WriteLineThr(String.Format("Received non-success (0) reply: Closing manager channel {0}.", channel));
                 this.Net.Close();
-                LastError = String.Format("No such Session exists. Organizer may have not started the session yet or check your session ID and try again.");
+                LastError = "No such Session exists. Organizer may have not started the session yet or check your session ID and try again.";
                 TraceLog.WriteLineThr(LastError);
                 return false;
             }
@@ -521,7 +521,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
                     TraceLog.WriteLineThr(String.Format("Chan {0}: Received worker url is null: Closing manager channel {0}.", channel));
                     this.Net.Close();
                     channel = -1;
-                    LastError = String.Format("*****ConnMgr..FindSessionWorker(): Received a null Worker URL in reply to the Join Session request to the Manager. No such Session exists.");
+                    LastError = "*****ConnMgr..FindSessionWorker(): Received a null Worker URL in reply to the Join Session request to the Manager. No such Session exists.";
                     TraceLog.WriteLineThr("<workerUrl = null: Return = false. Error=" + LastError);
                     return false;
                 }
@@ -632,7 +632,7 @@ namespace Norritec.WhiteboardApp.ConnectionMgmt
             this.ManagerUrl = managerUrl;
             if (Net == null)
             {
-                LastError = String.Format("*****Participant.JoinSession(): The network is null.");
+                LastError = "*****Participant.JoinSession(): The network is null.";
                 return null;
             }
 

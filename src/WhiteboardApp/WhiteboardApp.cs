@@ -520,7 +520,7 @@ namespace Norritec.WhiteboardApp
             }
             catch (Exception)
             {
-                UserIO.DisplayMessageDialog($"Session ID is invalid. Only numeric characters are allowed");
+                UserIO.DisplayMessageDialog("Session ID is invalid. Only numeric characters are allowed");
                 return;
             }
 
@@ -585,11 +585,11 @@ namespace Norritec.WhiteboardApp
 
                     if (SuppressDialogs)
                     {
-                        TraceLog.WriteLineThr($"{Msg}");
+                        TraceLog.WriteLineThr(Msg);
                     }
                     else
                     {
-                        UserIO.DisplayMessageDialog($"{Msg}");
+                        UserIO.DisplayMessageDialog(Msg);
                     }
                 }
             }
@@ -634,16 +634,16 @@ namespace Norritec.WhiteboardApp
                 string errorMessage = GetLastCustomerSessionError();
                 if (SuppressDialogs)
                 {
-                    TraceLog.WriteLineThr($"{"Unable to create a new session.\r\n\r\n" + errorMessage}");
+                    TraceLog.WriteLineThr("Unable to create a new session.\r\n\r\n" + errorMessage);
                 }
                 else
                 {
                     if (string.IsNullOrEmpty(errorMessage))
                     {
-                        UserIO.DisplayMessageDialog($"{"Unable to create a new session. Check your Login ID and Password or server may be down.\r\n\r\n" + errorMessage}");
+                        UserIO.DisplayMessageDialog("Unable to create a new session. Check your Login ID and Password or server may be down.\r\n\r\n" + errorMessage);
                     }
                     else {
-                        UserIO.DisplayMessageDialog($"{"Unable to create a new session. \r\n" + errorMessage}");
+                        UserIO.DisplayMessageDialog("Unable to create a new session. \r\n" + errorMessage);
                     }
                 }
             }
@@ -691,11 +691,11 @@ namespace Norritec.WhiteboardApp
                 string msg = $"Unable to join the session. Check the Session ID.\r\n\r\n{errorMessage}";
                 if (SuppressDialogs)
                 {
-                    TraceLog.WriteLineThr($"{msg}");
+                    TraceLog.WriteLineThr(msg);
                 }
                 else
                 {
-                    UserIO.DisplayMessageDialog($"{msg}");
+                    UserIO.DisplayMessageDialog(msg);
                 }
             }
         }
@@ -727,11 +727,11 @@ namespace Norritec.WhiteboardApp
             string msg = $"You were unexpectedly disconnected and automatic reconnection has failed. \r\n\r\n{errorMessage}";
             if (SuppressDialogs)
             {
-                TraceLog.WriteLineThr($"{msg}");
+                TraceLog.WriteLineThr(msg);
             }
             else
             {
-                UserIO.DisplayMessageDialog($"{msg}");
+                UserIO.DisplayMessageDialog(msg);
             }
             connectionState = CustomerConnectionState.Connected;
             Disconnect_CloseSession();   // user can retry from UI

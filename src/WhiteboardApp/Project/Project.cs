@@ -211,7 +211,7 @@ namespace Norritec.WhiteboardApp.Project
         private const string  defMBprojInternal = "Norritec.Whiteboard";
         private const string JSONmbProjVers = "0.1";               // first version
 
-        static readonly string defaultName  =  $"<project>";
+        static readonly string defaultName  =  "<project>";
 
         #endregion Zip native files
 
