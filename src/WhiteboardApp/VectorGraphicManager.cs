@@ -194,7 +194,7 @@ namespace Norritec.WhiteboardApp
             return iNetwork.SendMessage(message);
         }
 
-        public bool SendGraphic(GraphicType type, int v1)
+        public bool SendGraphic(GraphicType type, int value)
         {
             if (iNetwork == null) return false;
             if (!iNetwork.IsConnected) return false;
@@ -202,7 +202,7 @@ namespace Norritec.WhiteboardApp
             DataBuffer message = new DataBuffer(10);
             message.EncodeInt16((short)VgmMessageType.VgmGraphicObject);
             message.EncodeInt16((short)type);
-            message.EncodeInt32(v1);
+            message.EncodeInt32(value);
 
             return iNetwork.SendMessage(message);
         }

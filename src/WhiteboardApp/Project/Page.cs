@@ -188,10 +188,10 @@ namespace Norritec.WhiteboardApp.Project
         internal bool ImportJson(JObject node)
         {
             this.ImportPropertiesJson(node, this.propertylist);
-            JObject node2 = (JObject)node["Content"];
-            this.graphicsContainer.ImportJson(node2);
+            JObject content = (JObject)node["Content"];
+            this.graphicsContainer.ImportJson(content);
 
-            this.backgroundImage = BackgroundImage.ImportJson(node2, this.session, true);
+            this.backgroundImage = BackgroundImage.ImportJson(content, this.session, true);
 
             return true;
         }

@@ -294,10 +294,10 @@ namespace Norritec.WhiteboardApp.Project
         public string JoinCustomerSession(string name, ulong participantKey,string Url=null)
         {
             IsParticipant = true;
-            var sessionInfo = Vgm.JoinCustomerSession( name,  participantKey, Url);
-            if (!string.IsNullOrEmpty(sessionInfo))
+            var jsonString = Vgm.JoinCustomerSession( name,  participantKey, Url);
+            if (!string.IsNullOrEmpty(jsonString))
                 havePen = false;
-            return sessionInfo;
+            return jsonString;
         }
         internal void DeleteGraphicalObject(BaseGraphics graphic) 
         {
@@ -318,9 +318,9 @@ namespace Norritec.WhiteboardApp.Project
 
         
 
-        public bool SendGraphic(GraphicType type, int v1)
+        public bool SendGraphic(GraphicType type, int value)
         {
-            return Vgm.SendGraphic(type,  v1);
+            return Vgm.SendGraphic(type,  value);
         }
 
 
