@@ -47,7 +47,7 @@ namespace WhiteboardAndroid.WhiteboardView
     public class GestureParser
     {
         private GestureState state;
-        private InteractiveLayer ILayer;
+        private InteractiveLayer interactiveLayer;
 
         // used to capture the initial coordinates of a drawn object
         private float x0;
@@ -60,7 +60,7 @@ namespace WhiteboardAndroid.WhiteboardView
         {
             state = GestureParser.NotActive.Instance;
 
-            ILayer = iLayer;
+            interactiveLayer = iLayer;
         }
 
         public void SetPanAndZoomMode(bool panAndZoomMode)
@@ -290,7 +290,7 @@ namespace WhiteboardAndroid.WhiteboardView
 
             public override void Enter(GestureParser context, GestureEventArgs e)
             {
-                context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.SingleTap, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
+                context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.SingleTap, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
 
                 Exit(context, e);
                 context.state = NotActive.Instance;
@@ -339,7 +339,7 @@ namespace WhiteboardAndroid.WhiteboardView
 
             public override void Enter(GestureParser context, GestureEventArgs e)
             {
-                context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Fling, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
+                context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Fling, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
 
                 Exit(context, e);
                 context.state = NotActive.Instance;
@@ -460,12 +460,12 @@ namespace WhiteboardAndroid.WhiteboardView
                 if (context.HaveInitialPoint)
                 {
                     context.HaveInitialPoint = false;
-                    context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Down, context.x0, context.y0, e.pressure, PointerDeviceType.Touch));
-                    context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Move, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
+                    context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Down, context.x0, context.y0, e.pressure, PointerDeviceType.Touch));
+                    context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Move, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
                 }
                 else
                 {
-                    context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Down, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
+                    context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Down, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
                 }
 
                 Exit(context, e);
@@ -513,7 +513,7 @@ namespace WhiteboardAndroid.WhiteboardView
                 switch (e.Event)
                 {
                     case GestureEvents.PointerScroll:
-                        context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Move, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
+                        context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Move, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
                         break;
                     case GestureEvents.Fling:
                         Exit(context, e);
@@ -580,7 +580,7 @@ namespace WhiteboardAndroid.WhiteboardView
 
             public override void Enter(GestureParser context, GestureEventArgs e)
             {
-                context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Up, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
+                context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Up, e.x1, e.y1, e.pressure, PointerDeviceType.Touch));
 
                 Exit(context, e);
                 context.state = NotActive.Instance;
@@ -626,12 +626,12 @@ namespace WhiteboardAndroid.WhiteboardView
                 switch (e.Event)
                 {
                     case GestureEvents.PointerScale:
-                        context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Scale, e.scaleFactor));
+                        context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Scale, e.scaleFactor));
                         return true;
                     case GestureEvents.PointerScroll:
                         if (e.PointerCount == 2 || context.PanAndZoomMode)
                         {
-                            context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.Pan, e.x1, e.y1, 0, PointerDeviceType.Touch));
+                            context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.Pan, e.x1, e.y1, 0, PointerDeviceType.Touch));
                             return true;
                         }
                         else
@@ -653,7 +653,7 @@ namespace WhiteboardAndroid.WhiteboardView
 
             public override void Enter(GestureParser context, GestureEventArgs e)
             {
-                context.ILayer.SendPointerEvent(new PointerEventsArg(PointerActions.StartPan, e.x1, e.y1, 0, PointerDeviceType.Touch));
+                context.interactiveLayer.SendPointerEvent(new PointerEventsArg(PointerActions.StartPan, e.x1, e.y1, 0, PointerDeviceType.Touch));
             }
 
             public override void Exit(GestureParser context, GestureEventArgs e)
