@@ -83,12 +83,12 @@ namespace WhiteboardAndroid.WhiteboardView
             public abstract bool Event(GestureParser context, GestureEventArgs e);
 
             /// <summary>
-            /// Called before or after the state changes.
+            /// Called after the state changes to this one.
             /// </summary>
             public abstract void Enter(GestureParser context, GestureEventArgs e);
 
             /// <summary>
-            /// Called before or after the state changes.
+            /// Called before the state changes from this one.
             /// </summary>
             public abstract void Exit(GestureParser context, GestureEventArgs e);
 
