@@ -430,7 +430,7 @@ namespace WhiteboardAndroid.WhiteboardView
             this.il.OnDrawEvent += this.whiteboard.InteractiveLayerOnDraw;
             this.il.OnPointerEvents += this.whiteboard.PointerEvents;
 
-            wl.BackColor = new Color(-1);
+            wl.BackColor = Color.White;
             wl.OnDrawEvent += this.whiteboard.WhiteboardLayerOnDraw;
 
             this.bl.OnDrawEvent += this.whiteboard.BackgroundLayerOnDraw;
@@ -442,7 +442,7 @@ namespace WhiteboardAndroid.WhiteboardView
 
             this.LoadUserApplicationSettings();
 
-            if (CurrentWhatsNewVersion >= whatsNewVersion && whatsNewCount < 3)
+            if (CurrentWhatsNewVersion >= whatsNewVersion && whatsNewCount < WhatsNewMsgCount)
             {
                 // RunOnUiThread() does not work here - presumably because the main activity has not completely started
                 expiredTimer = new System.Threading.Timer(TimerOnStartup, this, 2000, Timeout.Infinite);
@@ -1100,15 +1100,15 @@ namespace WhiteboardAndroid.WhiteboardView
 
         public static void ExecuteRedrawStatic()
         {
-            if ((LayersToRedraw & 1) != 0)
+            if ((LayersToRedraw & DisplayLayer.InteractiveGraphics) != 0)
             {
                 wa.il.PostInvalidate();
             }
-            if ((LayersToRedraw & 2) != 0)
+            if ((LayersToRedraw & DisplayLayer.Whiteboard) != 0)
             {
                 wl.OnDraw();
             }
-            if ((LayersToRedraw & 4) != 0)
+            if ((LayersToRedraw & DisplayLayer.Background) != 0)
             {
                 wa.bl.OnDraw();
             }
@@ -1238,7 +1238,7 @@ namespace WhiteboardAndroid.WhiteboardView
         {
             // custom dialog
             Dialog dialog = new Dialog(this);
-            dialog.RequestWindowFeature(1);
+            dialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
             dialog.SetContentView(Resource.Layout.customTextDialog);
 
             Button cancelButton = (Button)dialog.FindViewById(Resource.Id.cancelTextBtn);
@@ -1280,7 +1280,7 @@ namespace WhiteboardAndroid.WhiteboardView
         private async void LoadSavePressed()
         {
             Dialog dialog = new Dialog(this);
-            dialog.RequestWindowFeature(1);
+            dialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
             Android.Widget.LinearLayout layout = new Android.Widget.LinearLayout(ApplicationContext)
             {
                 LayoutParameters = new Android.Widget.LinearLayout.LayoutParams(Android.Widget.LinearLayout.LayoutParams.WrapContent, Android.Widget.LinearLayout.LayoutParams.WrapContent),
@@ -1560,7 +1560,7 @@ namespace WhiteboardAndroid.WhiteboardView
             }
 
             Dialog dialog = new Dialog(this);
-            dialog.RequestWindowFeature(1);
+            dialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
             Android.Widget.LinearLayout layout = new Android.Widget.LinearLayout(ApplicationContext)
             {
                 LayoutParameters = new Android.Widget.LinearLayout.LayoutParams(Android.Widget.LinearLayout.LayoutParams.WrapContent, Android.Widget.LinearLayout.LayoutParams.WrapContent),
@@ -1774,7 +1774,7 @@ namespace WhiteboardAndroid.WhiteboardView
                 ((AdInterstitialListener)(interstitialAd.AdListener)).SetAction(BeginFreeConnection);
                 
                 Dialog dialog = new Dialog(this);
-                dialog.RequestWindowFeature(1);
+                dialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
                 dialog.SetContentView(Resource.Layout.customFreeCreateSessionDialog);
 
                 Button cancelButton = (Button)dialog.FindViewById(Resource.Id.cancelFreeBtn);
@@ -1842,7 +1842,7 @@ namespace WhiteboardAndroid.WhiteboardView
         {
             string server= "sessions.example:443";
             Dialog dialog = new Dialog(this);
-            dialog.RequestWindowFeature(1);
+            dialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
             dialog.SetContentView(Resource.Layout.customConnectionDialog);
 
             Button cancelButton = (Button)dialog.FindViewById(Resource.Id.cancelBtn);

@@ -1,5 +1,6 @@
 using System;
 using Android.App;
+using Android.Views;
 using Android.Widget;
 
 namespace WhiteboardAndroid.WhiteboardView
@@ -49,7 +50,7 @@ namespace WhiteboardAndroid.WhiteboardView
         private void PickerDlg(BaseAdapter adapter, Action<int> picked)
         {
             Dialog dialog = new Dialog(this);
-            dialog.RequestWindowFeature(1);
+            dialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
 
             GridView grid = new GridView(this)
             {
