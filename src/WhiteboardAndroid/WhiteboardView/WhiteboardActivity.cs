@@ -57,7 +57,7 @@ namespace WhiteboardAndroid.WhiteboardView
         string exportFilename = string.Empty;
         string saveFilename = string.Empty;
 
-        System.Threading.Timer expiredTimer = null;
+        System.Threading.Timer startupTimer = null;
 
         int currentConnectionCount = 0;
 
@@ -117,7 +117,7 @@ namespace WhiteboardAndroid.WhiteboardView
         const string AppSettingsSnapToGrid = "SnapToGrid";
         const string AppSettingsShowGridLines = "ShowGridLines";
         const string AppSettingsLoginID = "LoginID";
-        const string AppSettingsUsernName = "UserName";
+        const string AppSettingsUserName = "UserName";
         const string AppSettingsWhatsNewVersion = "WhatsNewVersion";
         const string AppSettingsWhatsNewCount = "WhatsNewCount";
         const string AppSettingsDeviceID = "DeviceID";
@@ -266,13 +266,13 @@ namespace WhiteboardAndroid.WhiteboardView
             };
             statusBar.AddView(UserListMenu);
 
-            Android.Views.View v1 = new Android.Views.View(this)
+            Android.Views.View leftDivider = new Android.Views.View(this)
             {
                 LayoutParameters = new Android.Widget.LinearLayout.LayoutParams(1, Android.Widget.LinearLayout.LayoutParams.MatchParent)
             };
-            v1.SetPadding(0, 0, 3, 0);
-            v1.SetBackgroundColor(Color.Gray);
-            UserListMenu.AddView(v1);
+            leftDivider.SetPadding(0, 0, 3, 0);
+            leftDivider.SetBackgroundColor(Color.Gray);
+            UserListMenu.AddView(leftDivider);
 
             Android.Widget.ImageView userImage = new Android.Widget.ImageView(this)
             {
@@ -308,13 +308,13 @@ namespace WhiteboardAndroid.WhiteboardView
             };
             UserListMenu.AddView(userDropdown);
 
-            Android.Views.View v2 = new Android.Views.View(this)
+            Android.Views.View rightDivider = new Android.Views.View(this)
             {
                 LayoutParameters = new Android.Widget.LinearLayout.LayoutParams(1, Android.Widget.LinearLayout.LayoutParams.MatchParent)
             };
-            v2.SetPadding(0, 0, 2, 0);
-            v2.SetBackgroundColor(Color.Gray);
-            UserListMenu.AddView(v2);
+            rightDivider.SetPadding(0, 0, 2, 0);
+            rightDivider.SetBackgroundColor(Color.Gray);
+            UserListMenu.AddView(rightDivider);
 
             this.feedback = new Android.Widget.ImageView(this)
             {
@@ -410,17 +410,17 @@ namespace WhiteboardAndroid.WhiteboardView
             sv.SetBackgroundColor(this.BackgroundColor);
             sv.AddView(this.toolLayout);
             HBox2.AddView(sv);
-            RelativeLayout HBox3 = new RelativeLayout(this); 
-            HBox2.AddView(HBox3);
+            RelativeLayout drawingArea = new RelativeLayout(this); 
+            HBox2.AddView(drawingArea);
 
             this.bl = new BackgroundLayer(this);
-            HBox3.AddView(bl);
+            drawingArea.AddView(bl);
             
             wl = new WhiteboardLayer(this);
-            HBox3.AddView(wl);
+            drawingArea.AddView(wl);
 
             this.il = new InteractiveLayer(this);
-            HBox3.AddView(il);
+            drawingArea.AddView(il);
             
             this.whiteboard = new Norritec.WhiteboardApp.WhiteboardApp(this);
             this.whiteboard.NewProject();
@@ -445,7 +445,7 @@ namespace WhiteboardAndroid.WhiteboardView
             if (CurrentWhatsNewVersion >= whatsNewVersion && whatsNewCount < WhatsNewMsgCount)
             {
                 // RunOnUiThread() does not work here - presumably because the main activity has not completely started
-                expiredTimer = new System.Threading.Timer(TimerOnStartup, this, 2000, Timeout.Infinite);
+                startupTimer = new System.Threading.Timer(TimerOnStartup, this, 2000, Timeout.Infinite);
                 whatsNewCount++;
             }
 
@@ -724,7 +724,7 @@ namespace WhiteboardAndroid.WhiteboardView
             preferencesEditor.PutBoolean(AppSettingsSnapToGrid, whiteboard.settings.snapToGrid);
             preferencesEditor.PutBoolean(AppSettingsShowGridLines, whiteboard.settings.showGridLines);
             preferencesEditor.PutString(AppSettingsLoginID, whiteboard.settings.loginID);
-            preferencesEditor.PutString(AppSettingsUsernName, whiteboard.settings.userName);
+            preferencesEditor.PutString(AppSettingsUserName, whiteboard.settings.userName);
             preferencesEditor.PutInt(AppSettingsWhatsNewVersion, CurrentWhatsNewVersion);
             preferencesEditor.PutInt(AppSettingsWhatsNewCount, whatsNewCount);
             preferencesEditor.PutString(AppSettingsDeviceID, whiteboard.settings.deviceID);
@@ -739,7 +739,7 @@ namespace WhiteboardAndroid.WhiteboardView
             whiteboard.settings.snapToGrid = preferences.GetBoolean(AppSettingsSnapToGrid, whiteboard.settings.snapToGrid);
             whiteboard.settings.showGridLines = preferences.GetBoolean(AppSettingsShowGridLines, whiteboard.settings.showGridLines);
             whiteboard.settings.loginID = preferences.GetString(AppSettingsLoginID, whiteboard.settings.loginID);
-            whiteboard.settings.userName = preferences.GetString(AppSettingsUsernName, whiteboard.settings.userName);
+            whiteboard.settings.userName = preferences.GetString(AppSettingsUserName, whiteboard.settings.userName);
             whatsNewVersion = preferences.GetInt(AppSettingsWhatsNewVersion, 0);
             whatsNewCount = preferences.GetInt(AppSettingsWhatsNewCount, 0);
 
@@ -840,16 +840,16 @@ namespace WhiteboardAndroid.WhiteboardView
             colorRectViewImage.SetImageBitmap(this.CreateColorBitmapIcon(Color.Blue.ToArgb()));
             colorToolView.AddView(colorRectViewImage);
 
-            ImageView backip = new Android.Widget.ImageView(this)
+            ImageView swatchFrame = new Android.Widget.ImageView(this)
             {
                 LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent),
             };
             center.AddRule(LayoutRules.CenterInParent);
-            backip.SetImageResource(Resource.Drawable.ic_check_box_outline_blank_black_36dp);
-            colorToolView.AddView(backip);
+            swatchFrame.SetImageResource(Resource.Drawable.ic_check_box_outline_blank_black_36dp);
+            colorToolView.AddView(swatchFrame);
 
-            View paletteip = CreateIcon(Resource.Drawable.ic_color_lens_black_48dp, 10);
-            colorToolView.AddView(paletteip);
+            View paletteIcon = CreateIcon(Resource.Drawable.ic_color_lens_black_48dp, 10);
+            colorToolView.AddView(paletteIcon);
             toolLayout.AddView(colorToolView);
 
             thicknessToolView = new RelativeLayout(context);
@@ -1050,15 +1050,15 @@ namespace WhiteboardAndroid.WhiteboardView
                     {
                         this.il.SetPanAndZoomMode(false);
                     }
-                    RelativeLayout o;
+                    RelativeLayout toolView;
 
-                    if (toolUIObjects.TryGetValue(newTool, out o))
+                    if (toolUIObjects.TryGetValue(newTool, out toolView))
                     {
-                        o.SetBackgroundColor(SelectedBrush);
+                        toolView.SetBackgroundColor(SelectedBrush);
                     }
-                    if (toolUIObjects.TryGetValue(oldTool, out o))
+                    if (toolUIObjects.TryGetValue(oldTool, out toolView))
                     {
-                        o.SetBackgroundColor(DeselectedBrush);
+                        toolView.SetBackgroundColor(DeselectedBrush);
                     }
                 });
             }
@@ -1252,8 +1252,8 @@ namespace WhiteboardAndroid.WhiteboardView
             EditText fontSize = (EditText)dialog.FindViewById(Resource.Id.txtFontSize);
             fontSize.Text = e.fontSize.ToString();
 
-            Button resetButton = (Button)dialog.FindViewById(Resource.Id.okTextBtn);
-            resetButton.Click += delegate (object s, EventArgs arg)
+            Button okButton = (Button)dialog.FindViewById(Resource.Id.okTextBtn);
+            okButton.Click += delegate (object s, EventArgs arg)
             {
                 if (whiteboard != null)
                 {
@@ -1852,8 +1852,8 @@ namespace WhiteboardAndroid.WhiteboardView
             };
 
             EditText connectSessionID = (EditText)dialog.FindViewById(Resource.Id.txtSessionID);
-            EditText namePage3 = (EditText)dialog.FindViewById(Resource.Id.txtUserNameForJoinConnection);
-            namePage3.Text = this.whiteboard.settings.userName;
+            EditText userName = (EditText)dialog.FindViewById(Resource.Id.txtUserNameForJoinConnection);
+            userName.Text = this.whiteboard.settings.userName;
 
             Button connectButton = (Button)dialog.FindViewById(Resource.Id.okBtn);
             connectButton.Click += delegate
@@ -1862,7 +1862,7 @@ namespace WhiteboardAndroid.WhiteboardView
                 {
                     this.CloseAndroidKeyboard(dialog);
                     dialog.Dismiss();
-                    Task.Run(() => { whiteboard.Connect_JoinSession(connectSessionID.Text, namePage3.Text, server); });
+                    Task.Run(() => { whiteboard.Connect_JoinSession(connectSessionID.Text, userName.Text, server); });
                 }
             };
 
