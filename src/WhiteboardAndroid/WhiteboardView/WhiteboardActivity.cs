@@ -802,34 +802,34 @@ namespace WhiteboardAndroid.WhiteboardView
             editPictureView = new RelativeLayout(context);
             editPictureViewImage = (ImageView)CreateIcon(Resource.Drawable.ic_star_border_black_48dp, 3);
             editPictureView.AddView(editPictureViewImage);
-            editPictureView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_color_lens_black_48dp, 0));
+            editPictureView.AddView(CreateIcon(Resource.Drawable.ic_color_lens_black_48dp, 0));
             toolLayout.AddView(editPictureView);
 
             penRequestView = (ImageView)CreateIcon(Resource.Drawable.ic_star_black_48dp, 4);
             toolLayout.AddView(penRequestView);
 
             pathToolView = new RelativeLayout(context);
-            pathToolView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_timeline_black_48dp, 5));
+            pathToolView.AddView(CreateIcon(Resource.Drawable.ic_timeline_black_48dp, 5));
             toolLayout.AddView(pathToolView);
 
             path2ObjectToolView = new RelativeLayout(context);
-            path2ObjectToolView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_gesture_black_48dp, 17));
+            path2ObjectToolView.AddView(CreateIcon(Resource.Drawable.ic_gesture_black_48dp, 17));
             toolLayout.AddView(path2ObjectToolView);
 
             lineToolView = new RelativeLayout(context);
-            lineToolView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_remove_black_48dp, 6));
+            lineToolView.AddView(CreateIcon(Resource.Drawable.ic_remove_black_48dp, 6));
             toolLayout.AddView(lineToolView);
 
             ellipseToolView = new RelativeLayout(context);
-            ellipseToolView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_panorama_fish_eye_black_48dp, 7));
+            ellipseToolView.AddView(CreateIcon(Resource.Drawable.ic_panorama_fish_eye_black_48dp, 7));
             toolLayout.AddView(ellipseToolView);
 
             rectangleToolView = new RelativeLayout(context);
-            rectangleToolView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_crop_square_black_48dp, 8));
+            rectangleToolView.AddView(CreateIcon(Resource.Drawable.ic_crop_square_black_48dp, 8));
             toolLayout.AddView(rectangleToolView);
 
             textToolView = new RelativeLayout(context);
-            textToolView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_format_size_black_48dp, 9));
+            textToolView.AddView(CreateIcon(Resource.Drawable.ic_format_size_black_48dp, 9));
             toolLayout.AddView(textToolView);
 
             colorToolView = new RelativeLayout(context);
@@ -855,11 +855,11 @@ namespace WhiteboardAndroid.WhiteboardView
             thicknessToolView = new RelativeLayout(context);
             thicknessToolViewImage = (ImageView)CreateIcon(Resource.Drawable.ic_brush_black_48dp2, 12);
             thicknessToolView.AddView(thicknessToolViewImage);
-            thicknessToolView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_color_lens_black_48dp, 0));
+            thicknessToolView.AddView(CreateIcon(Resource.Drawable.ic_color_lens_black_48dp, 0));
             toolLayout.AddView(thicknessToolView);
 
             panZoomView = new RelativeLayout(context);
-            panZoomView.AddView((ImageView)CreateIcon(Resource.Drawable.ic_explore_black_48dp, 13));
+            panZoomView.AddView(CreateIcon(Resource.Drawable.ic_explore_black_48dp, 13));
             toolLayout.AddView(panZoomView);
 
             undoView = (ImageView)CreateIcon(Resource.Drawable.ic_undo_black_48dp, 14);
