@@ -569,9 +569,7 @@ namespace WhiteboardAndroid.WhiteboardView
                     using (var ms = new MemoryStream())
                     {
                         inputStream.CopyTo(ms);
-                        byte[] fileBytes = ms.ToArray();
-
-                        whiteboard.SetBackgroundFileBytes(fileBytes);
+                        whiteboard.SetBackgroundFileBytes(ms.ToArray());
                     }
                 }
                 catch (System.Exception)
@@ -750,8 +748,7 @@ namespace WhiteboardAndroid.WhiteboardView
             }
             else
             {
-                Guid g = Guid.NewGuid();
-                whiteboard.settings.deviceID = g.ToString();
+                whiteboard.settings.deviceID = Guid.NewGuid().ToString();
             }
 
             whiteboard.SettingsChanged();
@@ -2157,9 +2154,7 @@ namespace WhiteboardAndroid.WhiteboardView
 
                 string target = Path.Combine(targetFolder, filename);
 
-                System.IO.Stream outputStream = null;
-
-                using (outputStream = new System.IO.FileStream(target, System.IO.FileMode.Create))
+                using (System.IO.Stream outputStream = new System.IO.FileStream(target, System.IO.FileMode.Create))
                 {
                     bitmap.Compress(format, 100, outputStream);
                 }
