@@ -88,11 +88,11 @@ namespace WhiteboardAndroid.WhiteboardView
         readonly string AdInterstitialId = "ca-app-pub-XXXXXXXXXXXXXXXX/INTERSTITIAL_UNIT_ID";
         private class AdInterstitialListener : AdListener
         {
-            private WhiteboardActivity that;
+            private WhiteboardActivity activity;
             Action runThis;
-            public AdInterstitialListener(WhiteboardActivity t)
+            public AdInterstitialListener(WhiteboardActivity activity)
             {
-                this.that = t;
+                this.activity = activity;
             }
             public void SetAction(Action action)
             {
@@ -100,7 +100,7 @@ namespace WhiteboardAndroid.WhiteboardView
             }
             public override void OnAdClosed()
             {
-                this.that.RequestNewInterstitial();
+                this.activity.RequestNewInterstitial();
 
                 if (runThis != null)
                 {
