@@ -470,7 +470,7 @@ namespace WhiteboardAndroid.WhiteboardView
                 }
             }
 
-            wl.LayoutChange += AdView_LayoutChange;
+            wl.LayoutChange += WhiteboardLayerLayoutChange;
         }
 
         private void RemainingTextLayoutChange(object sender, View.LayoutChangeEventArgs e)
@@ -2046,7 +2046,7 @@ namespace WhiteboardAndroid.WhiteboardView
             });
 
         }
-        private void AdView_LayoutChange(object sender, View.LayoutChangeEventArgs e)
+        private void WhiteboardLayerLayoutChange(object sender, View.LayoutChangeEventArgs e)
         {
             if (whiteboard != null)
             {
