@@ -81,13 +81,13 @@ namespace Plugin.CurrentActivity
 
     public static class CrossCurrentActivity
     {
-        class Current_ : ICurrentActivity
+        class CurrentActivityImplementation : ICurrentActivity
         {
             public Activity Activity { get; set; }
             public void Init(Activity activity, Bundle bundle) { Activity = activity; }
         }
 
-        public static ICurrentActivity Current { get; } = new Current_();
+        public static ICurrentActivity Current { get; } = new CurrentActivityImplementation();
     }
 }
 
