@@ -74,7 +74,6 @@ namespace Android.Graphics
     {
         public float Left, Top, Right, Bottom;
 
-        public RectF() { }
         public RectF(float left, float top, float right, float bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
 
         internal SKRect Sk => new SKRect(Left, Top, Right, Bottom);

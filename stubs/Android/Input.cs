@@ -15,17 +15,11 @@ namespace Android.Views
         Pointer2Down = 261, Pointer2Up = 262, Mask = 255, PointerIndexMask = 65280, PointerIndexShift = 8
     }
 
-    public enum MetaKeyStates { None = 0 }
-
     public sealed class MotionEvent : Java.Lang.Object
     {
         float[] xs, ys;
 
         MotionEvent() { }
-
-        /// <summary>A one-pointer event. Times are SystemClock.UptimeMillis values.</summary>
-        public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, MetaKeyStates metaState) =>
-            Obtain(downTime, eventTime, action, new[] { x }, new[] { y });
 
         /// <summary>Stand-in: an event with one coordinate pair per pointer; a PointerDown/PointerUp action carries
         /// the pointer's index in bits 8-15 (e.g. Pointer2Down).</summary>

@@ -31,11 +31,8 @@ namespace Java.IO
     {
         protected Stream Target;
 
-        protected OutputStream() { }
         public OutputStream(Stream target) { Target = target; }
 
-        public virtual void Write(int oneByte) { Target.WriteByte((byte)oneByte); }
-        public void Write(byte[] buffer) { Write(buffer, 0, buffer.Length); }
         public virtual void Write(byte[] buffer, int offset, int count) { Target.Write(buffer, offset, count); }
         public virtual void Flush() { Target.Flush(); }
         public virtual void Close() { Flush(); Target.Dispose(); }

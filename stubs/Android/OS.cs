@@ -1,5 +1,5 @@
 // Stand-in for Android.OS, Android.Util, Android.Runtime, Android.Hardware and Android.Preferences (Mono.Android):
-// bundles, the uptime clock, the external Pictures folder, display metrics and the default shared preferences.
+// bundles, the external Pictures folder, display metrics and the default shared preferences.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,11 +13,6 @@ namespace Android.OS
     public interface IBinder { }
 
     public class Binder : Java.Lang.Object, IBinder { }
-
-    public static class SystemClock
-    {
-        public static long UptimeMillis() => UiQueue.Now;
-    }
 
     public static class Environment
     {

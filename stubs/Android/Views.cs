@@ -190,7 +190,6 @@ namespace Android.Views
         }
 
         public void PostInvalidate() { Invalidate(); }
-        public bool Post(Action action) { UiQueue.Post(action); return true; }
         public bool PostDelayed(Action action, long delayMillis) { UiQueue.Post(action, delayMillis); return true; }
 
         /// <summary>Draws the view into the canvas (its OnDraw).</summary>
@@ -457,8 +456,6 @@ namespace Android.Views
         readonly Context context;
 
         internal LayoutInflater(Context context) { this.context = context; }
-
-        public static LayoutInflater From(Context context) => new LayoutInflater(context);
 
         /// <summary>Builds the layout resource (read by Android.Host.AppResources) as a view tree.</summary>
         public View Inflate(int resource, ViewGroup root)

@@ -303,7 +303,6 @@ namespace Android.Widget
     public class ArrayAdapter<T> : ArrayAdapter
     {
         public ArrayAdapter(Context context, int textViewResourceId, T[] objects) : base(context, textViewResourceId, objects) { }
-        public ArrayAdapter(Context context, int textViewResourceId, IList<T> objects) : base(context, textViewResourceId, objects.ToList()) { }
     }
 
     public abstract class AdapterView : ViewGroup
