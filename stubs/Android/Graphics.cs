@@ -132,7 +132,7 @@ namespace Android.Graphics
             {
                 Color = Color.Sk,
                 StrokeWidth = StrokeWidth,
-                StrokeCap = (SKStrokeCap)(int)StrokeCap,
+                StrokeCap = (SKStrokeCap)StrokeCap,
                 IsAntialias = AntiAlias,
                 Style = style == Style.Fill ? SKPaintStyle.Fill : style == Style.Stroke ? SKPaintStyle.Stroke : SKPaintStyle.StrokeAndFill,
                 PathEffect = pathEffect?.Sk,

@@ -30,7 +30,7 @@ namespace Android.Views
 
         public MotionEventActions Action { get; private set; }
         public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
-        public int ActionIndex => ((int)Action & 0xFF00) >> 8;
+        public int ActionIndex => (int)(Action & MotionEventActions.PointerIndexMask) >> (int)MotionEventActions.PointerIndexShift;
         public long DownTime { get; private set; }
         public long EventTime { get; private set; }
         public int PointerCount => xs.Length;
