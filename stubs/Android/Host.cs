@@ -205,16 +205,16 @@ namespace Android.Host
             Type t = Type.GetType("Android.Widget." + name) ?? Type.GetType("Android.Views." + name) ?? Type.GetType(name)
                 ?? throw new InvalidOperationException("No view class " + name);
             var v = (Views.View)Activator.CreateInstance(t, context);
-            string a(string n) => (string)e.Attribute(android + n);
-            string id = a("id");
+            string attribute(string name) => (string)e.Attribute(android + name);
+            string id = attribute("id");
             if (id != null) v.Id = IdOf("Id", id.Substring(id.IndexOf('/') + 1)) ?? Views.View.NoId;
-            v.LayoutParameters = new Views.ViewGroup.LayoutParams(Dim(a("layout_width")), Dim(a("layout_height")));
-            if (a("enabled") == "false") v.Enabled = false;
-            if (a("visibility") == "gone") v.Visibility = Views.ViewStates.Gone;
-            else if (a("visibility") == "invisible") v.Visibility = Views.ViewStates.Invisible;
-            if (v is Widget.TextView tv && a("text") != null) tv.Text = Text(a("text"));
-            if (v is Widget.CompoundButton cb) cb.Checked = a("checked") == "true";
-            if (v is Widget.LinearLayout ll) ll.Orientation = a("orientation") == "horizontal" ? Widget.Orientation.Horizontal : Widget.Orientation.Vertical;
+            v.LayoutParameters = new Views.ViewGroup.LayoutParams(Dim(attribute("layout_width")), Dim(attribute("layout_height")));
+            if (attribute("enabled") == "false") v.Enabled = false;
+            if (attribute("visibility") == "gone") v.Visibility = Views.ViewStates.Gone;
+            else if (attribute("visibility") == "invisible") v.Visibility = Views.ViewStates.Invisible;
+            if (v is Widget.TextView tv && attribute("text") != null) tv.Text = Text(attribute("text"));
+            if (v is Widget.CompoundButton cb) cb.Checked = attribute("checked") == "true";
+            if (v is Widget.LinearLayout ll) ll.Orientation = attribute("orientation") == "horizontal" ? Widget.Orientation.Horizontal : Widget.Orientation.Vertical;
             if (v is Views.ViewGroup g)
                 foreach (var c in e.Elements()) g.AddView(Build(c, context));
             return v;

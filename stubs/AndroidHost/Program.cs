@@ -46,7 +46,7 @@ static class Program
             if (args[i] == "--screen")
             {
                 var p = args[++i].Split('x', '@');
-                Device.SetScreen(int.Parse(p[0]), int.Parse(p[1]), p.Length > 2 ? F(p[2]) : 1f);
+                Device.SetScreen(int.Parse(p[0]), int.Parse(p[1]), p.Length > 2 ? ParseFloat(p[2]) : 1f);
             }
             else if (args[i] == "--data") Device.DataDir = System.IO.Path.GetFullPath(args[++i]);
             else if (args[i].StartsWith("-")) { Console.Error.WriteLine(Usage); return 2; }
@@ -129,7 +129,7 @@ static class Program
         }
     }
 
-    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     static T Layer<T>() where T : View => All(activity.ContentView).OfType<T>().First();
 
