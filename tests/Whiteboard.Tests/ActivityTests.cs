@@ -28,8 +28,8 @@ namespace Whiteboard.Tests
     public class ActivityTests : IDisposable
     {
         private readonly string dir = Directory.CreateTempSubdirectory("wb-activity").FullName;
-        private WhiteboardActivity a;
-        private long down;
+        private WhiteboardActivity activity;
+        private long downTime;
 
         public ActivityTests()
         {
@@ -41,19 +41,19 @@ namespace Whiteboard.Tests
         public void Dispose()
         {
             foreach (var d in Dialog.Showing) d.Dismiss();
-            a?.PerformPause();
-            a?.PerformDestroy();
+            activity?.PerformPause();
+            activity?.PerformDestroy();
             Directory.Delete(dir, true);
         }
 
         private void Start(bool whatsNew = false, Intent intent = null)
         {
             if (!whatsNew) PreferenceManager.GetDefaultSharedPreferences(Application.Context).Edit().PutInt("WhatsNewCount", 3).Apply();
-            a = Activity.Start<WhiteboardActivity>(intent);
+            activity = Activity.Start<WhiteboardActivity>(intent);
             UiQueue.Advance(100);
         }
 
-        private T Layer<T>() where T : View => (T)Views(a.ContentView).First(v => v is T);
+        private T Layer<T>() where T : View => (T)Views(activity.ContentView).First(v => v is T);
 
         private static View[] Views(View v) =>
             new[] { v }.Concat(v is ViewGroup g ? Enumerable.Range(0, g.ChildCount).SelectMany(i => Views(g.GetChildAt(i))) : new View[0]).ToArray();
@@ -63,8 +63,8 @@ namespace Whiteboard.Tests
             int[] at = new int[2];
             Layer<InteractiveLayer>().GetLocationOnScreen(at);
             UiQueue.Advance(action == MotionEventActions.Down ? 0 : 20);
-            if (action == MotionEventActions.Down) down = UiQueue.Now;
-            a.DispatchTouchEvent(MotionEvent.Obtain(down, UiQueue.Now, action,
+            if (action == MotionEventActions.Down) downTime = UiQueue.Now;
+            activity.DispatchTouchEvent(MotionEvent.Obtain(downTime, UiQueue.Now, action,
                 xy.Where((c, i) => i % 2 == 0).Select(c => c + at[0]).ToArray(), xy.Where((c, i) => i % 2 == 1).Select(c => c + at[1]).ToArray()));
         }
 
@@ -86,7 +86,7 @@ namespace Whiteboard.Tests
 
         private void Click(int id)
         {
-            (Dialog.Showing.LastOrDefault()?.FindViewById(id) ?? a.FindViewById(id)).PerformClick();
+            (Dialog.Showing.LastOrDefault()?.FindViewById(id) ?? activity.FindViewById(id)).PerformClick();
             UiQueue.Advance(50);
         }
 
@@ -97,13 +97,13 @@ namespace Whiteboard.Tests
         private EditText Edit(int id) => (EditText)Dialog.Showing.Last().FindViewById(id);
 
         private void Pick(string path) =>
-            a.DispatchActivityResult(a.PendingRequests.Last().RequestCode, Result.Ok, new Intent { Data = Android.Net.Uri.Parse(new Uri(path).AbsoluteUri) });
+            activity.DispatchActivityResult(activity.PendingRequests.Last().RequestCode, Result.Ok, new Intent { Data = Android.Net.Uri.Parse(new Uri(path).AbsoluteUri) });
 
         // the drawing as the app saves it: its graphics, e.g. {"Rectangle":{"X1":...}}
         private JObject[] Graphics()
         {
             var ms = new MemoryStream();
-            var whiteboard = (Norritec.WhiteboardApp.WhiteboardApp)typeof(WhiteboardActivity).GetField("whiteboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a);
+            var whiteboard = (Norritec.WhiteboardApp.WhiteboardApp)typeof(WhiteboardActivity).GetField("whiteboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(activity);
             whiteboard.Save(ms);
             using (var zip = new ZipArchive(new MemoryStream(ms.ToArray())))
             using (var json = new StreamReader(zip.GetEntry("project.json").Open()))
@@ -112,7 +112,7 @@ namespace Whiteboard.Tests
 
         private string[] Types() => Graphics().Select(g => g.Properties().First().Name).ToArray();
 
-        private static float P(JObject g, string name) => (float)g.Properties().First().Value[name];
+        private static float Value(JObject g, string name) => (float)g.Properties().First().Value[name];
 
         private static int Count(Bitmap b, Func<Color, bool> match)
         {
@@ -130,9 +130,9 @@ namespace Whiteboard.Tests
         {
             Start(whatsNew: true);
             Assert.Equal(new[] { 1, 16, 2, 3, 4, 5, 17, 6, 7, 8, 9, 10, 12, 13, 14, 15 },
-                Views(a.ContentView).OfType<ImageView>().Select(v => v.Id).Where(id => id > 0));
-            Assert.Contains(Views(a.ContentView).OfType<TextView>(), t => t.Text == "Not Connected ");
-            Assert.Equal(Color.LightSkyBlue, a.FindViewById(5).Parent.BackgroundColor.Value);
+                Views(activity.ContentView).OfType<ImageView>().Select(v => v.Id).Where(id => id > 0));
+            Assert.Contains(Views(activity.ContentView).OfType<TextView>(), t => t.Text == "Not Connected ");
+            Assert.Equal(Color.LightSkyBlue, activity.FindViewById(5).Parent.BackgroundColor.Value);
             Assert.True(Layer<InteractiveLayer>().Width > 1000 && Layer<WhiteboardLayer>().GetBitmap() != null);
 
             UiQueue.Pump(2400);
@@ -198,12 +198,12 @@ namespace Whiteboard.Tests
             Start();
             Click(8);
             Drag(100, 100, 300, 250);
-            float x1 = P(Graphics()[0], "X1");
+            float x1 = Value(Graphics()[0], "X1");
             Tap(200, 100);
             Drag(200, 175, 400, 475);
 
             Assert.Equal(new[] { "Rectangle" }, Types());
-            Assert.True(P(Graphics()[0], "X1") > x1);
+            Assert.True(Value(Graphics()[0], "X1") > x1);
             Tap(522, 380);
             Assert.Empty(Types());
         }
@@ -248,11 +248,11 @@ namespace Whiteboard.Tests
             Click(6);
             Drag(100, 100, 400, 300);
 
-            var swatch = Views(a.ContentView).OfType<ImageView>().First(v => v.ImageBitmap != null).ImageBitmap;
+            var swatch = Views(activity.ContentView).OfType<ImageView>().First(v => v.ImageBitmap != null).ImageBitmap;
             Assert.Equal(Color.Argb(255, 255, 0, 0), new Color(swatch.GetPixel(5, 5)));
-            Assert.Equal(Resource.Drawable.ic_brush_black_48dp5, ((ImageView)a.FindViewById(12)).ImageResource);
+            Assert.Equal(Resource.Drawable.ic_brush_black_48dp5, ((ImageView)activity.FindViewById(12)).ImageResource);
             Assert.Equal(0xFFFF0000, (uint)Graphics()[0]["Line"]["StrokeColor"]);
-            Assert.True(P(Graphics()[0], "StrokeWidth") > 2);
+            Assert.True(Value(Graphics()[0], "StrokeWidth") > 2);
         }
 
         [Fact]
@@ -273,8 +273,8 @@ namespace Whiteboard.Tests
             Drag(500, 300, 700, 450);
 
             var g = Graphics();
-            Assert.True(P(g[1], "X1") > P(g[0], "X1") && P(g[1], "Y1") > P(g[0], "Y1"));
-            float zoom = (P(g[1], "X2") - P(g[1], "X1")) / (P(g[2], "X2") - P(g[2], "X1"));
+            Assert.True(Value(g[1], "X1") > Value(g[0], "X1") && Value(g[1], "Y1") > Value(g[0], "Y1"));
+            float zoom = (Value(g[1], "X2") - Value(g[1], "X1")) / (Value(g[2], "X2") - Value(g[2], "X1"));
             Assert.InRange(zoom, 1.5f, 2.5f);
         }
 
@@ -290,8 +290,8 @@ namespace Whiteboard.Tests
             UiQueue.Advance(50);
             Assert.True(Count(Layer<WhiteboardLayer>().GetBitmap(), c => c.A > 0) < withGrid);
 
-            a.PerformPause();
-            a.PerformDestroy();
+            activity.PerformPause();
+            activity.PerformDestroy();
             Start();
             Click(15);
             Assert.False(((CheckBox)Dialog.Showing.Last().FindViewById(Resource.Id.cbShowGridLines)).Checked);
@@ -307,7 +307,7 @@ namespace Whiteboard.Tests
             Drag(100, 100, 300, 250);
             Click(16);
             ClickIcon(Resource.Drawable.ic_save_black_48dp);
-            Assert.Equal("whiteboard.mbw", a.PendingRequests.Last().Intent.GetParcelableExtra(Intent.ExtraIntent) is Intent i ? i.GetStringExtra(Intent.ExtraTitle) : null);
+            Assert.Equal("whiteboard.mbw", activity.PendingRequests.Last().Intent.GetParcelableExtra(Intent.ExtraIntent) is Intent i ? i.GetStringExtra(Intent.ExtraTitle) : null);
             Pick(file);
             UiQueue.Advance(50);
             Assert.Equal("File saved", Toast.LastText);
@@ -321,8 +321,8 @@ namespace Whiteboard.Tests
             Assert.Equal("File loaded", Toast.LastText);
             Assert.Equal(new[] { "Rectangle" }, Types());
 
-            a.PerformPause();
-            a.PerformDestroy();
+            activity.PerformPause();
+            activity.PerformDestroy();
             Start(intent: new Intent(Intent.ActionView, Android.Net.Uri.Parse(new Uri(file).AbsoluteUri)));
             Assert.Equal(new[] { "Rectangle" }, Types());
         }
@@ -377,7 +377,7 @@ namespace Whiteboard.Tests
             Start();
             Click(3);
             ClickIcon(Resource.Drawable.ic_insert_photo_black_48dp);
-            Assert.Equal(Intent.ActionGetContent, ((Intent)a.PendingRequests.Last().Intent.GetParcelableExtra(Intent.ExtraIntent)).Action);
+            Assert.Equal(Intent.ActionGetContent, ((Intent)activity.PendingRequests.Last().Intent.GetParcelableExtra(Intent.ExtraIntent)).Action);
             Pick(png);
             UiQueue.Advance(50);
 

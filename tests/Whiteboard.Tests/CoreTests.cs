@@ -98,22 +98,22 @@ namespace Whiteboard.Tests
         public void CrashReportWritesWhereSetOutputSays()
         {
             CrashReport.CrashReportOutputEnum toFile = CrashReport.CrashReportOutputEnum.File;
-            string a = Directory.CreateTempSubdirectory("wb-crash").FullName, b = Directory.CreateTempSubdirectory("wb-crash").FullName;
-            File.WriteAllText(Path.Combine(b, "CrashReport0000.txt"), "old");
-            Assert.True(CrashReport.SetOutput(toFile, a) && CrashReport.SetOutput(toFile, b));
-            Assert.Empty(Directory.GetFiles(a));
-            Assert.Equal("old", File.ReadAllText(Path.Combine(b, "CrashReport0000.txt")));
+            string firstDir = Directory.CreateTempSubdirectory("wb-crash").FullName, secondDir = Directory.CreateTempSubdirectory("wb-crash").FullName;
+            File.WriteAllText(Path.Combine(secondDir, "CrashReport0000.txt"), "old");
+            Assert.True(CrashReport.SetOutput(toFile, firstDir) && CrashReport.SetOutput(toFile, secondDir));
+            Assert.Empty(Directory.GetFiles(firstDir));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(secondDir, "CrashReport0000.txt")));
 
-            string given = Path.Combine(a, "given.txt"), fresh = Path.Combine(a, "fresh.txt");
+            string given = Path.Combine(firstDir, "given.txt"), fresh = Path.Combine(firstDir, "fresh.txt");
             File.WriteAllText(given, "earlier\r\n");
             Assert.True(CrashReport.SetOutput(toFile, given));
-            Assert.Single(Directory.GetFiles(b));
+            Assert.Single(Directory.GetFiles(secondDir));
             new CrashReport().DumpStack(null, null, "first");
             new CrashReport().DumpStack(null, null, "second");
             string text = File.ReadAllText(given);
             Assert.True(text.StartsWith("earlier") && text.Contains("first") && text.Contains("second"), text);
 
-            Assert.True(CrashReport.SetOutput(toFile, b) && CrashReport.SetOutput(toFile, fresh));
+            Assert.True(CrashReport.SetOutput(toFile, secondDir) && CrashReport.SetOutput(toFile, fresh));
             new CrashReport().DumpStack(null, null, "third");
             Assert.Contains("third", File.ReadAllText(fresh));
             using (new FileStream(fresh, FileMode.Open, FileAccess.Read, FileShare.None))
@@ -122,8 +122,8 @@ namespace Whiteboard.Tests
                 report.DumpStack(null, null, "locked");
                 Assert.NotEmpty(report.GetLastError());
             }
-            Directory.Delete(a, true);
-            Directory.Delete(b, true);
+            Directory.Delete(firstDir, true);
+            Directory.Delete(secondDir, true);
         }
 
         [Fact]
