@@ -54,10 +54,10 @@ namespace Android.App
         /// <summary>Stand-in: creates the activity as Android starts it (create, start, resume), with an intent.</summary>
         public static T Start<T>(Intent intent = null) where T : Activity, new()
         {
-            var a = new T { Intent = intent ?? new Intent("android.intent.action.MAIN") };
-            a.PerformCreate(null);
-            a.PerformResume();
-            return a;
+            var activity = new T { Intent = intent ?? new Intent("android.intent.action.MAIN") };
+            activity.PerformCreate(null);
+            activity.PerformResume();
+            return activity;
         }
 
         public Intent Intent { get; set; } = new Intent("android.intent.action.MAIN");
@@ -196,28 +196,28 @@ namespace Android.App
 
             public AlertDialog Create()
             {
-                var d = new AlertDialog(context) { Message = message, ListAdapter = adapter, itemClick = itemClick };
-                d.SetTitle(title);
+                var dialog = new AlertDialog(context) { Message = message, ListAdapter = adapter, itemClick = itemClick };
+                dialog.SetTitle(title);
                 var box = new LinearLayout(context) { Orientation = Orientation.Vertical };
                 if (view != null) box.AddView(view);
-                foreach (var b in buttons)
+                foreach (var entry in buttons)
                 {
-                    var which = b.Key;
-                    var handler = b.Value.Item2;
-                    var button = new Button(context) { Text = b.Value.Item1 };
-                    button.Click += (s, e) => { handler?.Invoke(d, new DialogClickEventArgs((int)which)); d.Dismiss(); };
-                    d.buttonViews[(int)which] = button;
+                    var which = entry.Key;
+                    var handler = entry.Value.Item2;
+                    var button = new Button(context) { Text = entry.Value.Item1 };
+                    button.Click += (s, e) => { handler?.Invoke(dialog, new DialogClickEventArgs((int)which)); dialog.Dismiss(); };
+                    dialog.buttonViews[(int)which] = button;
                     box.AddView(button);
                 }
-                d.SetContentView(box);
-                return d;
+                dialog.SetContentView(box);
+                return dialog;
             }
 
             public AlertDialog Show()
             {
-                var d = Create();
-                d.Show();
-                return d;
+                var dialog = Create();
+                dialog.Show();
+                return dialog;
             }
         }
 

@@ -151,9 +151,9 @@ namespace Android.Graphics
 
         public static Bitmap CreateBitmap(int width, int height, Config config)
         {
-            var b = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
-            b.Erase(SKColors.Transparent);
-            return new Bitmap(b);
+            var bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
+            bitmap.Erase(SKColors.Transparent);
+            return new Bitmap(bitmap);
         }
 
         public int Width => Sk.Width;
@@ -162,9 +162,9 @@ namespace Android.Graphics
 
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
-            var f = format == CompressFormat.Jpeg ? SKEncodedImageFormat.Jpeg : format == CompressFormat.Png ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Webp;
+            var encoding = format == CompressFormat.Jpeg ? SKEncodedImageFormat.Jpeg : format == CompressFormat.Png ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Webp;
             using (var image = SKImage.FromBitmap(Sk))
-            using (var data = image.Encode(f, quality))
+            using (var data = image.Encode(encoding, quality))
             {
                 if (data == null) return false;
                 data.SaveTo(stream);
