@@ -53,7 +53,7 @@ namespace Whiteboard.Tests
             UiQueue.Advance(100);
         }
 
-        private T Layer<T>() where T : View => (T)Views(activity.ContentView).First(v => v is T);
+        private T Layer<T>() where T : View => Views(activity.ContentView).OfType<T>().First();
 
         private static View[] Views(View v) =>
             new[] { v }.Concat(v is ViewGroup g ? Enumerable.Range(0, g.ChildCount).SelectMany(i => Views(g.GetChildAt(i))) : new View[0]).ToArray();
