@@ -36,8 +36,8 @@ namespace ShowMe
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         struct BLENDFUNCTION { public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; }
 
-        [DllImport("user32.dll", EntryPoint = "UpdateLayeredWindow")]
-        static extern bool UpdateLayeredWindowFull(IntPtr hwnd, IntPtr dst, ref Native.POINT pos, ref SIZE size,
+        [DllImport("user32.dll")]
+        static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr dst, ref Native.POINT pos, ref SIZE size,
             IntPtr src, ref Native.POINT srcPos, int key, ref BLENDFUNCTION blend, int flags);
 
         [DllImport("user32.dll")] static extern IntPtr GetDC(IntPtr hwnd);
@@ -216,7 +216,7 @@ namespace ShowMe
                 var size = new SIZE { cx = frame.Width, cy = frame.Height };
                 var src = new Native.POINT();
                 var blend = new BLENDFUNCTION { BlendOp = 0 /*AC_SRC_OVER*/, BlendFlags = 0, SourceConstantAlpha = 255, AlphaFormat = 1 /*AC_SRC_ALPHA*/ };
-                return UpdateLayeredWindowFull(Handle, screenDc, ref at, ref size, mem, ref src, 0, ref blend, 2);
+                return UpdateLayeredWindow(Handle, screenDc, ref at, ref size, mem, ref src, 0, ref blend, 2);
             }
             finally
             {
