@@ -31,7 +31,6 @@ namespace ShowMe
         const int WS_EX_LAYERED = 0x00080000;
         const int WS_EX_NOACTIVATE = 0x08000000;
         const uint WDA_NONE = 0x00;
-        const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         struct BLENDFUNCTION { public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; }
@@ -88,7 +87,7 @@ namespace ShowMe
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            ExcludedFromCapture = Native.SetWindowDisplayAffinity(Handle, WDA_EXCLUDEFROMCAPTURE);
+            ExcludedFromCapture = Native.SetWindowDisplayAffinity(Handle, PrivateDialog.ExcludeFromCapture);
             Render();
         }
 
@@ -99,7 +98,7 @@ namespace ShowMe
         /// </summary>
         public bool SetRecordable(bool on)
         {
-            bool ok = Native.SetWindowDisplayAffinity(Handle, on ? WDA_NONE : WDA_EXCLUDEFROMCAPTURE);
+            bool ok = Native.SetWindowDisplayAffinity(Handle, on ? WDA_NONE : PrivateDialog.ExcludeFromCapture);
             if (ok) { Recordable = on; ExcludedFromCapture = !on; }
             Render();
             return ok;
