@@ -229,8 +229,6 @@ namespace ShowMe
         void Paint(Graphics g)
         {
             Step s = Current;
-            var col = s == null ? Theme.Canvas
-                : s.Permanent ? Theme.Coral : Theme.Mint;
             float k = Theme.Scale(Handle);
             if (s != null)
             {
@@ -242,7 +240,7 @@ namespace ShowMe
                     box.Inflate(6, 6);
                     DrawTarget(g, box, BoxColor(s), s.Sure, k);
                 }
-                DrawCard(g, s, box, col, k);
+                DrawCard(g, s, box, k);
             }
             if (Status.Length > 0) DrawStatus(g, k);
         }
@@ -319,7 +317,7 @@ namespace ShowMe
         /// <summary>
         /// The card, with the header and sentence as drawn text.
         /// </summary>
-        void DrawCard(Graphics g, Step s, Rectangle target, Color col, float k)
+        void DrawCard(Graphics g, Step s, Rectangle target, float k)
         {
             string head = s.Done ? "Done"
                 : s.Sure == "sure" ? "Next"
