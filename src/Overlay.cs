@@ -193,7 +193,7 @@ namespace ShowMe
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                Paint(g);
+                Draw(g);
             }
             shownOk = Push();
             if (!shownOk && Visible) Hide();
@@ -226,7 +226,7 @@ namespace ShowMe
             }
         }
 
-        void Paint(Graphics g)
+        void Draw(Graphics g)
         {
             Step s = Current;
             float k = Theme.Scale(Handle);
@@ -265,7 +265,7 @@ namespace ShowMe
 
         static void DrawTarget(Graphics g, Rectangle b, Color col, string sure, float k)
         {
-            var o = g.SmoothingMode;
+            var sm = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.None;
             int t = Math.Max(3, (int)Math.Round(3 * k));
             var shade = Color.FromArgb(170, 16, 18, 18);
@@ -278,7 +278,7 @@ namespace ShowMe
                 if (sure == "unsure") pen.DashPattern = new[] { 1f, 1f };
                 g.DrawRectangle(pen, b);
             }
-            g.SmoothingMode = o;
+            g.SmoothingMode = sm;
         }
 
         void DrawStatus(Graphics g, float k)
@@ -288,25 +288,25 @@ namespace ShowMe
             using (var label = Theme.UI(12.5f, k, false))
             using (var head = Theme.UI(12.5f, k, true))
             {
-                const string head0 = "Show Me";
+                const string title = "Show Me";
                 string body = Status + (Recordable ? "  ·  DEMO: recordings can see this (Ctrl+Alt+R)" : "");
                 const string hint = "Ctrl+Alt+G stops";
                 var f = StringFormat.GenericTypographic;
-                float hw = g.MeasureString(head0, head, 2000, f).Width;
+                float hw = g.MeasureString(title, head, 2000, f).Width;
                 float bw = g.MeasureString(body, label, 2000, f).Width;
                 float dw = g.MeasureString(hint, label, 2000, f).Width;
-                int gap = (int)(10 * k), pad = (int)(6 * k), edge = (int)(10 * k), best = (int)(26 * k);
+                int gap = (int)(10 * k), pad = (int)(6 * k), edge = (int)(10 * k), height = (int)(26 * k);
                 int w = (int)(edge + pad + 7 * k + hw + gap + bw + gap + dw + edge);
-                var box = new Rectangle(area.X - Bounds.X + (area.Width - w) / 2, area.Y - Bounds.Y + (int)(8 * k), w, best);
+                var box = new Rectangle(area.X - Bounds.X + (area.Width - w) / 2, area.Y - Bounds.Y + (int)(8 * k), w, height);
                 using (var b = new SolidBrush(Theme.Canvas)) g.FillRectangle(b, box);
                 Theme.Frame(g, box, Theme.Edge);
-                float x = box.X + edge, cy = box.Y + best / 2f;
+                float x = box.X + edge, cy = box.Y + height / 2f;
                 using (var d = new SolidBrush(Recordable ? Theme.Coral : Theme.Mint))
                     g.FillRectangle(d, x, (int)(cy - pad / 2f), pad, pad);
                 x += pad + 7 * k;
                 float ty = cy - head.GetHeight(g) / 2f;
 
-                using (var b = new SolidBrush(Theme.Ink)) g.DrawString(head0, head, b, x, ty, f);
+                using (var b = new SolidBrush(Theme.Ink)) g.DrawString(title, head, b, x, ty, f);
                 x += hw + gap;
                 using (var b = new SolidBrush(Theme.Ink)) g.DrawString(body, label, b, x, ty, f);
                 x += bw + gap;
