@@ -88,7 +88,7 @@ namespace ShowMe
 
         public string Goal { get { return goal.Text; } }
         public string Context { get { return context; } }
-        public Rectangle SecondScreenRect { get; private set; }
+        public Rectangle ChatScreenRect { get; private set; }
 
         public GoalForm(string offer, string offerContext, GoalSource source)
             : base("Show Me: what do you want to do?", new Size(480, string.IsNullOrEmpty(offerContext) ? 150 : 282))
@@ -131,7 +131,7 @@ namespace ShowMe
         protected override void Remember()
         {
             base.Remember();
-            SecondScreenRect = chat.RectangleToScreen(chat.ClientRectangle);
+            ChatScreenRect = chat.RectangleToScreen(chat.ClientRectangle);
         }
     }
 

@@ -298,7 +298,7 @@ namespace ShowMe
                 if (gen != generation) {
                     return;
                 }
-                if (excluded && result == DialogResult.Retry && ByHand(form, form.SecondScreenRect, false)) {
+                if (excluded && result == DialogResult.Retry && ByHand(form, form.ChatScreenRect, false)) {
                     PickChat(front);
                     return;
                 }
