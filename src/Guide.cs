@@ -51,7 +51,7 @@ namespace ShowMe
         private int generation;              // bumped to abandon work in flight
         private int staleRetries;
 
-        private readonly System.Windows.Forms.Timer hover = new System.Windows.Forms.Timer { Interval = 40 };
+        private readonly Timer hover = new Timer { Interval = 40 };
 
         private bool pausedForFront;
 
@@ -85,7 +85,7 @@ namespace ShowMe
 
         public Guide() {
             overlay.CreateControl();
-            IntPtr overlayHandle = overlay.Handle;
+            _ = overlay.Handle;
             if (!overlay.ExcludedFromCapture) {
                 overlay.Dispose();
                 throw new InvalidOperationException("Windows wouldn't hide the guide's marks from screen capture, so it won't run.");
@@ -159,9 +159,8 @@ namespace ShowMe
 
             ToolStripMenuItem ask = new ToolStripMenuItem("Ask before sending a picture");
             foreach (string choice in Config.AskChoices) {
-                string c = choice;
-                ToolStripMenuItem item = new ToolStripMenuItem(Cap(c)) { Tag = c };
-                item.Click += (s, e) => SetAsk(c);
+                ToolStripMenuItem item = new ToolStripMenuItem(Cap(choice)) { Tag = choice };
+                item.Click += (s, e) => SetAsk(choice);
                 ask.DropDownItems.Add(item);
             }
             ask.DropDownOpening += (s, e) => {
