@@ -978,9 +978,9 @@ namespace ShowMe
         }
 
         private void Refused(string why) {
-            string front;
-            if (!TargetInFront(out front)) {
-                PauseForFront(front);
+            string notInFront;
+            if (!TargetInFront(out notInFront)) {
+                PauseForFront(notInFront);
                 return;
             }
             Pause(why);
