@@ -321,18 +321,18 @@ namespace ShowMe
             Process testWindow = Process.Start(Application.ExecutablePath, "--testwindow");
             try
             {
-                IntPtr hywnd = IntPtr.Zero;
-                for (int tries = 0; tries < 100 && hywnd == IntPtr.Zero; tries++)
+                IntPtr hwnd = IntPtr.Zero;
+                for (int tries = 0; tries < 100 && hwnd == IntPtr.Zero; tries++)
                 {
                     Thread.Sleep(100);
                     testWindow.Refresh();
-                    hywnd = testWindow.MainWindowHandle;
+                    hwnd = testWindow.MainWindowHandle;
                 }
-                Check(hywnd != IntPtr.Zero, "test window opened");
-                if (hywnd == IntPtr.Zero) { Console.WriteLine(failed + " FAILED"); return 1; }
+                Check(hwnd != IntPtr.Zero, "test window opened");
+                if (hwnd == IntPtr.Zero) { Console.WriteLine(failed + " FAILED"); return 1; }
                 Thread.Sleep(500);   // let the window and its accessibility objects appear
 
-                AutomationElement win = AutomationElement.FromHandle(hywnd);
+                AutomationElement win = AutomationElement.FromHandle(hwnd);
                 Func<string, AutomationElement> find = name => win.FindFirst(
                     TreeScope.Descendants,
                     new PropertyCondition(AutomationElement.NameProperty, name));
@@ -345,35 +345,35 @@ namespace ShowMe
                 Config hide = new Config { HideTextBoxes = true };
                 Config off = new Config();   // the default: only a password refuses
 
-                Native.SetForegroundWindow(hywnd);
+                Native.SetForegroundWindow(hwnd);
                 apiBox.SetFocus();
                 Thread.Sleep(400);
-                string noted = Privacy.Refusal(hywnd, hide);
+                string noted = Privacy.Refusal(hwnd, hide);
                 Check(noted != null && noted.Contains("text box"),
                     "with HideTextBoxes, refuses to look while a text box is active (" + (noted ?? "looked") + ")");
-                string notedOff = Privacy.Refusal(hywnd, off);
+                string notedOff = Privacy.Refusal(hwnd, off);
                 Check(notedOff == null,
                     "by default, looks while a text box is active (" + (notedOff ?? "allowed") + ")");
 
                 pwdBox.SetFocus();
                 Thread.Sleep(400);
-                string pwdRefused = Privacy.Refusal(hywnd, hide);
+                string pwdRefused = Privacy.Refusal(hwnd, hide);
                 Check(pwdRefused != null && pwdRefused.Contains("password"),
                     "refuses to look while a password box is active (" + (pwdRefused ?? "looked") + ")");
-                string pwdRefusedOff = Privacy.Refusal(hywnd, off);
+                string pwdRefusedOff = Privacy.Refusal(hwnd, off);
                 Check(pwdRefusedOff != null && pwdRefusedOff.Contains("password"),
                     "by default, still refuses while a password box is active (" + (pwdRefusedOff ?? "looked") + ")");
 
                 saveBtn.SetFocus();
                 Thread.Sleep(400);
-                string noKeyboard = Privacy.Refusal(hywnd, hide);
+                string noKeyboard = Privacy.Refusal(hwnd, hide);
                 Check(noKeyboard == null,
                     "looks when a button has the keyboard (" + (noKeyboard ?? "allowed") + ")");
 
                 // A bright window lying on top of the test window while it is captured: its
                 // colour must not appear anywhere in the picture.
                 Color overBright = Color.FromArgb(12, 200, 90);
-                Rectangle targetRect = Native.Bounds(hywnd);
+                Rectangle targetRect = Native.Bounds(hwnd);
                 Form overlaps = new Form
                 {
                     FormBorderStyle = FormBorderStyle.None,
@@ -385,13 +385,13 @@ namespace ShowMe
                 overlaps.Show();
                 Pump(300);
                 saveBtn.SetFocus();
-                Native.SetForegroundWindow(hywnd);
+                Native.SetForegroundWindow(hwnd);
                 Thread.Sleep(400);
 
-                string isrErr;
-                Shot s = Shot.Take(hywnd, hide, true, out isrErr);
+                string shotErr;
+                Shot s = Shot.Take(hwnd, hide, true, out shotErr);
                 overlaps.Close();
-                Check(s != null, "captures the window (" + (isrErr ?? "ok") + ")");
+                Check(s != null, "captures the window (" + (shotErr ?? "ok") + ")");
                 if (s != null)
                 {
                     // the blackout itself: each box has a light fill, so a blacked-out region
@@ -434,10 +434,10 @@ namespace ShowMe
 
                     // --- by default only the password box is blacked out ---
                     saveBtn.SetFocus();
-                    Native.SetForegroundWindow(hywnd);
+                    Native.SetForegroundWindow(hwnd);
                     Thread.Sleep(400);
                     string openErr;
-                    Shot open = Shot.Take(hywnd, off, true, out openErr);
+                    Shot open = Shot.Take(hwnd, off, true, out openErr);
                     Check(open != null, "by default, captures the window (" + (openErr ?? "ok") + ")");
                     if (open != null)
                     {
