@@ -73,7 +73,7 @@ namespace ShowMe
         }
 
         // Run a blocking call on an MTA thread while this thread keeps pumping messages.
-        static T OffThread<T>(System.Func<T> f)
+        static T OffThread<T>(Func<T> f)
         {
             T result = default(T);
             Thread t = new Thread(delegate() { result = f(); });
@@ -106,7 +106,7 @@ namespace ShowMe
             })
             {
                 guide.CreateControl();
-                IntPtr guideHandle = guide.Handle;  // force the handle
+                _ = guide.Handle;  // force the handle
 
                 Check(guide.ExcludedFromCapture,
                     "Windows accepted 'leave this window out of capture'");
@@ -180,7 +180,7 @@ namespace ShowMe
             })
             {
                 surface.CreateControl();
-                IntPtr ghandle = surface.Handle;
+                _ = surface.Handle;
 
                 int inj = 0, hum = 0;
                 uint total = 0;
@@ -203,7 +203,7 @@ namespace ShowMe
                 }
                 Check(inj > 0, "a program's mouse move is flagged as not a person (" +
                       total + " sent, " + inj + " seen)");
-                Check(total > 0 && inj >= (long)total,
+                Check(total > 0 && inj >= total,
                     "every program-sent event was flagged, none taken for a person (" + inj +
                     "/" + total + "; your own input meanwhile: " + hum + ")");
             }
@@ -217,8 +217,7 @@ namespace ShowMe
             })
             {
                 target.Show();
-                IntPtr parsecPtr = target.Handle;
-                string onParsec = Privacy.Refusal(parsecPtr, new Config());
+                string onParsec = Privacy.Refusal(target.Handle, new Config());
                 Check(onParsec != null && onParsec.Contains("another computer"),
                     "a remote-desktop window is never looked at (" + (onParsec ?? "looked") + ")");
                 target.Close();
@@ -233,8 +232,7 @@ namespace ShowMe
             })
             {
                 notes.Show();
-                IntPtr notesPtr = notes.Handle;
-                string onNotes = Privacy.Refusal(notesPtr, new Config());
+                string onNotes = Privacy.Refusal(notes.Handle, new Config());
                 Check(onNotes == null || !onNotes.Contains("another computer"),
                     "a local file named after Parsec is not taken for a remote screen (" +
                     (onNotes ?? "allowed") + ")");
