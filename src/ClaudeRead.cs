@@ -15,7 +15,7 @@ namespace ShowMe
 {
     internal static class Claude
     {
-        private const string System_ =
+        private const string StepSystem =
             "You are Show Me, an on-screen guide. A person wants to get something done on their "
             + "computer and you show them one step at a time by pointing at the screen. You cannot "
             + "click, type or do anything yourself; the person does every step.\r\n"
@@ -157,7 +157,7 @@ namespace ShowMe
         {
             var step = new Step();
             string err;
-            var res = Call(cfg, shot, System_, Schema, request, mine, out err);
+            var res = Call(cfg, shot, StepSystem, Schema, request, mine, out err);
             if (res == null) { step.Error = err; return step; }
             try
             {
