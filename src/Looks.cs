@@ -15,11 +15,11 @@ namespace ShowMe
     /// </summary>
     static class Looks
     {
-        public static int Run(string arg)
+        public static int Run(string dir)
         {
             try
             {
-                Directory.CreateDirectory(arg);
+                Directory.CreateDirectory(dir);
                 Rectangle button;
                 using (Bitmap window = MadeUpWindow(out button))
                 {
@@ -32,17 +32,17 @@ namespace ShowMe
                         at.Offset(o.Bounds.Location);
                         button.Offset(o.Bounds.Location);
                         const string say = "Click \"Save settings\". It keeps the changes you made.";
-                        Mark(arg, "step-sure", o, window, at, new Step { Box = button, Say = say }, "step 1");
-                        Mark(arg, "step-think", o, window, at, new Step { Box = button, Say = say, Sure = "think" }, "step 2");
-                        Mark(arg, "step-unsure", o, window, at, new Step { Box = button, Say = say, Sure = "unsure" }, "step 3");
-                        Mark(arg, "step-permanent", o, window, at,
+                        Mark(dir, "step-sure", o, window, at, new Step { Box = button, Say = say }, "step 1");
+                        Mark(dir, "step-think", o, window, at, new Step { Box = button, Say = say, Sure = "think" }, "step 2");
+                        Mark(dir, "step-unsure", o, window, at, new Step { Box = button, Say = say, Sure = "unsure" }, "step 3");
+                        Mark(dir, "step-permanent", o, window, at,
                             new Step { Box = button, Say = "Click \"Save settings\". This replaces the old settings.", Permanent = true }, "step 4");
-                        Mark(arg, "step-done", o, window, at,
+                        Mark(dir, "step-done", o, window, at,
                             new Step { Done = true, Say = "Done: the settings are saved; the window says so under the button." }, "done");
-                        Mark(arg, "paused", o, window, at,
+                        Mark(dir, "paused", o, window, at,
                             new Step { Say = "Not looking: a password box is active. Ctrl+Alt+Space to try again.", Sure = "unsure" }, "paused");
                         if (!o.SetRecordable(true)) return 1;
-                        Mark(arg, "demo", o, window, at, new Step { Box = button, Say = say }, "step 1");
+                        Mark(dir, "demo", o, window, at, new Step { Box = button, Say = say }, "step 1");
                     }
 
                     var shot = new Shot
@@ -53,14 +53,14 @@ namespace ShowMe
                     };
                     string request = Claude.Request(shot, "Save my settings", "The boxes are already filled in.",
                         new List<string> { "Type the token into \"API token\"." });
-                    Dialog(arg, "goal-typed", new GoalForm(null, null, GoalSource.Typed));
-                    Dialog(arg, "goal-offered", new GoalForm("Save my settings", "The boxes are already filled in.", GoalSource.Offered));
-                    Dialog(arg, "goal-from-chat", new GoalForm("Make the mouse pointer bigger",
+                    Dialog(dir, "goal-typed", new GoalForm(null, null, GoalSource.Typed));
+                    Dialog(dir, "goal-offered", new GoalForm("Save my settings", "The boxes are already filled in.", GoalSource.Offered));
+                    Dialog(dir, "goal-from-chat", new GoalForm("Make the mouse pointer bigger",
                         "The chat says: Settings, Accessibility, Mouse pointer and touch, then the Size slider.", GoalSource.FromChat));
-                    Dialog(arg, "goal-nothing-in-chat", new GoalForm(null, null, GoalSource.NothingInChat));
-                    Dialog(arg, "send", new SendForm(window, request, shot.App));
-                    Dialog(arg, "turn-off", new TurnOffForm());
-                    Dialog(arg, "picture-view", new PictureView(window, request, "What Claude saw: settingsapp, 9:41 AM"));
+                    Dialog(dir, "goal-nothing-in-chat", new GoalForm(null, null, GoalSource.NothingInChat));
+                    Dialog(dir, "send", new SendForm(window, request, shot.App));
+                    Dialog(dir, "turn-off", new TurnOffForm());
+                    Dialog(dir, "picture-view", new PictureView(window, request, "What Claude saw: settingsapp, 9:41 AM"));
                 }
                 return 0;
             }
