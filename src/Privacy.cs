@@ -25,10 +25,10 @@ namespace ShowMe
             if (c.IsPassword) return true;          // passwords are always hidden
             if (!all) return false;
 
-            bool needsView =
+            bool textBox =
                 c.ControlType == ControlType.Edit
                 || (c.ControlType == ControlType.Document && !Browsers.Contains(proc));
-            if (!needsView) return false;
+            if (!textBox) return false;
 
             object v;
             if (e.TryGetCurrentPattern(ValuePattern.Pattern, out v))
