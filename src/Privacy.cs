@@ -156,8 +156,8 @@ namespace ShowMe
         static bool Run(int ms, ThreadStart work)
         {
             bool clean = false;
-            var t = new System.Threading.Thread(() => { try { work(); clean = true; } catch (Exception) { } }) { IsBackground = true };
-            t.SetApartmentState(System.Threading.ApartmentState.MTA);
+            var t = new Thread(() => { try { work(); clean = true; } catch (Exception) { } }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.MTA);
             t.Start();
             return t.Join(ms) && clean;
         }
