@@ -270,8 +270,8 @@ namespace ShowMe
                 1500 + " characters");
 
             // --- the preview window is withheld from screenshots ---
-            using (Bitmap before = new Bitmap(400, 300))
-            using (SendForm form = new SendForm(before, "GOAL: test", "Test")
+            using (Bitmap picture = new Bitmap(400, 300))
+            using (SendForm form = new SendForm(picture, "GOAL: test", "Test")
             {
                 Opacity = 0, ShowInTaskbar = false,
             })
